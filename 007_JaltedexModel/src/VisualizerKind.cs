@@ -1,0 +1,21 @@
+using System.Text.Json;
+using System.Text.Json.Serialization;
+
+namespace Jaltedex.Model;
+
+/// <summary>
+/// Shared by visualizer, effect and text reactivity.
+/// </summary>
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum ReactiveBand { FullRange, Bass, Mid, Treble }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum SpectrumDirection { Up, Down, Mirrored, Radial }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum SpectrumBarStyle { Solid, Dots, Outline }
+
+public enum WaveformStyle { Line, Filled, Mirrored }
+
+[JsonConverter(typeof(JsonStringEnumConverter))]
+public enum ProgressBarStyle { Bar, Rounded, Dots }
