@@ -5,15 +5,6 @@ using System.Text.Json.Serialization;
 
 namespace Jaltedex.Model;
 
-public enum Easing
-{
-    Linear,            // the default
-    Hold,              // step: constant until the next keyframe
-    EaseIn,
-    EaseOut,
-    EaseInOut
-}
-
 public static class EasingExtensions
 {
     // t in 0...1 maps to a `progress` in 0...1 shaped by the easing.

@@ -6,7 +6,7 @@ namespace Jaltedex.Model;
 public class EffectContent : LayerContent
 {
     /// <summary>
-    /// Not serialized; the converter identifies effect content by its class name in "type".
+    /// Not serialized; the "contentKind" discriminator records the layer kind instead.
     /// </summary>
     [JsonIgnore]
     public override LayerKind Kind => LayerKind.Effect;

@@ -3,6 +3,7 @@ using System.Text.Json.Serialization;
 
 namespace Jaltedex.Model;
 
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ExportResolution
 {
     P720,
@@ -35,6 +36,7 @@ public static class ExportResolutionExtensions
     };
 }
 
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ExportCodec
 {
     H264,
@@ -51,6 +53,7 @@ public static class ExportCodecExtensions
     };
 }
 
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ExportFrameRate
 {
     Fps24 = 24,

@@ -40,8 +40,7 @@ public class Layer
     [JsonPropertyName("isLocked")]
     public bool IsLocked { get; set; }
 
-    // Set only on an audio-player-row layer: the id of the audio clip this
-    // layer represents. Null on every ordinary layer.
+    // The scene this layer belongs to; null means visible across the whole project.
     [JsonPropertyName("sceneID")]
     public Guid? SceneId { get; set; }
 

@@ -19,6 +19,7 @@ public class LayerTransform
     /// Position is the centre, so the rect origin is half the size back. Example: centre 0.5 with
     /// width 0.4 starts at 0.3.
     /// </summary>
+    [JsonIgnore]
     public NormalizedRect Bounds => new(
         Position.X - Size.Width / 2.0,
         Position.Y - Size.Height / 2.0,

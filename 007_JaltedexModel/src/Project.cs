@@ -58,6 +58,10 @@ public class Project
     /// <summary>The export settings used last time; null until the first export.</summary>
     [JsonPropertyName("lastExportSettings")] public ExportSettings? LastExportSettings { get; set; }
 
+    /// <summary>The schema version the file was written with, when it was older than
+    /// <see cref="CurrentSchemaVersion"/>; set by the project store on load.</summary>
+    [JsonIgnore] public int? UpgradedFrom { get; set; }
+
     // ---- Derived ----
 
     /// <summary>The video's duration is the trimmed length of the audio track;

@@ -6,7 +6,7 @@ namespace Jaltedex.Model;
 public class ShapeContent : LayerContent
 {
     /// <summary>
-    /// Not serialized; the converter's "type" discriminator records the layer kind instead.
+    /// Not serialized; the "contentKind" discriminator records the layer kind instead.
     /// </summary>
     [JsonIgnore]
     public override LayerKind Kind => LayerKind.Shape;

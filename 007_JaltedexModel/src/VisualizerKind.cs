@@ -15,7 +15,5 @@ public enum SpectrumDirection { Up, Down, Mirrored, Radial }
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum SpectrumBarStyle { Solid, Dots, Outline }
 
-public enum WaveformStyle { Line, Filled, Mirrored }
-
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum ProgressBarStyle { Bar, Rounded, Dots }
