@@ -29,14 +29,14 @@ public class AudioAnalysis
 
         int index = band switch
         {
-            ReactiveBand.Kick => 0,
-            ReactiveBand.Snare => 1,
-            ReactiveBand.Hat => 2,
-            ReactiveBand.Overall => 3,
+            ReactiveBand.Bass => 0,
+            ReactiveBand.Mid => 1,
+            ReactiveBand.Treble => 2,
+            ReactiveBand.FullRange => 3,
             _ => 3
         };
-        // Index follows the frame layout Kick, Snare, Hat, Overall; unknown bands fall back to
-        // Overall. Result is in 0..1.
+        // Index follows the frame layout Bass, Mid, Treble, FullRange; unknown bands fall back to
+        // FullRange. Result is in 0..1.
         return frame[index] / 255f;
     }
 

@@ -32,7 +32,7 @@ public static class PreviewAnalysis
                 bars[i] = (byte)System.Math.Clamp(255 * binEnergy * jitter, 0, 255);
             }
             analysis.QuantizedSpectrum[f] = bars;
-            // Pulse runs 0..1, so Kick spans 160..250 and Hat 110..150.
+            // Pulse runs 0..1, so Bass spans 160..250 and Treble 110..150.
             double pulse = 0.5 * System.Math.Sin(f * 0.42) + 0.5;
             analysis.BandData[f] = new byte[]
             {

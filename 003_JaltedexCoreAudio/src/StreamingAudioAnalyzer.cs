@@ -1,6 +1,5 @@
 using MathNet.Numerics.IntegralTransforms;
 using Jaltedex.Model;
-using Jaltedex.Model.Dto.Api;
 
 namespace Jaltedex.Core.Audio;
 
@@ -79,12 +78,12 @@ public class StreamingAudioAnalyzer
     /// </summary>
     private List<float> _waveformEnvelope = new();
 
-    public StreamingAudioAnalyzer(int sampleRate, int channels = 2, int fps = DEFAULT_FPS)
+    public StreamingAudioAnalyzer(int sampleRate, int channels = 2, int framesPerSecond = DEFAULT_FPS)
     {
         _sampleRate      = sampleRate;
         _channels        = channels;
-        _fps             = fps;
-        _samplesPerBar = sampleRate / fps;
+        _fps             = framesPerSecond;
+        _samplesPerBar = sampleRate / framesPerSecond;
 
         double binHz = sampleRate / (double)FFT_SIZE;
         double nyquist = sampleRate / 2.0;
