@@ -55,10 +55,10 @@ public static class BackgroundImageGenerator {
 
             // Premultiplied BGRA, matching the Format32bppPArgb bitmap that EncodePng copies rows
             // into byte for byte.
-            var bitmapProperties = new PixelFormat(Format.B8G8R8A8_UNorm, AlphaMode.Premultiplied);
+            var bitmapProperties = new PixelFormat(Format.B8G8R8A8_UNorm, Vortice.DCommon.AlphaMode.Premultiplied);
             var size = new System.Drawing.Size(width, height);
             using var targetBitmap = context.CreateBitmap(
-                size, IntPtr.Zero, 0,
+                new SizeI(size.Width, size.Height), IntPtr.Zero, 0,
                 new BitmapProperties1(bitmapProperties, 96f, 96f, BitmapOptions.Target));
             context.Target = targetBitmap;
 
@@ -233,14 +233,14 @@ public static class BackgroundImageGenerator {
         // Build the cloud layer on a scratch bitmap, then soft-light it over
         // a copy of the already-rendered gradient.
         using var blurSource = context.CreateBitmap(
-            size, IntPtr.Zero, 0,
+            new SizeI(size.Width, size.Height), IntPtr.Zero, 0,
             new BitmapProperties1(pixelFormat, 96f, 96f, BitmapOptions.Target));
         // The current target holds the finished gradient; the copy becomes blend input 0, because
         // the target is overwritten by the composite below.
         blurSource.CopyFromBitmap(targetBitmap);
 
         using var cloudLayer = context.CreateBitmap(
-            size, IntPtr.Zero, 0,
+            new SizeI(size.Width, size.Height), IntPtr.Zero, 0,
             new BitmapProperties1(pixelFormat, 96f, 96f, BitmapOptions.Target));
         context.Target = cloudLayer;
         context.BeginDraw();
@@ -287,7 +287,7 @@ public static class BackgroundImageGenerator {
         // layer.
         context.Target = targetBitmap;
         context.BeginDraw();
-        context.DrawImage(blend, InterpolationMode.Linear, CompositeMode.SourceOver);
+        context.DrawImage(blend, Vortice.Direct2D1.InterpolationMode.Linear, CompositeMode.SourceOver);
         context.EndDraw();
     }
 
@@ -378,7 +378,7 @@ public static class BackgroundImageGenerator {
         // A drawing target cannot be mapped, so the pixels go through a CPU-readable bitmap that
         // cannot be drawn to.
         using var cpuBitmap = context.CreateBitmap(
-            size, IntPtr.Zero, 0,
+            new SizeI(size.Width, size.Height), IntPtr.Zero, 0,
             new BitmapProperties1(pixelFormat, 96f, 96f,
                 BitmapOptions.CpuRead | BitmapOptions.CannotDraw));
         cpuBitmap.CopyFromBitmap(targetBitmap);

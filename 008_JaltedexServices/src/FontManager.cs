@@ -223,7 +223,7 @@ public sealed class FontManager : IDisposable
     {
         // The strings object is disposed even when the property is missing; a missing or empty
         // value gives null.
-        set.GetPropertyValues(index, id, out RawBool exists, out IDWriteLocalizedStrings? values);
+        set.GetPropertyValues((uint)index, id, out RawBool exists, out IDWriteLocalizedStrings? values);
         using (values)
             return exists && values is not null && values.Count > 0 ? values.GetString(0) : null;
     }

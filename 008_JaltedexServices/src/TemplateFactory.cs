@@ -51,131 +51,131 @@ public static class TemplateFactory
         var result = new List<Recipe>();
 
         // ── Lo-fi / chill ────────────────────────────────────────────────
-        Add("lofi-dusk", "Lo-fi Dusk", TemplateCategory.Lofi, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#F6C7A9"), Secondary = RGBA.FromHex("#B08BBB") }, ["#1E1B2E", "#3B2F4A"],
+        Add("lofi-dusk", "Lo-fi Dusk", TemplateCategory.Lofi, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#F6C7A9"), Secondary = RGBA.FromHex("#B08BBB") }, ["#1E1B2E", "#3B2F4A"],
             VisualizerType.Spectrum, Recipe.Layout.TitleOverBars);
-        Add("lofi-tape", "Lo-fi Tape", TemplateCategory.Lofi, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#E0C097"), Secondary = RGBA.FromHex("#B85C38") }, ["#2D2424", "#5C3D2E"],
+        Add("lofi-tape", "Lo-fi Tape", TemplateCategory.Lofi, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#E0C097"), Secondary = RGBA.FromHex("#B85C38") }, ["#2D2424", "#5C3D2E"],
             VisualizerType.Waveform, Recipe.Layout.LowerThird, "bg-smoke-0-1");
-        Add("lofi-window", "Lo-fi Window", TemplateCategory.Lofi, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#8ECAE6"), Secondary = RGBA.FromHex("#219EBC"), Tertiary = RGBA.FromHex("#FFB703") }, ["#023047", "#126782", "#219EBC"],
+        Add("lofi-window", "Lo-fi Window", TemplateCategory.Lofi, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#8ECAE6"), Secondary = RGBA.FromHex("#219EBC"), Tertiary = RGBA.FromHex("#FFB703") }, ["#023047", "#126782", "#219EBC"],
             VisualizerType.Circle, Recipe.Layout.ArtworkRing, "bg-gradient-1-0");
-        Add("lofi-vinyl", "Lo-fi Vinyl", TemplateCategory.Lofi, AspectRatio.Square,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#FFD6A5"), Secondary = RGBA.FromHex("#FF9770") }, ["#20262E", "#3A4750"],
+        Add("lofi-vinyl", "Lo-fi Vinyl", TemplateCategory.Lofi, AspectRatio.Square1x1,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#FFD6A5"), Secondary = RGBA.FromHex("#FF9770") }, ["#20262E", "#3A4750"],
             VisualizerType.Circle, Recipe.Layout.ArtworkRing);
-        Add("lofi-rain", "Lo-fi Rain", TemplateCategory.Lofi, AspectRatio.Vertical,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#A8DADC"), Secondary = RGBA.FromHex("#457B9D") }, ["#1D3557", "#457B9D"],
+        Add("lofi-rain", "Lo-fi Rain", TemplateCategory.Lofi, AspectRatio.Portrait9x16,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#A8DADC"), Secondary = RGBA.FromHex("#457B9D") }, ["#1D3557", "#457B9D"],
             VisualizerType.Waveform, Recipe.Layout.LowerThird, "bg-neonRain-0-2");
-        Add("lofi-study", "Lo-fi Study", TemplateCategory.Lofi, AspectRatio.Wide,
+        Add("lofi-study", "Lo-fi Study", TemplateCategory.Lofi, AspectRatio.Landscape16x9,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#FFE8D6") }, ["#22223B", "#4A4E69"],
             VisualizerType.ProgressBar, Recipe.Layout.LowerThird);
 
         // ── EDM / club ──────────────────────────────────────────────────
-        Add("edm-pulse", "EDM Pulse", TemplateCategory.Edm, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#00F5D4"), Secondary = RGBA.FromHex("#00BBF9"), Tertiary = RGBA.FromHex("#9B5DE5") }, ["#05060F", "#12123A"],
+        Add("edm-pulse", "EDM Pulse", TemplateCategory.Edm, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#00F5D4"), Secondary = RGBA.FromHex("#00BBF9"), Tertiary = RGBA.FromHex("#9B5DE5") }, ["#05060F", "#12123A"],
             VisualizerType.Spectrum, Recipe.Layout.TitleOverBars);
-        Add("edm-neon", "EDM Neon", TemplateCategory.Edm, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#F15BB5"), Secondary = RGBA.FromHex("#FEE440") }, ["#0D0221", "#3A0CA3"],
+        Add("edm-neon", "EDM Neon", TemplateCategory.Edm, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#F15BB5"), Secondary = RGBA.FromHex("#FEE440") }, ["#0D0221", "#3A0CA3"],
             VisualizerType.Spectrum, Recipe.Layout.TitleOverBars, "bg-neonRain-1-0");
-        Add("edm-orbit", "EDM Orbit", TemplateCategory.Edm, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#00E5FF"), Secondary = RGBA.FromHex("#FF2E97") }, ["#000010", "#0B2A5B"],
-            VisualizerType.Spherical, Recipe.Layout.ArtworkRing, "bg-space-1-0");
-        Add("edm-drop", "EDM Drop", TemplateCategory.Edm, AspectRatio.Vertical,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#FF006E"), Secondary = RGBA.FromHex("#FB5607"), Tertiary = RGBA.FromHex("#FFBE0B") }, ["#0B0C10", "#1F2833"],
+        Add("edm-orbit", "EDM Orbit", TemplateCategory.Edm, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#00E5FF"), Secondary = RGBA.FromHex("#FF2E97") }, ["#000010", "#0B2A5B"],
+            VisualizerType.SphericalField, Recipe.Layout.ArtworkRing, "bg-space-1-0");
+        Add("edm-drop", "EDM Drop", TemplateCategory.Edm, AspectRatio.Portrait9x16,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#FF006E"), Secondary = RGBA.FromHex("#FB5607"), Tertiary = RGBA.FromHex("#FFBE0B") }, ["#0B0C10", "#1F2833"],
             VisualizerType.Spectrum, Recipe.Layout.TitleOverBars);
-        Add("edm-grid", "EDM Grid", TemplateCategory.Edm, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#09FBD3"), Secondary = RGBA.FromHex("#FE53BB") }, ["#170B3B", "#241734"],
+        Add("edm-grid", "EDM Grid", TemplateCategory.Edm, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#09FBD3"), Secondary = RGBA.FromHex("#FE53BB") }, ["#170B3B", "#241734"],
             VisualizerType.Waveform, Recipe.Layout.LowerThird, "bg-retro-1-3");
-        Add("edm-sphere", "EDM Sphere", TemplateCategory.Edm, AspectRatio.Square,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#4CC9F0"), Secondary = RGBA.FromHex("#F72585") }, ["#02010A", "#12002B"],
-            VisualizerType.Spherical, Recipe.Layout.ArtworkRing);
-        Add("edm-trap-halo", "Trap Halo", TemplateCategory.Edm, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#00E5FF"), Secondary = RGBA.FromHex("#F72585"), Tertiary = RGBA.FromHex("#B14AED") }, ["#05060F", "#12002B"],
+        Add("edm-sphere", "EDM Sphere", TemplateCategory.Edm, AspectRatio.Square1x1,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#4CC9F0"), Secondary = RGBA.FromHex("#F72585") }, ["#02010A", "#12002B"],
+            VisualizerType.SphericalField, Recipe.Layout.ArtworkRing);
+        Add("edm-trap-halo", "Trap Halo", TemplateCategory.Edm, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#00E5FF"), Secondary = RGBA.FromHex("#F72585"), Tertiary = RGBA.FromHex("#B14AED") }, ["#05060F", "#12002B"],
             VisualizerType.Circle, Recipe.Layout.TrapRing, "bg-neonRain-2-0");
-        Add("edm-trap-vertical", "Trap Halo Vertical", TemplateCategory.Edm, AspectRatio.Vertical,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#00E5FF"), Secondary = RGBA.FromHex("#F72585"), Tertiary = RGBA.FromHex("#B14AED") }, ["#05060F", "#12002B"],
+        Add("edm-trap-vertical", "Trap Halo Vertical", TemplateCategory.Edm, AspectRatio.Portrait9x16,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#00E5FF"), Secondary = RGBA.FromHex("#F72585"), Tertiary = RGBA.FromHex("#B14AED") }, ["#05060F", "#12002B"],
             VisualizerType.Circle, Recipe.Layout.TrapRing, "bg-space-2-1");
-        Add("edm-trap-ring", "Trap Ring", TemplateCategory.Edm, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#00E5FF"), Secondary = RGBA.FromHex("#F72585"), Tertiary = RGBA.FromHex("#B14AED") }, ["#05060F", "#12002B"],
+        Add("edm-trap-ring", "Trap Ring", TemplateCategory.Edm, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#00E5FF"), Secondary = RGBA.FromHex("#F72585"), Tertiary = RGBA.FromHex("#B14AED") }, ["#05060F", "#12002B"],
             VisualizerType.Circle, Recipe.Layout.TrapRing, "bg-space-1-0");
 
         // ── Hip-hop / rap ──────────────────────────────────────────────
-        Add("hiphop-gold", "Hip-hop Gold", TemplateCategory.Hiphop, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#FFD166"), Secondary = RGBA.FromHex("#F4A261") }, ["#101014", "#26262E"],
+        Add("hiphop-gold", "Hip-hop Gold", TemplateCategory.Hiphop, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#FFD166"), Secondary = RGBA.FromHex("#F4A261") }, ["#101014", "#26262E"],
             VisualizerType.Spectrum, Recipe.Layout.TitleOverBars);
-        Add("hiphop-concrete", "Hip-hop Concrete", TemplateCategory.Hiphop, AspectRatio.Vertical,
+        Add("hiphop-concrete", "Hip-hop Concrete", TemplateCategory.Hiphop, AspectRatio.Portrait9x16,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#F1FAEE") }, ["#1D1D1D", "#3C3C3C"],
             VisualizerType.Waveform, Recipe.Layout.LowerThird);
-        Add("hiphop-chrome", "Hip-hop Chrome", TemplateCategory.Hiphop, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#E0E0E0"), Secondary = RGBA.FromHex("#9BA4B5"), Tertiary = RGBA.FromHex("#394867") }, ["#0B0C10", "#212A3E"],
+        Add("hiphop-chrome", "Hip-hop Chrome", TemplateCategory.Hiphop, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#E0E0E0"), Secondary = RGBA.FromHex("#9BA4B5"), Tertiary = RGBA.FromHex("#394867") }, ["#0B0C10", "#212A3E"],
             VisualizerType.Spectrum, Recipe.Layout.TitleOverBars, "bg-minimal-0-1");
-        Add("hiphop-heat", "Hip-hop Heat", TemplateCategory.Hiphop, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#FF3864"), Secondary = RGBA.FromHex("#FF6C11") }, ["#2B0A3D", "#160F29"],
+        Add("hiphop-heat", "Hip-hop Heat", TemplateCategory.Hiphop, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#FF3864"), Secondary = RGBA.FromHex("#FF6C11") }, ["#2B0A3D", "#160F29"],
             VisualizerType.Circle, Recipe.Layout.ArtworkRing, "bg-retro-0-0");
-        Add("hiphop-tape", "Hip-hop Tape", TemplateCategory.Hiphop, AspectRatio.Square,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#EB5E28"), Secondary = RGBA.FromHex("#F5D547") }, ["#252422", "#403D39"],
+        Add("hiphop-tape", "Hip-hop Tape", TemplateCategory.Hiphop, AspectRatio.Square1x1,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#EB5E28"), Secondary = RGBA.FromHex("#F5D547") }, ["#252422", "#403D39"],
             VisualizerType.Spectrum, Recipe.Layout.LowerThird);
-        Add("hiphop-noir", "Hip-hop Noir", TemplateCategory.Hiphop, AspectRatio.Wide,
+        Add("hiphop-noir", "Hip-hop Noir", TemplateCategory.Hiphop, AspectRatio.Landscape16x9,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#FFFFFF") }, ["#000000", "#151515"],
             VisualizerType.Waveform, Recipe.Layout.TitleOverBars);
 
         // ── Acoustic / indie ───────────────────────────────────────────
-        Add("acoustic-warm", "Acoustic Warm", TemplateCategory.Acoustic, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#F6BD60"), Secondary = RGBA.FromHex("#F5CAC3") }, ["#2F3E46", "#52796F"],
+        Add("acoustic-warm", "Acoustic Warm", TemplateCategory.Acoustic, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#F6BD60"), Secondary = RGBA.FromHex("#F5CAC3") }, ["#2F3E46", "#52796F"],
             VisualizerType.Waveform, Recipe.Layout.LowerThird);
-        Add("acoustic-paper", "Acoustic Paper", TemplateCategory.Acoustic, AspectRatio.Square,
+        Add("acoustic-paper", "Acoustic Paper", TemplateCategory.Acoustic, AspectRatio.Square1x1,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#354F52") }, ["#F4F1DE", "#E9C46A"],
             VisualizerType.Waveform, Recipe.Layout.TitleOverBars);
-        Add("acoustic-forest", "Acoustic Forest", TemplateCategory.Acoustic, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#8FD694"), Secondary = RGBA.FromHex("#1B7A5A") }, ["#0B3D2E", "#1B7A5A"],
+        Add("acoustic-forest", "Acoustic Forest", TemplateCategory.Acoustic, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#8FD694"), Secondary = RGBA.FromHex("#1B7A5A") }, ["#0B3D2E", "#1B7A5A"],
             VisualizerType.Circle, Recipe.Layout.ArtworkRing, "bg-nature-0-1");
-        Add("acoustic-dawn", "Acoustic Dawn", TemplateCategory.Acoustic, AspectRatio.Vertical,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#FFDDD2"), Secondary = RGBA.FromHex("#E29578"), Tertiary = RGBA.FromHex("#006D77") }, ["#EDF6F9", "#83C5BE"],
+        Add("acoustic-dawn", "Acoustic Dawn", TemplateCategory.Acoustic, AspectRatio.Portrait9x16,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#FFDDD2"), Secondary = RGBA.FromHex("#E29578"), Tertiary = RGBA.FromHex("#006D77") }, ["#EDF6F9", "#83C5BE"],
             VisualizerType.Waveform, Recipe.Layout.LowerThird);
-        Add("acoustic-hush", "Acoustic Hush", TemplateCategory.Acoustic, AspectRatio.Wide,
+        Add("acoustic-hush", "Acoustic Hush", TemplateCategory.Acoustic, AspectRatio.Landscape16x9,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#FFFFFF") }, ["#14213D", "#233554"],
             VisualizerType.ProgressBar, Recipe.Layout.LowerThird);
-        Add("acoustic-ring", "Acoustic Ring", TemplateCategory.Acoustic, AspectRatio.Square,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#C08497"), Secondary = RGBA.FromHex("#F7AF9D") }, ["#1A1423", "#3D314A"],
+        Add("acoustic-ring", "Acoustic Ring", TemplateCategory.Acoustic, AspectRatio.Square1x1,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#C08497"), Secondary = RGBA.FromHex("#F7AF9D") }, ["#1A1423", "#3D314A"],
             VisualizerType.Circle, Recipe.Layout.ArtworkRing);
 
         // ── Podcast / talk ─────────────────────────────────────────────
-        Add("podcast-studio", "Podcast Studio", TemplateCategory.Podcast, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#4CC9F0"), Secondary = RGBA.FromHex("#4361EE") }, ["#0B132B", "#1C2541"],
+        Add("podcast-studio", "Podcast Studio", TemplateCategory.Podcast, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#4CC9F0"), Secondary = RGBA.FromHex("#4361EE") }, ["#0B132B", "#1C2541"],
             VisualizerType.Waveform, Recipe.Layout.Podcast);
-        Add("podcast-warm", "Podcast Warm", TemplateCategory.Podcast, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#FFB4A2"), Secondary = RGBA.FromHex("#E5989B") }, ["#6D6875", "#B5838D"],
+        Add("podcast-warm", "Podcast Warm", TemplateCategory.Podcast, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#FFB4A2"), Secondary = RGBA.FromHex("#E5989B") }, ["#6D6875", "#B5838D"],
             VisualizerType.Waveform, Recipe.Layout.Podcast);
-        Add("podcast-mono", "Podcast Mono", TemplateCategory.Podcast, AspectRatio.Wide,
+        Add("podcast-mono", "Podcast Mono", TemplateCategory.Podcast, AspectRatio.Landscape16x9,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#F2F2F2") }, ["#101820", "#1F2833"],
             VisualizerType.ProgressBar, Recipe.Layout.Podcast);
-        Add("podcast-square", "Podcast Square", TemplateCategory.Podcast, AspectRatio.Square,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#F2AA4C"), Secondary = RGBA.FromHex("#FFD166") }, ["#101820", "#232D3F"],
+        Add("podcast-square", "Podcast Square", TemplateCategory.Podcast, AspectRatio.Square1x1,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#F2AA4C"), Secondary = RGBA.FromHex("#FFD166") }, ["#101820", "#232D3F"],
             VisualizerType.Spectrum, Recipe.Layout.Podcast);
-        Add("podcast-vertical", "Podcast Vertical", TemplateCategory.Podcast, AspectRatio.Vertical,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#B8C0FF"), Secondary = RGBA.FromHex("#BBD0FF") }, ["#22223B", "#4A4E69"],
+        Add("podcast-vertical", "Podcast Vertical", TemplateCategory.Podcast, AspectRatio.Portrait9x16,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#B8C0FF"), Secondary = RGBA.FromHex("#BBD0FF") }, ["#22223B", "#4A4E69"],
             VisualizerType.Waveform, Recipe.Layout.Podcast);
-        Add("podcast-signal", "Podcast Signal", TemplateCategory.Podcast, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Multi, Primary = RGBA.FromHex("#06D6A0"), Secondary = RGBA.FromHex("#118AB2"), Tertiary = RGBA.FromHex("#073B4C") }, ["#073B4C", "#0B525B"],
+        Add("podcast-signal", "Podcast Signal", TemplateCategory.Podcast, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex("#06D6A0"), Secondary = RGBA.FromHex("#118AB2"), Tertiary = RGBA.FromHex("#073B4C") }, ["#073B4C", "#0B525B"],
             VisualizerType.Circle, Recipe.Layout.Podcast);
 
         // ── Lyric ──────────────────────────────────────────────────────
-        Add("lyric-classic", "Lyric Classic", TemplateCategory.Lyric, AspectRatio.Wide,
+        Add("lyric-classic", "Lyric Classic", TemplateCategory.Lyric, AspectRatio.Landscape16x9,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#FFFFFF") }, ["#0A0A12", "#1B1F3B"],
             VisualizerType.Spectrum, Recipe.Layout.LyricFocus);
-        Add("lyric-karaoke", "Lyric Karaoke", TemplateCategory.Lyric, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#FFD166"), Secondary = RGBA.FromHex("#EF476F") }, ["#073B4C", "#118AB2"],
+        Add("lyric-karaoke", "Lyric Karaoke", TemplateCategory.Lyric, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#FFD166"), Secondary = RGBA.FromHex("#EF476F") }, ["#073B4C", "#118AB2"],
             VisualizerType.Waveform, Recipe.Layout.LyricFocus);
-        Add("lyric-scroll", "Lyric Scroll", TemplateCategory.Lyric, AspectRatio.Wide,
+        Add("lyric-scroll", "Lyric Scroll", TemplateCategory.Lyric, AspectRatio.Landscape16x9,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#F1FAEE") }, ["#1D3557", "#457B9D"],
             VisualizerType.ProgressBar, Recipe.Layout.LyricFocus, "bg-abstract-1-2");
-        Add("lyric-vertical", "Lyric Vertical", TemplateCategory.Lyric, AspectRatio.Vertical,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#FFFFFF"), Secondary = RGBA.FromHex("#B8C0FF") }, ["#12002B", "#3A0CA3"],
+        Add("lyric-vertical", "Lyric Vertical", TemplateCategory.Lyric, AspectRatio.Portrait9x16,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#FFFFFF"), Secondary = RGBA.FromHex("#B8C0FF") }, ["#12002B", "#3A0CA3"],
             VisualizerType.Spectrum, Recipe.Layout.LyricFocus);
-        Add("lyric-neon", "Lyric Neon", TemplateCategory.Lyric, AspectRatio.Wide,
-            new Palette { Mode = Palette.PaletteMode.Gradient, Primary = RGBA.FromHex("#F72585"), Secondary = RGBA.FromHex("#4CC9F0") }, ["#02010A", "#0D0221"],
+        Add("lyric-neon", "Lyric Neon", TemplateCategory.Lyric, AspectRatio.Landscape16x9,
+            new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex("#F72585"), Secondary = RGBA.FromHex("#4CC9F0") }, ["#02010A", "#0D0221"],
             VisualizerType.Circle, Recipe.Layout.LyricFocus, "bg-neonRain-2-1");
-        Add("lyric-minimal", "Lyric Minimal", TemplateCategory.Lyric, AspectRatio.Square,
+        Add("lyric-minimal", "Lyric Minimal", TemplateCategory.Lyric, AspectRatio.Square1x1,
             new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#101010") }, ["#FAFAFA", "#E5E5E5"],
             VisualizerType.ProgressBar, Recipe.Layout.LyricFocus);
 
@@ -189,8 +189,8 @@ public static class TemplateFactory
             // The number of hex stops picks the background mode: three or more gives Multi,
             // exactly two gives Gradient, and one gives Solid. An empty array would fail at
             // backgroundHexes[0].
-            var mode = backgroundHexes.Length >= 3 ? Palette.PaletteMode.Multi :
-                       backgroundHexes.Length == 2 ? Palette.PaletteMode.Gradient : Palette.PaletteMode.Solid;
+            var mode = backgroundHexes.Length >= 3 ? Palette.PaletteMode.Gradient3 :
+                       backgroundHexes.Length == 2 ? Palette.PaletteMode.Gradient2 : Palette.PaletteMode.Solid;
             // This background palette is separate from the recipe's Palette argument, which
             // colours the visualizer and the text.
             var effective = new Palette
@@ -237,9 +237,9 @@ public static class TemplateFactory
             var image = new ImageContent
             {
                 Media = MediaReference.Catalog(recipe.BackgroundAssetId, ""),
-                FitMode = MediaFitMode.Fill,
+                FitMode = MediaFitMode.FillCanvas,
                 Adjustments = new ImageAdjustments { Dim = 0.35f, Blur = 0.02f },
-                Motion = StillMotion.KenBurns
+                Motion = StillMotion.KenBurnsIn
             };
             layers.Add(new Layer { Name = "Background", Content = image });
         }
@@ -260,7 +260,7 @@ public static class TemplateFactory
         // band at 1. Some layouts below override this.
         visualizer.Reactivity = new Reactivity
         {
-            Band = recipe.Category == TemplateCategory.Edm ? ReactiveBand.Low : ReactiveBand.Full,
+            Band = recipe.Category == TemplateCategory.Edm ? ReactiveBand.Bass : ReactiveBand.FullRange,
             Sensitivity = recipe.Category == TemplateCategory.Edm ? 1.25f : 1f,
             Smoothing = 0.35f
         };
@@ -337,7 +337,7 @@ public static class TemplateFactory
                 var lyricsContent = new LyricsContent
                 {
                     Style = new TextStyle { Color = recipe.Palette.Primary, FontSize = 0.075, Shadow = new ShadowStyle { IsEnabled = true } },
-                    Mode = recipe.Id == "lyric-karaoke" ? LyricDisplayMode.Karaoke : recipe.Id == "lyric-scroll" ? LyricDisplayMode.Scroll : LyricDisplayMode.Line,
+                    Mode = recipe.Id == "lyric-karaoke" ? LyricDisplayMode.Karaoke : recipe.Id == "lyric-scroll" ? LyricDisplayMode.VerticalScroll : LyricDisplayMode.LineByLine,
                     KaraokeHighlight = recipe.Palette.Secondary
                 };
                 layers.Add(new Layer
@@ -377,22 +377,22 @@ public static class TemplateFactory
                     // created, so TrapRing backdrops sit darker and softer than other layouts.
                     trapBackdrop.Adjustments.Dim = 0.45f;
                     trapBackdrop.Adjustments.Blur = 0.05f;
-                    trapBackdrop.Motion = StillMotion.BeatShake;
+                    trapBackdrop.Motion = StillMotion.PulseToBeat;
                     trapBackdrop.MotionIntensity = 0.9f;
                 }
 
                 // A spherical particle nebula forms the backdrop around the artwork.
-                var cloud = new VisualizerContent { Type = VisualizerType.Spherical, Palette = recipe.Palette };
+                var cloud = new VisualizerContent { Type = VisualizerType.SphericalField, Palette = recipe.Palette };
                 cloud.Spherical.Density = 1400;
                 cloud.Spherical.RotationSpeed = 8;
                 cloud.Spherical.Displacement = 0.45f;
                 cloud.Spherical.ParticleSize = 0.004f;
-                cloud.Reactivity = new Reactivity { Band = ReactiveBand.Vocal, Sensitivity = 1.2f, Smoothing = 0.35f };
+                cloud.Reactivity = new Reactivity { Band = ReactiveBand.Mid, Sensitivity = 1.2f, Smoothing = 0.35f };
                 // The nebula layer is added before the ring, so it sits earlier in the layer list
                 // than the circular spectrum and the text.
                 layers.Add(new Layer
                 {
-                    Name = VisualizerName(VisualizerType.Spherical),
+                    Name = VisualizerName(VisualizerType.SphericalField),
                     Content = cloud,
                     Opacity = 0.55,
                     Transform = new LayerTransform { Position = new NormalizedPoint(0.5, 0.5), Size = new NormalizedSize(1.0, 1.0) }
@@ -408,7 +408,7 @@ public static class TemplateFactory
                 // This replaces the whole Reactivity object built above, so the EDM defaults (Low
                 // band, 1.25 sensitivity) give way to a stronger, less smoothed response for the
                 // ring.
-                visualizer.Reactivity = new Reactivity { Band = ReactiveBand.Low, Sensitivity = 1.6f, Smoothing = 0.28f };
+                visualizer.Reactivity = new Reactivity { Band = ReactiveBand.Bass, Sensitivity = 1.6f, Smoothing = 0.28f };
                 layers.Add(new Layer
                 {
                     Name = VisualizerName(recipe.Visualizer),
@@ -416,7 +416,7 @@ public static class TemplateFactory
                     Transform = new LayerTransform
                     {
                         Position = new NormalizedPoint(0.5, 0.42),
-                        Size = recipe.Aspect == AspectRatio.Vertical ? new NormalizedSize(0.98, 0.56) : new NormalizedSize(0.58, 0.58)
+                        Size = recipe.Aspect == AspectRatio.Portrait9x16 ? new NormalizedSize(0.98, 0.56) : new NormalizedSize(0.58, 0.58)
                     }
                 });
 
@@ -428,7 +428,7 @@ public static class TemplateFactory
                     {
                         EffectKind = EffectKind.Bloom,
                         Intensity = 0.6f,
-                        Reactivity = new Reactivity { Band = ReactiveBand.Low, Sensitivity = 1.4f }
+                        Reactivity = new Reactivity { Band = ReactiveBand.Bass, Sensitivity = 1.4f }
                     }
                 });
 
@@ -444,9 +444,9 @@ public static class TemplateFactory
                     Name = "Shake to the beat",
                     Content = new EffectContent
                     {
-                        EffectKind = EffectKind.BeatShake,
+                        EffectKind = EffectKind.Shake,
                         Intensity = 0.35f,
-                        Reactivity = new Reactivity { Band = ReactiveBand.Low, Sensitivity = 1.5f }
+                        Reactivity = new Reactivity { Band = ReactiveBand.Bass, Sensitivity = 1.5f }
                     }
                 });
                 break;
@@ -467,7 +467,7 @@ public static class TemplateFactory
         VisualizerType.Spectrum => "Spectrum",
         VisualizerType.Waveform => "Waveform",
         VisualizerType.Circle => "Circle",
-        VisualizerType.Spherical => "Spherical Field",
+        VisualizerType.SphericalField => "Spherical Field",
         VisualizerType.ProgressBar => "Progress Bar",
         _ => throw new ArgumentOutOfRangeException(nameof(type))
     };
@@ -489,7 +489,7 @@ public static class TemplateFactory
                 Tracking = 0.04,
                 Shadow = new ShadowStyle { IsEnabled = true }
             },
-            InAnimation = TextAnimation.Rise,
+            InAnimation = TextAnimation.SlideUp,
             AnimationDuration = 0.8
         };
         return new Layer
@@ -520,12 +520,12 @@ public static class TemplateFactory
                 Tracking = 0.16,
                 Shadow = new ShadowStyle { IsEnabled = true }
             },
-            InAnimation = TextAnimation.Rise,
+            InAnimation = TextAnimation.SlideUp,
             AnimationDuration = 0.8,
             Reactivity = new TextReactivity
             {
                 IsEnabled = true,
-                Band = ReactiveBand.Low,
+                Band = ReactiveBand.Bass,
                 Pulse = 0.06,
                 Shake = 0,
                 Glow = 0.5
@@ -557,7 +557,7 @@ public static class TemplateFactory
                 Color = palette.Secondary.WithAlpha(0.92f),
                 Tracking = 0.08
             },
-            InAnimation = TextAnimation.FadeUp,
+            InAnimation = TextAnimation.Fade,
             AnimationDuration = 1.0
         };
         return new Layer

@@ -67,7 +67,7 @@ public class TemplateLibrary
     /// Query is a case-insensitive name-contains match; a blank query matches everything in the category.
     /// A null category or aspect does not narrow the result.
     /// </summary>
-    public List<VideoTemplate> Templates(TemplateCategory? category, AspectRatio? aspect, string query)
+    public List<VideoTemplate> Templates(TemplateCategory? category = null, AspectRatio? aspect = null, string query = "")
     {
         return BuiltIn.Where(template =>
             (!category.HasValue || template.Category == category.Value)

@@ -45,7 +45,7 @@ public class VideoTemplate : IEquatable<VideoTemplate>
     [JsonConstructor]
     public VideoTemplate()
         : this(id: "", name: "", category: TemplateCategory.Lyric,
-            designedFor: AspectRatio.Landscape169, project: new Project())
+            designedFor: AspectRatio.Landscape16x9, project: new Project())
     {
     }
 

@@ -16,8 +16,8 @@ internal static class VisualizerPresetCatalog
         VisualizerType.Spectrum => Spectrum,
         VisualizerType.Waveform => Waveform,
         VisualizerType.Circle => Circle,
-        VisualizerType.Spherical => Spherical,
-        VisualizerType.Progress => Progress,
+        VisualizerType.SphericalField => Spherical,
+        VisualizerType.ProgressBar => Progress,
         _ => new(),
     };
 
@@ -27,8 +27,8 @@ internal static class VisualizerPresetCatalog
     /// </summary>
     static Palette MakePalette(string a, string b, string? c = null)
         => c is null
-            ? new Palette { Mode = Palette.PaletteMode.Duo, Primary = RGBA.FromHex(a), Secondary = RGBA.FromHex(b) }
-            : new Palette { Mode = Palette.PaletteMode.Trio, Primary = RGBA.FromHex(a), Secondary = RGBA.FromHex(b), Tertiary = RGBA.FromHex(c) };
+            ? new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex(a), Secondary = RGBA.FromHex(b) }
+            : new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex(a), Secondary = RGBA.FromHex(b), Tertiary = RGBA.FromHex(c) };
 
     // Bungkus content lengkap jadi preset. `configure` mengatur palette +
     // params tipe; Type ditetapkan otomatis di sini agar preset tak bisa
@@ -69,12 +69,12 @@ internal static class VisualizerPresetCatalog
             c.Palette = MakePalette("#00F5D4", "#9B5DE5");
             // CornerRadius 1 is the top of the fraction range used in these presets; the others
             // stay between 0 and 1.
-            c.Spectrum = new SpectrumParams { BarCount = 72, Gap = 0.30f, CornerRadius = 1, Direction = SpectrumDirection.Both };
+            c.Spectrum = new SpectrumParams { BarCount = 72, Gap = 0.30f, CornerRadius = 1, Direction = SpectrumDirection.Mirrored };
         }),
         Make("spectrum-dots", "Dot Columns", VisualizerType.Spectrum, c =>
         {
             c.Palette = MakePalette("#FEE440", "#F15BB5");
-            c.Spectrum = new SpectrumParams { BarCount = 40, Gap = 0.35f, CornerRadius = 1, Style = SpectrumBarStyle.Dotted };
+            c.Spectrum = new SpectrumParams { BarCount = 40, Gap = 0.35f, CornerRadius = 1, Style = SpectrumBarStyle.Dots };
         }),
         Make("spectrum-radial", "Radial Burst", VisualizerType.Spectrum, c =>
         {
@@ -101,7 +101,7 @@ internal static class VisualizerPresetCatalog
             c.Palette = MakePalette("#E0E0E0", "#8ECAE6", "#219EBC");
             // At 160 bars this is the densest spectrum preset, so Gap drops to 0.1 to leave room
             // for the bars.
-            c.Spectrum = new SpectrumParams { BarCount = 160, Gap = 0.1f, CornerRadius = 0.1f, Style = SpectrumBarStyle.Stepped };
+            c.Spectrum = new SpectrumParams { BarCount = 160, Gap = 0.1f, CornerRadius = 0.1f, Style = SpectrumBarStyle.Outline };
         }),
     };
 
@@ -111,7 +111,7 @@ internal static class VisualizerPresetCatalog
         Make("waveform-line", "Single Line", VisualizerType.Waveform, c =>
         {
             c.Palette = MakePalette("#FFFFFF", "#B8C0FF");
-            c.Waveform = new WaveformParams { Thickness = 0.05f, Smoothness = 0.6f, Style = WaveformStyle.SingleLine };
+            c.Waveform = new WaveformParams { Thickness = 0.05f, Smoothness = 0.6f, Style = WaveformStyle.Line };
         }),
         Make("waveform-mirror", "Mirror Wave", VisualizerType.Waveform, c =>
         {
@@ -121,14 +121,14 @@ internal static class VisualizerPresetCatalog
         Make("waveform-solid", "Solid Fill", VisualizerType.Waveform, c =>
         {
             c.Palette = MakePalette("#F6BD60", "#F28482");
-            c.Waveform = new WaveformParams { Thickness = 0.1f, Smoothness = 0.35f, Style = WaveformStyle.Solid };
+            c.Waveform = new WaveformParams { Thickness = 0.1f, Smoothness = 0.35f, Style = WaveformStyle.Filled };
         }),
         Make("waveform-hair", "Hairline", VisualizerType.Waveform, c =>
         {
             c.Palette = MakePalette("#F1FAEE", "#A8DADC");
             // PointCount is set only where the preset needs more points than the default, here 320
             // for a thin, smooth line.
-            c.Waveform = new WaveformParams { Thickness = 0.015f, Smoothness = 0.85f, Style = WaveformStyle.SingleLine, PointCount = 320 };
+            c.Waveform = new WaveformParams { Thickness = 0.015f, Smoothness = 0.85f, Style = WaveformStyle.Line, PointCount = 320 };
         }),
         Make("waveform-neon", "Neon Ribbon", VisualizerType.Waveform, c =>
         {
@@ -140,20 +140,20 @@ internal static class VisualizerPresetCatalog
             c.Palette = MakePalette("#FFD166", "#EF476F");
             // Low Smoothing together with Sensitivity 1.4 makes the solid fill jump with the bass.
             c.Reactivity = new Reactivity { Band = ReactiveBand.Bass, Sensitivity = 1.4f, Smoothing = 0.15f };
-            c.Waveform = new WaveformParams { Thickness = 0.12f, Smoothness = 0.2f, Style = WaveformStyle.Solid };
+            c.Waveform = new WaveformParams { Thickness = 0.12f, Smoothness = 0.2f, Style = WaveformStyle.Filled };
         }),
         Make("waveform-air", "Airy", VisualizerType.Waveform, c =>
         {
             c.Palette = MakePalette("#BBD0FF", "#B8C0FF", "#FFFFFF");
             // This is the only preset tuned to the high-mid band instead of bass.
-            c.Reactivity = new Reactivity { Band = ReactiveBand.HighMid, Sensitivity = 1.2f, Smoothing = 0.6f };
+            c.Reactivity = new Reactivity { Band = ReactiveBand.Treble, Sensitivity = 1.2f, Smoothing = 0.6f };
             // The high PointCount of 400 and Smoothness of 0.9 suit the thin, 0.03 stroke.
             c.Waveform = new WaveformParams { Thickness = 0.03f, Smoothness = 0.9f, Style = WaveformStyle.Mirrored, PointCount = 400 };
         }),
         Make("waveform-ink", "Ink Stroke", VisualizerType.Waveform, c =>
         {
             c.Palette = MakePalette("#101010", "#3C3C3C");
-            c.Waveform = new WaveformParams { Thickness = 0.07f, Smoothness = 0.45f, Style = WaveformStyle.SingleLine };
+            c.Waveform = new WaveformParams { Thickness = 0.07f, Smoothness = 0.45f, Style = WaveformStyle.Line };
         }),
     };
 
@@ -212,50 +212,50 @@ internal static class VisualizerPresetCatalog
     // MARK: - Spherical (8)
     static readonly List<VisualizerPreset> Spherical = new()
     {
-        Make("sphere-classic", "Particle Sphere", VisualizerType.Spherical, c =>
+        Make("sphere-classic", "Particle Sphere", VisualizerType.SphericalField, c =>
         {
             c.Palette = MakePalette("#00E5FF", "#FF2E97");
             // An empty SphericalParams means this preset uses every sphere default.
             c.Spherical = new SphericalParams();
         }),
-        Make("sphere-dense", "Dense Cloud", VisualizerType.Spherical, c =>
+        Make("sphere-dense", "Dense Cloud", VisualizerType.SphericalField, c =>
         {
             c.Palette = MakePalette("#9B5DE5", "#00BBF9");
             // Density is a particle count. Denser clouds pair with smaller particles, as in 2200
             // with 0.004, while sparse ones use larger ones, as in 320 with 0.012.
             c.Spherical = new SphericalParams { Density = 2200, RotationSpeed = 8, Displacement = 0.2f, ParticleSize = 0.004f };
         }),
-        Make("sphere-sparse", "Constellation", VisualizerType.Spherical, c =>
+        Make("sphere-sparse", "Constellation", VisualizerType.SphericalField, c =>
         {
             c.Palette = MakePalette("#FFFFFF", "#8ECAE6");
             c.Spherical = new SphericalParams { Density = 320, RotationSpeed = 6, Displacement = 0.35f, ParticleSize = 0.012f };
         }),
-        Make("sphere-bass", "Bass Bloom", VisualizerType.Spherical, c =>
+        Make("sphere-bass", "Bass Bloom", VisualizerType.SphericalField, c =>
         {
             c.Palette = MakePalette("#FF006E", "#FFBE0B");
             c.Reactivity = new Reactivity { Band = ReactiveBand.Bass, Sensitivity = 1.5f, Smoothing = 0.2f };
             c.Spherical = new SphericalParams { Density = 1200, RotationSpeed = 14, Displacement = 0.5f };
         }),
-        Make("sphere-slow", "Slow Drift", VisualizerType.Spherical, c =>
+        Make("sphere-slow", "Slow Drift", VisualizerType.SphericalField, c =>
         {
             c.Palette = MakePalette("#B8C0FF", "#BBD0FF", "#FFFFFF");
             c.Spherical = new SphericalParams { Density = 900, RotationSpeed = 3, Displacement = 0.18f };
         }),
-        Make("sphere-fast", "Hyper Spin", VisualizerType.Spherical, c =>
+        Make("sphere-fast", "Hyper Spin", VisualizerType.SphericalField, c =>
         {
             c.Palette = MakePalette("#09FBD3", "#FE53BB");
             c.Spherical = new SphericalParams { Density = 1400, RotationSpeed = 45, Displacement = 0.3f };
         }),
-        Make("sphere-gold", "Gold Dust", VisualizerType.Spherical, c =>
+        Make("sphere-gold", "Gold Dust", VisualizerType.SphericalField, c =>
         {
             c.Palette = MakePalette("#FFD166", "#F4A261");
             c.Spherical = new SphericalParams { Density = 1800, RotationSpeed = 10, Displacement = 0.26f, ParticleSize = 0.005f };
         }),
-        Make("sphere-mono", "Monochrome", VisualizerType.Spherical, c =>
+        Make("sphere-mono", "Monochrome", VisualizerType.SphericalField, c =>
         {
             // Single mode sets only Primary, so anything reading Secondary or Tertiary must handle
             // a palette without them.
-            c.Palette = new Palette { Mode = Palette.PaletteMode.Single, Primary = RGBA.FromHex("#FFFFFF") };
+            c.Palette = new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#FFFFFF") };
             c.Spherical = new SphericalParams { Density = 1000, RotationSpeed = 12, Displacement = 0.24f };
         }),
     };
@@ -263,52 +263,52 @@ internal static class VisualizerPresetCatalog
     // MARK: - Progress (8)
     static readonly List<VisualizerPreset> Progress = new()
     {
-        Make("progress-rounded", "Rounded", VisualizerType.Progress, c =>
+        Make("progress-rounded", "Rounded", VisualizerType.ProgressBar, c =>
         {
             c.Palette = MakePalette("#3AA0FF", "#FF5FBF");
             c.Progress = new ProgressParams();
         }),
-        Make("progress-flat", "Flat Bar", VisualizerType.Progress, c =>
+        Make("progress-flat", "Flat Bar", VisualizerType.ProgressBar, c =>
         {
             // Both colours are the same, so the bar renders in one flat colour while staying a Duo
             // palette.
             c.Palette = MakePalette("#FFFFFF", "#FFFFFF");
-            c.Progress = new ProgressParams { Style = ProgressBarStyle.Flat, Thickness = 0.1f };
+            c.Progress = new ProgressParams { Style = ProgressBarStyle.Bar, Thickness = 0.1f };
         }),
-        Make("progress-dots", "Dot Track", VisualizerType.Progress, c =>
+        Make("progress-dots", "Dot Track", VisualizerType.ProgressBar, c =>
         {
             c.Palette = MakePalette("#FFD166", "#EF476F");
-            c.Progress = new ProgressParams { Style = ProgressBarStyle.Dotted, Thickness = 0.35f };
+            c.Progress = new ProgressParams { Style = ProgressBarStyle.Dots, Thickness = 0.35f };
         }),
-        Make("progress-thin", "Thin Line", VisualizerType.Progress, c =>
+        Make("progress-thin", "Thin Line", VisualizerType.ProgressBar, c =>
         {
             c.Palette = MakePalette("#A8DADC", "#457B9D");
             c.Progress = new ProgressParams { Style = ProgressBarStyle.Rounded, Thickness = 0.06f, LabelSize = 0.025f };
         }),
-        Make("progress-noLabels", "No Labels", VisualizerType.Progress, c =>
+        Make("progress-noLabels", "No Labels", VisualizerType.ProgressBar, c =>
         {
             c.Palette = MakePalette("#F1FAEE", "#A8DADC");
             // Both time labels are turned off, so LabelSize has no visible effect here.
             c.Progress = new ProgressParams { Style = ProgressBarStyle.Rounded, Thickness = 0.2f, ShowsElapsed = false, ShowsRemaining = false };
         }),
-        Make("progress-neon", "Neon Track", VisualizerType.Progress, c =>
+        Make("progress-neon", "Neon Track", VisualizerType.ProgressBar, c =>
         {
             c.Palette = MakePalette("#09FBD3", "#FE53BB");
             // TrackColor is given as RGBA components with a low alpha, 0.1, so the track stays
             // faint behind the neon fill.
             c.Progress = new ProgressParams { Style = ProgressBarStyle.Rounded, Thickness = 0.28f, TrackColor = new RGBA(1f, 1f, 1f, 0.1f) };
         }),
-        Make("progress-bold", "Bold Player", VisualizerType.Progress, c =>
+        Make("progress-bold", "Bold Player", VisualizerType.ProgressBar, c =>
         {
             c.Palette = MakePalette("#FF6C11", "#FF3864");
             c.Progress = new ProgressParams { Style = ProgressBarStyle.Rounded, Thickness = 0.45f, LabelSize = 0.05f };
         }),
-        Make("progress-mono", "Monochrome", VisualizerType.Progress, c =>
+        Make("progress-mono", "Monochrome", VisualizerType.ProgressBar, c =>
         {
-            c.Palette = new Palette { Mode = Palette.PaletteMode.Single, Primary = RGBA.FromHex("#101010") };
+            c.Palette = new Palette { Mode = Palette.PaletteMode.Solid, Primary = RGBA.FromHex("#101010") };
             // A dark palette with a translucent black track, at alpha 0.15, suits light
             // backgrounds.
-            c.Progress = new ProgressParams { Style = ProgressBarStyle.Flat, Thickness = 0.12f, TrackColor = new RGBA(0, 0, 0, 0.15f) };
+            c.Progress = new ProgressParams { Style = ProgressBarStyle.Bar, Thickness = 0.12f, TrackColor = new RGBA(0, 0, 0, 0.15f) };
         }),
     };
 }
