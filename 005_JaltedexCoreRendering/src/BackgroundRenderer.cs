@@ -66,7 +66,7 @@ public class BackgroundRenderer : IDisposable
         int stopCount = background.Palette.Mode switch
         {
             Palette.PaletteMode.Solid => 1,
-            Palette.PaletteMode.TriTone => 3,
+            Palette.PaletteMode.Gradient3 => 3,
             _ => 2
         };
 
@@ -131,7 +131,7 @@ public class BackgroundRenderer : IDisposable
 
         var cbDesc = new BufferDescription
         {
-            ByteWidth = Marshal.SizeOf<GradientParamsCBuffer>(),
+            ByteWidth = (uint)Marshal.SizeOf<GradientParamsCBuffer>(),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write,

@@ -44,12 +44,12 @@ public static class ColorGrading
     {
         ImageFilter.None => ColorMatrix.Identity,
 
-        ImageFilter.BlackAndWhite => new(
+        ImageFilter.Mono => new(
             new(LumaR, LumaG, LumaB, 0),
             new(LumaR, LumaG, LumaB, 0),
             new(LumaR, LumaG, LumaB, 0)),
 
-        ImageFilter.Cinematic => new(
+        ImageFilter.CrossProcess => new(
             new(0.24448998f, 0.82247996f, 0.08303f, -0.06f),
             new(0.24448998f, 0.82247996f, 0.08303f, -0.06f),
             new(0.25512f, 0.85824007f, 0.08664f, -0.04f)),
@@ -75,12 +75,12 @@ public static class ColorGrading
             new(0.0f, 1.0f, 0.03f, 0.0f),
             new(0.0f, 0.04f, 1.1f, 0.02f)),
 
-        ImageFilter.HighContrast => new(
+        ImageFilter.Noir => new(
             new(0.86f, 0.06f, 0.06f, 0.09f),
             new(0.06f, 0.86f, 0.06f, 0.09f),
             new(0.06f, 0.06f, 0.86f, 0.10f)),
 
-        ImageFilter.VibrantBoost => new(
+        ImageFilter.Vivid => new(
             new(1.18f, -0.09f, -0.09f, 0.0f),
             new(-0.09f, 1.18f, -0.09f, 0.0f),
             new(-0.09f, -0.09f, 1.18f, 0.0f)),
@@ -90,35 +90,35 @@ public static class ColorGrading
             new(0.0f, 0.86f, 0.16f, 0.0f),
             new(0.22f, 0.06f, 1.15f, 0.03f)),
 
-        ImageFilter.GoldenHour => new(
+        ImageFilter.Sunset => new(
             new(1.15f, 0.12f, 0.0f, 0.03f),
             new(0.04f, 0.94f, 0.02f, 0.0f),
             new(0.0f, 0.02f, 0.82f, 0.0f)),
 
-        ImageFilter.Verdant => new(
+        ImageFilter.Forest => new(
             new(0.84f, 0.08f, 0.0f, 0.0f),
             new(0.02f, 1.12f, 0.04f, 0.01f),
             new(0.0f, 0.06f, 0.88f, 0.0f)),
 
         // Faded, warm-lifted shadows.
-        ImageFilter.VintageWarm => new(
+        ImageFilter.Fade => new(
             new(0.96f, 0.12f, 0.08f, 0.05f),
             new(0.06f, 0.94f, 0.12f, 0.05f),
             new(0.10f, 0.10f, 1.02f, 0.06f)),
 
-        ImageFilter.ShadowsCool => new(
+        ImageFilter.Matte => new(
             new(0.88f, 0.04f, 0.04f, 0.08f),
             new(0.04f, 0.88f, 0.04f, 0.08f),
             new(0.04f, 0.04f, 0.90f, 0.07f)),
 
         // Push red toward magenta, pull green.
-        ImageFilter.Vaporwave => new(
+        ImageFilter.Cyberpunk => new(
             new(1.12f, -0.06f, 0.06f, -0.02f),
             new(-0.04f, 1.06f, 0.10f, 0.01f),
             new(0.12f, -0.08f, 0.94f, 0.04f)),
 
         // Mostly-opposite hue swap.
-        ImageFilter.ColorShifted => new(
+        ImageFilter.Infrared => new(
             new(0.10f, 1.05f, 0.10f, 0.0f),
             new(0.30f, 0.30f, 0.55f, 0.0f),
             new(0.95f, 0.10f, 0.10f, 0.0f)),

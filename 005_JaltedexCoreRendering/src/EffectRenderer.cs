@@ -78,7 +78,7 @@ public class EffectRenderer : IDisposable
 
         switch (effect.EffectKind)
         {
-            case EffectKind.Glitch:
+            case EffectKind.VhsGlitch:
                 cb.Amount = effect.Intensity * reactiveAmount;
                 // Seed advances 30 times per second of audio time.
                 int seed = (int)(audioTime * 30);
@@ -93,8 +93,8 @@ public class EffectRenderer : IDisposable
                 break;
 
             default:
-                bool audioDependent = effect.EffectKind is EffectKind.Blur or EffectKind.Bloom;
-                // Blur and Bloom keep 45% of their intensity in silence and reach 100% at full
+                bool audioDependent = effect.EffectKind is EffectKind.Bloom;
+                // Bloom keeps 45% of its intensity in silence and reaches 100% at full
                 // level; e.g. a level of 0.5 gives 0.725 * Intensity.
                 cb.Amount = audioDependent
                     ? effect.Intensity * (0.45f + 0.55f * reactiveAmount)
@@ -148,7 +148,7 @@ public class EffectRenderer : IDisposable
 
         var cbDesc = new BufferDescription
         {
-            ByteWidth = Marshal.SizeOf<EffectParamsCBuffer>(),
+            ByteWidth = (uint)Marshal.SizeOf<EffectParamsCBuffer>(),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write,

@@ -117,7 +117,7 @@ internal sealed class FontResolver : IDisposable
 
         using IDWriteFontCollection systemCollection = _factory.GetSystemFontCollection(false);
         // Last fallback: the stored name used as a family name; the index is not needed.
-        if (systemCollection.FindFamilyName(storedName, out int _))
+        if (systemCollection.FindFamilyName(storedName, out uint _))
         {
             return (storedName, null);
         }
@@ -146,7 +146,7 @@ internal sealed class FontResolver : IDisposable
 
     private static string? ReadProperty(IDWriteFontSet set, int index, FontPropertyId id)
     {
-        set.GetPropertyValues(index, id, out SharpGen.Runtime.RawBool exists, out IDWriteLocalizedStrings? strings);
+        set.GetPropertyValues((uint)index, id, out SharpGen.Runtime.RawBool exists, out IDWriteLocalizedStrings? strings);
         // The strings object is disposed even when the property is missing.
         using (strings)
         {

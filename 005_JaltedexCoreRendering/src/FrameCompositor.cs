@@ -39,7 +39,7 @@ public class FrameCompositor : IDisposable
         _layerRenderers[LayerKind.Lyrics] = textRenderer;
         var imageRenderer = new ImageRenderer(renderEngine);
         _layerRenderers[LayerKind.Image] = imageRenderer;
-        _layerRenderers[LayerKind.Animation] = imageRenderer;
+        _layerRenderers[LayerKind.Video] = imageRenderer;
         _layerRenderers[LayerKind.Sticker] = new StickerRenderer(renderEngine);
         _layerRenderers[LayerKind.Shape] = new ShapeRenderer(renderEngine);
         _effectRenderer = new EffectRenderer(renderEngine);
@@ -246,7 +246,7 @@ public class FrameCompositor : IDisposable
 
     public void Dispose()
     {
-        // Text/Lyrics and Image/Animation share one instance each; Distinct stops a double
+        // Text/Lyrics and Image/Video share one instance each; Distinct stops a double
         // dispose.
         foreach (ILayerRenderer renderer in _layerRenderers.Values.Distinct())
         {

@@ -12,6 +12,6 @@ public interface ILayerRenderer
     /// time is the timeline position; audioTime is passed separately to look up analysis data.
     /// </summary>
     void Render(RenderEngine engine, OffscreenTarget target, Project project,
-        Layer layer, LayerGeometry geometry, AudioAnalysis analysis, double time,
+        Layer layer, LayerGeometry geometry, AudioAnalysis? analysis, double time,
         double audioTime);
 }

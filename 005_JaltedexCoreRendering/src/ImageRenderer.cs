@@ -110,8 +110,8 @@ public class ImageRenderer : ILayerRenderer, IDisposable
         // which is why replacement recreates it.
         var desc = new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm,
@@ -128,7 +128,7 @@ public class ImageRenderer : ILayerRenderer, IDisposable
         {
             // Row pitch is width*4 bytes because each BGRA8 pixel takes four bytes; slice pitch is
             // unused for a 2D texture.
-            var initial = new SubresourceData(handle.AddrOfPinnedObject(), width * 4, 0);
+            var initial = new SubresourceData(handle.AddrOfPinnedObject(), (uint)(width * 4), 0);
             var texture = engine.Device.CreateTexture2D(desc, new[] { initial });
             var srv = engine.Device.CreateShaderResourceView(texture, null);
             _texturesByKey[key] = (texture, srv, width, height);
@@ -255,7 +255,7 @@ public class ImageRenderer : ILayerRenderer, IDisposable
         {
             // Fill ignores the layer's rectangle and rotation and covers the full NDC square from
             // (-1,1) with size 2x2.
-            case MediaFitMode.Fill:
+            case MediaFitMode.FillCanvas:
                 // Cover the whole canvas, trimming the crop to the canvas aspect.
                 left = -1f;
                 top = 1f;
@@ -295,7 +295,7 @@ public class ImageRenderer : ILayerRenderer, IDisposable
                     width = fitWidth;
                 }
                 break;
-            case MediaFitMode.PanAndScan:
+            case MediaFitMode.Stretch:
                 break;
         }
         // Motion progress p runs 0..1 over the project duration; a zero or negative duration
@@ -320,18 +320,18 @@ public class ImageRenderer : ILayerRenderer, IDisposable
                 uvSizeU = zoomedW;
                 uvSizeV = zoomedH;
                 break;
-            case StillMotion.Drift:
+            case StillMotion.Sway:
                 // Different sine and cosine frequencies make the drift path not repeat as a simple
                 // circle; offsets stay within about 0.024 and 0.02 NDC units.
                 float phase = (float)clamped * 0.6f;
                 left += 2f * MathF.Sin(phase) * 0.012f * strength;
                 top -= 2f * MathF.Cos(phase * 0.8f) * 0.01f * strength;
                 break;
-            case StillMotion.Rotate:
+            case StillMotion.SlowRotate:
                 // Spins 3 degrees per second at full strength, added to the layer's own rotation.
                 rotationDegrees += (float)clamped * 3f * strength;
                 break;
-            case StillMotion.Pulse:
+            case StillMotion.PulseToBeat:
                 // With no audio analysis the pulse energy is 0, so the quad keeps its size.
                 float energy = analysis?.Level(ReactiveBand.Bass, audioTime) ?? 0f;
                 float scale = 1f + 0.08f * strength * energy;
@@ -486,7 +486,7 @@ public class ImageRenderer : ILayerRenderer, IDisposable
 
         var bufferDesc = new BufferDescription
         {
-            ByteWidth = Marshal.SizeOf<ImageParamsCBuffer>(),
+            ByteWidth = (uint)Marshal.SizeOf<ImageParamsCBuffer>(),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write,
@@ -508,7 +508,7 @@ public class ImageRenderer : ILayerRenderer, IDisposable
 
         var blurBufferDesc = new BufferDescription
         {
-            ByteWidth = Marshal.SizeOf<BlurParamsCBuffer>(),
+            ByteWidth = (uint)Marshal.SizeOf<BlurParamsCBuffer>(),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write,

@@ -21,7 +21,7 @@ public struct LayerGeometry
     /// <summary>
     /// X/Y of this rect's top-left corner plus width/height, all in NDC (-1..1, Y-up).
     /// </summary>
-    public (float NdcX, float NdcY, float NdcW, float NdcH) ToNdc()
+    public (float Left, float Top, float Width, float Height) ToNdc()
     {
         // Maps 0..1 to -1..1 and flips Y; e.g. Y = 0.25 gives 0.5.
         float ndcX = X * 2f - 1f;

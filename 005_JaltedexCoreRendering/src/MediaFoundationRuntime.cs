@@ -6,7 +6,7 @@ namespace Jaltedex.Core.Rendering;
 /// <summary>
 /// Process-wide one-time start of the Media Foundation runtime.
 /// </summary>
-internal static class MediaFoundationRuntime
+public static class MediaFoundationRuntime
 {
     private static readonly object Gate = new();
     private static bool _started;

@@ -64,8 +64,8 @@ public class RenderEngine : IDisposable
 
             var colorDesc = new Texture2DDescription
             {
-                Width = width,
-                Height = height,
+                Width = (uint)width,
+                Height = (uint)height,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = format,
@@ -127,8 +127,8 @@ public class RenderEngine : IDisposable
             // call.
             var stagingDesc = new Texture2DDescription
             {
-                Width = target.Width,
-                Height = target.Height,
+                Width = (uint)target.Width,
+                Height = (uint)target.Height,
                 MipLevels = 1,
                 ArraySize = 1,
                 Format = target.PixelFormat,

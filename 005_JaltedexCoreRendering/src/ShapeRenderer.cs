@@ -102,7 +102,7 @@ public class ShapeRenderer : ILayerRenderer, IDisposable
 
         // Only rectangles are rotated; lines, triangles and stroke edges ignore Rotation.
         var rotation = 0f;
-        if (shape.ShapeKind == ShapeKind.Rectangle || shape.ShapeKind == ShapeKind.RoundedRectangle)
+        if (shape.ShapeKind == ShapeKind.Rectangle || shape.ShapeKind == ShapeKind.Ellipse)
         {
             rotation = -(float)geometry.Rotation * (MathF.PI / 180.0f);
         }
@@ -131,7 +131,7 @@ public class ShapeRenderer : ILayerRenderer, IDisposable
                     Math.Clamp(shape.CornerRadius, 0f, 1f), rotation, 0f);
                 AddColor(baseColor);
                 break;
-            case ShapeKind.RoundedRectangle:
+            case ShapeKind.Ellipse:
                 PrimitiveInstanceBuilder.AppendQuadInstance(
                     instanceValues, centerX, centerY, halfWidth, halfHeight,
                     1f, rotation, 1f);
@@ -218,7 +218,7 @@ public class ShapeRenderer : ILayerRenderer, IDisposable
         ctx.OMSetBlendState(_blendState);
         // Six vertices per instance, two triangles per quad, with the vertex positions generated
         // in the shader.
-        ctx.DrawInstanced(6, instanceCount, 0, 0);
+        ctx.DrawInstanced(6, (uint)instanceCount, 0, 0);
 
         // Unbinding afterwards keeps these SRVs and the blend state from leaking into the next
         // renderer's draw.
@@ -344,7 +344,7 @@ public class ShapeRenderer : ILayerRenderer, IDisposable
 
         var cbDesc = new BufferDescription
         {
-            ByteWidth = System.Runtime.InteropServices.Marshal.SizeOf<ShapeParamsCBuffer>(),
+            ByteWidth = (uint)System.Runtime.InteropServices.Marshal.SizeOf<ShapeParamsCBuffer>(),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write,

@@ -100,7 +100,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         if (visualizer.Type != VisualizerType.Spectrum &&
             visualizer.Type != VisualizerType.Waveform &&
             visualizer.Type != VisualizerType.Circle &&
-            visualizer.Type != VisualizerType.Spherical)
+            visualizer.Type != VisualizerType.SphericalField)
             return;
 
         // Without analysis data nothing is drawn, but the per-layer smoothing state is left as it
@@ -116,7 +116,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
 
         if (visualizer.Type == VisualizerType.Waveform)
             RenderWaveform(engine, target, layer, visualizer, geometry, spectrum, analysis, audioTime);
-        else if (visualizer.Type == VisualizerType.Spherical)
+        else if (visualizer.Type == VisualizerType.SphericalField)
             RenderSpherical(engine, target, layer, visualizer, geometry, spectrum, time, analysis, audioTime);
         else if (visualizer.Type == VisualizerType.Circle)
             RenderCircle(engine, target, layer, visualizer, geometry, spectrum, time, analysis, audioTime);
@@ -215,7 +215,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         ctx.OMSetBlendState(_waveformBlendState!);
         // Six vertices per instance make two triangles for the quad. The shader builds the corners
         // from the instance data, so no vertex buffer is bound.
-        ctx.DrawInstanced(6, instanceCount, 0, 0);
+        ctx.DrawInstanced(6, (uint)instanceCount, 0, 0);
         // The blend state is restored to default so later layers on this context are unaffected.
         ctx.OMSetBlendState(null);
     }
@@ -249,12 +249,12 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
             float constrained = Math.Max(sp.FloorHeight, Math.Min(1f, magnitudes[i]));
             float x = left + cellWidth * (i + 0.5f);
             float extent = ndcHeight * constrained;
-            // Bottom anchors the bar to the lower edge of the layer, Top centers it on the layer's
+            // Down anchors the bar to the lower edge of the layer, Mirrored centers it on the layer's
             // middle, and any other direction anchors it to the upper edge.
             float y = sp.Direction switch
             {
-                SpectrumDirection.Bottom => centerY + ndcHeight * 0.5f - extent * 0.5f,
-                SpectrumDirection.Top => centerY,
+                SpectrumDirection.Down => centerY + ndcHeight * 0.5f - extent * 0.5f,
+                SpectrumDirection.Mirrored => centerY,
                 _ => centerY - ndcHeight * 0.5f + extent * 0.5f,
             };
 
@@ -298,8 +298,8 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
             float alongFromTip = k * dotSpacing + barWidth * 0.5f;
             float dotY = direction switch
             {
-                SpectrumDirection.Bottom => centerY + ndcHeight * 0.5f - alongFromTip,
-                SpectrumDirection.Top => centerY + barHeight * 0.5f - alongFromTip,
+                SpectrumDirection.Down => centerY + ndcHeight * 0.5f - alongFromTip,
+                SpectrumDirection.Mirrored => centerY + barHeight * 0.5f - alongFromTip,
                 _ => centerY - ndcHeight * 0.5f + alongFromTip,
             };
             PrimitiveInstanceBuilder.AppendQuadInstance(instances, x, dotY, hRadius, actualRadius, 1f, 0f, 0f);
@@ -378,7 +378,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
 
         var cbDesc = new BufferDescription
         {
-            ByteWidth = Marshal.SizeOf<WaveformParamsCBuffer>(),
+            ByteWidth = (uint)Marshal.SizeOf<WaveformParamsCBuffer>(),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write,
@@ -620,9 +620,9 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
     // on top of the spectrum shape.
     private float[] ApplyBandBlend(float[] bars, Guid layerId, Reactivity reactivity, AudioAnalysis? analysis, double audioTime)
     {
-        // With no band selected the spectrum passes through unchanged, and the stored level is not
+        // With the full range selected the spectrum passes through unchanged, and the stored level is not
         // advanced.
-        if (reactivity.Band == ReactiveBand.None || analysis == null)
+        if (reactivity.Band == ReactiveBand.FullRange || analysis == null)
             return bars;
 
         float level = ComputeSmoothedLevel(layerId, reactivity, analysis, audioTime);
@@ -700,7 +700,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         ctx.VSSetShaderResource(0, _waveformInstanceSrv!);
         ctx.VSSetShaderResource(1, _waveformColorSrv!);
         ctx.OMSetBlendState(_waveformBlendState!);
-        ctx.DrawInstanced(6, instanceCount, 0, 0);
+        ctx.DrawInstanced(6, (uint)instanceCount, 0, 0);
         ctx.OMSetBlendState(null);
     }
 
@@ -937,7 +937,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         ctx.VSSetShaderResource(0, _waveformInstanceSrv!);
         ctx.VSSetShaderResource(1, _waveformColorSrv!);
         ctx.OMSetBlendState(_waveformBlendState!);
-        ctx.DrawInstanced(6, instanceCount, 0, 0);
+        ctx.DrawInstanced(6, (uint)instanceCount, 0, 0);
         ctx.OMSetBlendState(null);
     }
 
@@ -1103,7 +1103,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         // particles brighten toward white rather than covering one another. It is reset to the
         // default state after the draw.
         ctx.OMSetBlendState(_screenBlendState!);
-        ctx.DrawInstanced(6, instanceCount, 0, 0);
+        ctx.DrawInstanced(6, (uint)instanceCount, 0, 0);
         ctx.OMSetBlendState(null);
     }
 
@@ -1193,8 +1193,8 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         float progress = (float)Math.Clamp(time / duration, 0.0, 1.0);
 
         float halfThickness = Math.Max(0.008f, ndcHeight * Math.Clamp(pp.Thickness, 0.02f, 1f)) * 0.5f;
-        // Solid gives square ends; every other style is drawn fully rounded.
-        float capsuleRadiusFloat = pp.Style == ProgressBarStyle.Solid ? 0f : 1f;
+        // Bar gives square ends; every other style is drawn fully rounded.
+        float capsuleRadiusFloat = pp.Style == ProgressBarStyle.Bar ? 0f : 1f;
 
         // Capacity covers the track plus up to 40 segment dots.
         var instances = new List<float>(41 * WaveformInstanceFloats);
@@ -1210,7 +1210,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         colors.Add(trackColor.B);
         colors.Add(trackColor.A);
 
-        if (pp.Style == ProgressBarStyle.RoundedSegments)
+        if (pp.Style == ProgressBarStyle.Dots)
         {
             // 40 round dots spread evenly along the track, lit up to the progress.
             int segments = 40;
@@ -1271,7 +1271,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         ctx.VSSetShaderResource(0, _waveformInstanceSrv!);
         ctx.VSSetShaderResource(1, _waveformColorSrv!);
         ctx.OMSetBlendState(_waveformBlendState!);
-        ctx.DrawInstanced(6, instanceCount, 0, 0);
+        ctx.DrawInstanced(6, (uint)instanceCount, 0, 0);
         ctx.OMSetBlendState(null);
     }
 

@@ -320,7 +320,7 @@ namespace Jaltedex.Core.Rendering
                     Vortice.DirectWrite.FontStyle.Normal,
                     Vortice.DirectWrite.FontStretch.Normal,
                     RasterSize * 0.72f);
-                textFormat.TextAlignment      = TextAlignment.Center;
+                textFormat.TextAlignment      = Vortice.DirectWrite.TextAlignment.Center;
                 textFormat.ParagraphAlignment = ParagraphAlignment.Center;
                 // Without NoWrap, a multi-character glyph string could break onto a second line
                 // and fall off-centre.
@@ -377,7 +377,7 @@ namespace Jaltedex.Core.Rendering
 
             var bufDesc = new BufferDescription
             {
-                ByteWidth            = Marshal.SizeOf<StickerParamsCBuffer>(),
+                ByteWidth            = (uint)Marshal.SizeOf<StickerParamsCBuffer>(),
                 BindFlags            = BindFlags.ConstantBuffer,
                 Usage                = ResourceUsage.Dynamic,
                 CPUAccessFlags       = CpuAccessFlags.Write,
@@ -391,7 +391,7 @@ namespace Jaltedex.Core.Rendering
             // The source factor is One because the glyph texture is drawn with premultiplied
             // alpha. Using SourceAlpha here would apply the alpha twice and darken the edges.
             _premultipliedBlendState = engine.Device.CreateBlendState(
-                new BlendDescription(Blend.One, Blend.InverseSourceAlpha));
+                new Vortice.Direct3D11.BlendDescription(Vortice.Direct3D11.Blend.One, Vortice.Direct3D11.Blend.InverseSourceAlpha));
 
             _compositeResourcesReady = true;
         }

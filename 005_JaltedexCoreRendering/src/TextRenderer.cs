@@ -39,7 +39,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
     /// anti-aliased glyph edges can be sampled correctly during compression and GPU processing.
     /// </summary>
     public void Render(RenderEngine engine, OffscreenTarget target, Project project, Layer layer,
-                       LayerGeometry geometry, AudioAnalysis analysis, double time, double audioTime)
+                       LayerGeometry geometry, AudioAnalysis? analysis, double time, double audioTime)
     {
         if (layer.Content is LyricsContent lyricsContent)
         {
@@ -105,7 +105,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
 
                     break;
                 }
-            case LyricDisplayMode.Scroll:
+            case LyricDisplayMode.VerticalScroll:
                 {
                     DrawScroll(target, lyrics, audioTime, centerX, centerY, (float)geometry.Height);
 
@@ -404,8 +404,8 @@ public class TextRenderer : ILayerRenderer, IDisposable
         _scratchTexture?.Dispose();
         var desc = new Texture2DDescription
         {
-            Width = width,
-            Height = height,
+            Width = (uint)width,
+            Height = (uint)height,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm, // Direct2D-compatible BGRA.
@@ -442,7 +442,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
         _pixelShader = engine.Device.CreatePixelShader(ps);
         var cbufferDesc = new BufferDescription
         {
-            ByteWidth = Marshal.SizeOf<QuadParamsCBuffer>(),
+            ByteWidth = (uint)Marshal.SizeOf<QuadParamsCBuffer>(),
             BindFlags = BindFlags.ConstantBuffer,
             Usage = ResourceUsage.Dynamic,
             CPUAccessFlags = CpuAccessFlags.Write,
@@ -452,7 +452,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
         _constantBuffer = engine.Device.CreateBuffer(cbufferDesc);
         _sampler = engine.Device.CreateSamplerState(SamplerDescription.LinearClamp);
         _premultipliedBlendState = engine.Device.CreateBlendState(
-            new BlendDescription(Vortice.Direct3D11.Blend.One, Vortice.Direct3D11.Blend.InverseSourceAlpha));
+            new Vortice.Direct3D11.BlendDescription(Vortice.Direct3D11.Blend.One, Vortice.Direct3D11.Blend.InverseSourceAlpha));
         _compositeResourcesReady = true;
     }
 
@@ -494,7 +494,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
         ID3D11DeviceContext context = engine.Context;
         // WriteDiscard replaces the whole buffer on each call. Unmap runs in finally so the buffer
         // is never left mapped if the write throws.
-        MappedSubresource mapped = context.Map(_constantBuffer!, 0, MapMode.WriteDiscard, MapFlags.None);
+        MappedSubresource mapped = context.Map(_constantBuffer!, 0, MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         try
         {
             Marshal.StructureToPtr(new QuadParamsCBuffer { Opacity = (float)opacity }, mapped.DataPointer, false);
@@ -522,8 +522,8 @@ public class TextRenderer : ILayerRenderer, IDisposable
     private static Vortice.DirectWrite.TextAlignment ToDWriteAlignment(Jaltedex.Model.TextAlignment alignment) =>
         alignment switch
         {
-            Jaltedex.Model.TextAlignment.Left => Vortice.DirectWrite.TextAlignment.Leading,
-            Jaltedex.Model.TextAlignment.Right => Vortice.DirectWrite.TextAlignment.Trailing,
+            Jaltedex.Model.TextAlignment.Leading => Vortice.DirectWrite.TextAlignment.Leading,
+            Jaltedex.Model.TextAlignment.Trailing => Vortice.DirectWrite.TextAlignment.Trailing,
             _ => Vortice.DirectWrite.TextAlignment.Center
         };
 

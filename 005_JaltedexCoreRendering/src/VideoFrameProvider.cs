@@ -320,7 +320,7 @@ public sealed class VideoFrameProvider:IDisposable
         // Copies only the visible width even if the source row carries padding.
         int rowBytes = Math.Min(sourceStride, _sourceWidth * 4);
         MappedSubresource mapped = _engine.Context.Map(_currentTexture!, 0,
-            MapMode.WriteDiscard, MapFlags.None);
+            MapMode.WriteDiscard, Vortice.Direct3D11.MapFlags.None);
         try
         {
             // MF RGB32 is B,G,R,X: copy as BGRA with alpha forced to 255
@@ -341,7 +341,7 @@ public sealed class VideoFrameProvider:IDisposable
                 }
                 // The destination pitch can exceed the row width, so each row is addressed by
                 // RowPitch.
-                IntPtr rowPointer = mapped.DataPointer + row * mapped.RowPitch;
+                IntPtr rowPointer = mapped.DataPointer + (nint)(row * mapped.RowPitch);
                 Marshal.Copy(bgrxBytes, sourceOffset, rowPointer, rowBytes);
                 for (int p = 0; p < pixels; p++)
                 {
@@ -366,8 +366,8 @@ public sealed class VideoFrameProvider:IDisposable
         }
         Texture2DDescription description = new()
         {
-            Width = _sourceWidth,
-            Height = _sourceHeight,
+            Width = (uint)_sourceWidth,
+            Height = (uint)_sourceHeight,
             MipLevels = 1,
             ArraySize = 1,
             Format = Format.B8G8R8A8_UNorm,
