@@ -34,3 +34,19 @@ public sealed class ExportException : Exception
         Kind = kind;
     }
 }
+
+/// <summary>
+/// Thrown by ExportCoordinator.Submit when it refuses an export; nothing is queued.
+/// </summary>
+public sealed class ExportDenialException : Exception
+{
+    public ExportDenialKind Kind { get; }
+
+    /// <summary>The kind in snake_case (render_unavailable, no_audio, not_enough_disk_space), as the API answers it.</summary>
+    public string Code => System.Text.Json.JsonNamingPolicy.SnakeCaseLower.ConvertName(Kind.ToString());
+
+    public ExportDenialException(ExportDenialKind kind, string message) : base(message)
+    {
+        Kind = kind;
+    }
+}

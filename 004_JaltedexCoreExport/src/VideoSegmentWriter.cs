@@ -1,10 +1,12 @@
 using System.Runtime.InteropServices;
+using Jaltedex.Core.Rendering;
+using Jaltedex.Model;
 using Vortice.MediaFoundation;
 
 namespace Jaltedex.Core.Export;
 
 /// <summary>
-/// Writes one H.264 segment whose timestamps restart at zero; calls are expected in order
+/// Writes one H.264 or HEVC segment whose timestamps restart at zero; calls are expected in order
 /// WriteFrame..., Finish, Dispose.
 /// </summary>
 public sealed class VideoSegmentWriter : IDisposable
@@ -16,7 +18,7 @@ public sealed class VideoSegmentWriter : IDisposable
     private readonly byte[] _bgraScratch;
     private bool _finished;
 
-    public VideoSegmentWriter(string path, int width, int height, int fps, int bitrateBps)
+    public VideoSegmentWriter(string path, int width, int height, int fps, int bitrateBps, ExportCodec codec)
     {
         MediaFoundationRuntime.EnsureStarted();
         // Any existing file at the path is deleted first, so each segment starts empty rather than
@@ -38,7 +40,7 @@ public sealed class VideoSegmentWriter : IDisposable
         using (var outType = MediaFactory.MFCreateMediaType())
         {
             outType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
-            outType.Set(MediaTypeAttributeKeys.Subtype, VideoFormatGuids.H264);
+            outType.Set(MediaTypeAttributeKeys.Subtype, codec == ExportCodec.Hevc ? VideoFormatGuids.Hevc : VideoFormatGuids.H264);
             MediaFactory.MFSetAttributeSize(outType, MediaTypeAttributeKeys.FrameSize, (uint)width, (uint)height);
             MediaFactory.MFSetAttributeRatio(outType, MediaTypeAttributeKeys.FrameRate, (uint)fps, 1);
             MediaFactory.MFSetAttributeRatio(outType, MediaTypeAttributeKeys.PixelAspectRatio, 1, 1);

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using Vortice.D3DCompiler;
 
 namespace Jaltedex.Core.Rendering;
@@ -15,11 +16,13 @@ namespace Jaltedex.Core.Rendering;
 public static class ShaderCompiler
 {
     /// <summary>
-    /// Plain Dictionaries with no locking; concurrent callers would need outside synchronization.
+    /// Plain Dictionaries, guarded by LoadSource and Compile being synchronized: the export queue
+    /// compiles on its worker thread while the window compiles on the UI thread.
     /// </summary>
     private static readonly Dictionary<string, string> _sourceCache = new();
     private static readonly Dictionary<string, byte[]> _bytecodeCache = new();
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static string LoadSource(string fileName)
     {
         // Each embedded file is read only once, even when several entry points are compiled from
@@ -43,6 +46,7 @@ public static class ShaderCompiler
         return source;
     }
 
+    [MethodImpl(MethodImplOptions.Synchronized)]
     public static byte[] Compile(string fileName, string entryPoint, string profile)
     {
         // The key covers file, entry point and profile, so VSMain and PSMain from the same file
