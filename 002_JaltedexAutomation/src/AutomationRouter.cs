@@ -483,7 +483,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
                     throw new AutomationFailure(409, "layer_limit_reached", "A project can hold up to 50 layers.");
                 }
 
-                var content = new ImageContent { Media = reference, FitMode = MediaFitMode.Cover, IsArtwork = true };
+                var content = new ImageContent { Media = reference, FitMode = MediaFitMode.FillCanvas, IsArtwork = true };
                 content.Adjustments.Dim = 0.25f; // readable captions over a bright cover
                 var layer = new Layer
                 {
@@ -835,7 +835,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
     {
         // Rejects a bodiless request before a temp file is created. Data and File are the only
         // other kinds handled below.
-        if (request.Body.Kind == AutomationRequestBodyKind.None)
+        if (request.Body.Kind == AutomationRequestBodyKind.Empty)
         {
             throw new AutomationFailure(400, "empty_body", "The request body is empty.");
         }
