@@ -9,14 +9,9 @@ using Windows.Foundation;
 using Windows.Storage;
 using Windows.Storage.Pickers;
 using Jaltedex.Core.Audio;
-using Jaltedex.Core.Rendering.Hardware;
-using Jaltedex.Core.Rendering.Software;
 using Jaltedex.Model;
 using Jaltedex.Persistence;
-using Jaltedex.Presets;
 using Jaltedex.Services;
-using Jaltedex.Services.Ai;
-using Jaltedex.Services.Fonts;
 using WinRT.Interop;
 using PaletteMode = Jaltedex.Model.Palette.PaletteMode;
 
@@ -51,8 +46,8 @@ public sealed partial class MainWindow : Window
         typeButton.AllowFocusOnInteraction = false;
         var typeFlyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
         // Only these five types are offered. Any other VisualizerType value falls through to the
-        // SpectrumBars branch further down.
-        foreach (var type in new[] { VisualizerType.SpectrumBars, VisualizerType.Waveform, VisualizerType.CircleDance, VisualizerType.SphericalMesh, VisualizerType.ProgressBar })
+        // Spectrum branch further down.
+        foreach (var type in new[] { VisualizerType.Spectrum, VisualizerType.Waveform, VisualizerType.Circle, VisualizerType.SphericalField, VisualizerType.ProgressBar })
         {
             var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = VisualizerTypeLabel(type) };
             item.Click += (_, _) =>
@@ -69,10 +64,10 @@ public sealed partial class MainWindow : Window
                     // that case the update does nothing.
                     if (l.Content is not VisualizerContent v) return;
                     v.Type = type;
-                    // Switching to CircleDance resets ShowsArtwork to match whether artwork
+                    // Switching to Circle resets ShowsArtwork to match whether artwork
                     // exists. Any earlier manual choice is lost, and switching to other types
                     // leaves the flag untouched.
-                    if (type == VisualizerType.CircleDance) v.Circle.ShowsArtwork = hasArt;
+                    if (type == VisualizerType.Circle) v.Circle.ShowsArtwork = hasArt;
                 });
             };
             typeFlyout.Items.Add(item);
@@ -91,7 +86,7 @@ public sealed partial class MainWindow : Window
         var bandButton = new Microsoft.UI.Xaml.Controls.Button { Content = BandLabel(content.Reactivity.Band) };
         bandButton.AllowFocusOnInteraction = false;
         var bandFlyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
-        foreach (var band in new[] { ReactiveBand.Bass, ReactiveBand.LowMid, ReactiveBand.HighMid, ReactiveBand.Treble })
+        foreach (var band in new[] { ReactiveBand.Bass, ReactiveBand.Mid, ReactiveBand.Treble, ReactiveBand.FullRange })
         {
             var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = BandLabel(band) };
             item.Click += (_, _) => _editor?.UpdateLayer(layerId, l => { if (l.Content is VisualizerContent v) v.Reactivity.Band = band; });
@@ -113,7 +108,7 @@ public sealed partial class MainWindow : Window
         var modeButton = new Microsoft.UI.Xaml.Controls.Button { Content = PaletteModeLabel(content.Palette.Mode) };
         modeButton.AllowFocusOnInteraction = false;
         var modeFlyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
-        foreach (var mode in new[] { PaletteMode.Custom, PaletteMode.Preset, PaletteMode.Gradient, PaletteMode.AlbumArt })
+        foreach (var mode in new[] { PaletteMode.Solid, PaletteMode.Gradient2, PaletteMode.Gradient3, PaletteMode.AutoFromArtwork })
         {
             var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = PaletteModeLabel(mode) };
             item.Click += (_, _) => _editor?.UpdateLayer(layerId, l => { if (l.Content is VisualizerContent v) v.Palette.Mode = mode; });
@@ -122,9 +117,9 @@ public sealed partial class MainWindow : Window
         modeButton.Flyout = modeFlyout;
         panel.Children.Add(modeButton);
 
-        // The artwork hint is shown based on the mode at build time. Picking AlbumArt from the
-        // flyout only shows it after a rebuild.
-        if (content.Palette.Mode == PaletteMode.AlbumArt)
+        // The artwork hint is shown based on the mode at build time. Picking AutoFromArtwork from
+        // the flyout only shows it after a rebuild.
+        if (content.Palette.Mode == PaletteMode.AutoFromArtwork)
         {
             panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock
             {
@@ -139,16 +134,13 @@ public sealed partial class MainWindow : Window
         // content is replaced, Primary reads back as the default colour.
         AddPaletteColorRows(panel, Strings.Get("palette.stop1"), content.Palette.Primary, layerId,
             l => l.Content is VisualizerContent v ? v.Palette.Primary : default,
-            (l, c) => { if (l.Content is VisualizerContent v) v.Palette.Primary = c; },
-            enablesMultiColor: false);
+            (l, c) => { if (l.Content is VisualizerContent v) v.Palette.Primary = c; });
         AddPaletteColorRows(panel, Strings.Get("palette.stop2"), content.Palette.Secondary, layerId,
             l => l.Content is VisualizerContent v ? v.Palette.Secondary : default,
-            (l, c) => { if (l.Content is VisualizerContent v) v.Palette.Secondary = c; },
-            enablesMultiColor: false);
+            (l, c) => { if (l.Content is VisualizerContent v) v.Palette.Secondary = c; });
         AddPaletteColorRows(panel, Strings.Get("palette.stop3"), content.Palette.Tertiary, layerId,
             l => l.Content is VisualizerContent v ? v.Palette.Tertiary : default,
-            (l, c) => { if (l.Content is VisualizerContent v) v.Palette.Tertiary = c; },
-            enablesMultiColor: false);
+            (l, c) => { if (l.Content is VisualizerContent v) v.Palette.Tertiary = c; });
 
         // Type-specific section.
         if (content.Type == VisualizerType.Waveform)
@@ -163,7 +155,7 @@ public sealed partial class MainWindow : Window
             var styleButton = new Microsoft.UI.Xaml.Controls.Button { Content = WaveformStyleLabel(content.Waveform.Style) };
             styleButton.AllowFocusOnInteraction = false;
             var styleFlyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
-            foreach (var style in new[] { WaveformStyle.Line, WaveformStyle.Dotted, WaveformStyle.Glow })
+            foreach (var style in new[] { WaveformStyle.Line, WaveformStyle.Mirrored, WaveformStyle.Filled })
             {
                 var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = WaveformStyleLabel(style) };
                 item.Click += (_, _) => _editor?.UpdateLayer(layerId, l => { if (l.Content is VisualizerContent v) v.Waveform.Style = style; });
@@ -172,7 +164,7 @@ public sealed partial class MainWindow : Window
             styleButton.Flyout = styleFlyout;
             panel.Children.Add(styleButton);
         }
-        else if (content.Type == VisualizerType.CircleDance)
+        else if (content.Type == VisualizerType.Circle)
         {
             panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = Strings.Get("inspector.circle"), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) });
             // Inner radius is kept in 0.05..0.95, so the circle can never collapse to zero or fill
@@ -209,7 +201,7 @@ public sealed partial class MainWindow : Window
             var style = new Microsoft.UI.Xaml.Controls.Button { Content = ProgressBarStyleLabel(content.Progress.Style) };
             style.AllowFocusOnInteraction = false;
             var flyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
-            foreach (var s in new[] { ProgressBarStyle.Line, ProgressBarStyle.Thick, ProgressBarStyle.Minimal })
+            foreach (var s in new[] { ProgressBarStyle.Bar, ProgressBarStyle.Rounded, ProgressBarStyle.Dots })
             {
                 var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = ProgressBarStyleLabel(s) };
                 item.Click += (_, _) => _editor?.UpdateLayer(layerId, l => { if (l.Content is VisualizerContent v) v.Progress.Style = s; });
@@ -220,14 +212,12 @@ public sealed partial class MainWindow : Window
 
             panel.Children.Add(BuildNumericField("Thickness", content.Progress.Thickness, layerId,
                 (l, v) => { if (l.Content is VisualizerContent x) x.Progress.Thickness = (float)Math.Clamp(v, 0.02, 1.0); }, DefaultNumericFieldWidth));
-            // The track colour uses the same colour-row helper as the palette stops, but with
-            // enablesMultiColor true.
+            // The track colour uses the same colour-row helper as the palette stops.
             AddPaletteColorRows(panel, Strings.Get("inspector.trackColor"), content.Progress.TrackColor, layerId,
                 l => l.Content is VisualizerContent v ? v.Progress.TrackColor : default,
-                (l, c) => { if (l.Content is VisualizerContent v) v.Progress.TrackColor = c; },
-                enablesMultiColor: true);
+                (l, c) => { if (l.Content is VisualizerContent v) v.Progress.TrackColor = c; });
         }
-        else if (content.Type == VisualizerType.SphericalMesh)
+        else if (content.Type == VisualizerType.SphericalField)
         {
             panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = Strings.Get("inspector.spherical"), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) });
             // Density is clamped to 60..3000 and then truncated to int. For example, 59 stores 60,
@@ -243,7 +233,7 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(BuildNumericField(Strings.Get("inspector.particleSize"), content.Spherical.ParticleSize, layerId,
                 (l, v) => { if (l.Content is VisualizerContent x) x.Spherical.ParticleSize = (float)Math.Clamp(v, 0.001, 0.05); }, DefaultNumericFieldWidth));
         }
-        else // SpectrumBars
+        else // Spectrum
         {
             panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = Strings.Get("inspector.spectrum"), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) });
             // Bar count is clamped to 16..256 and then truncated. For example, 300 stores 256, and
@@ -261,7 +251,7 @@ public sealed partial class MainWindow : Window
             var directionFlyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
             // Each loop copies its own enum value into the lambda. C# foreach gives each iteration
             // a fresh variable, so every menu item writes its own value.
-            foreach (var direction in new[] { SpectrumDirection.Bottom, SpectrumDirection.Top, SpectrumDirection.Left, SpectrumDirection.Right })
+            foreach (var direction in new[] { SpectrumDirection.Up, SpectrumDirection.Down, SpectrumDirection.Mirrored, SpectrumDirection.Radial })
             {
                 var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = SpectrumDirectionLabel(direction) };
                 item.Click += (_, _) => _editor?.UpdateLayer(layerId, l => { if (l.Content is VisualizerContent v) v.Spectrum.Direction = direction; });
@@ -273,7 +263,7 @@ public sealed partial class MainWindow : Window
             var barStyleButton = new Microsoft.UI.Xaml.Controls.Button { Content = SpectrumBarStyleLabel(content.Spectrum.Style) };
             barStyleButton.AllowFocusOnInteraction = false;
             var barStyleFlyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
-            foreach (var style in new[] { SpectrumBarStyle.Solid, SpectrumBarStyle.Dotted, SpectrumBarStyle.Glow })
+            foreach (var style in new[] { SpectrumBarStyle.Solid, SpectrumBarStyle.Dots, SpectrumBarStyle.Outline })
             {
                 var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = SpectrumBarStyleLabel(style) };
                 item.Click += (_, _) => _editor?.UpdateLayer(layerId, l => { if (l.Content is VisualizerContent v) v.Spectrum.Style = style; });

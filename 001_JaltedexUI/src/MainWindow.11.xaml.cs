@@ -46,19 +46,19 @@ public sealed partial class MainWindow : Window
         // appear until the section is rebuilt.
         void PopulatePresetsFlyout()
         {
+            if (_presets is null) return;
             // This disabled item acts as a section heading. The same pattern is used below for
             // user presets.
             MenuFlyoutExtensions.AddMenuItem(presetsFlyout, Strings.Get("inspector.applyBuiltInPreset")).IsEnabled = false;
-            foreach (PresetDescriptor preset in PresetCatalog.All)
+            foreach (VisualizerPreset preset in _presets.BuiltIn(content.Type))
             {
-                var item = new MenuFlyoutItem { Text = preset.DisplayName };
+                var item = new MenuFlyoutItem { Text = preset.Name };
                 item.Click += (_, _) =>
                 {
-                    // Both kinds of preset mutate content in place, then push it back through the
-                    // editor so the change is recorded and the preview redraws.
-                    PresetCatalog.Apply(preset, content);
-                    _editor?.SetContent(layerId, content);
-                    statusText.Text = Strings.Format("status.appliedPreset", preset.DisplayName);
+                    // Both kinds of preset replace the content with a copy of the preset's, through
+                    // the editor so the change can be undone and the preview redraws.
+                    _editor?.UpdateLayer(layerId, l => l.Content = VisualizerPresetStore.CloneContent(preset.Content));
+                    statusText.Text = Strings.Format("status.appliedPreset", preset.Name);
                     RenderAndPresent();
                 };
                 presetsFlyout.Items.Add(item);
@@ -66,17 +66,16 @@ public sealed partial class MainWindow : Window
 
             // The separator and heading are added only when user presets exist, so an empty
             // library shows just the built-in list.
-            if (PresetLibrary.Presets.Count > 0)
+            if (_presets.Custom.Count > 0)
             {
                 presetsFlyout.Items.Add(new MenuFlyoutSeparator());
                 MenuFlyoutExtensions.AddMenuItem(presetsFlyout, Strings.Get("inspector.userPresets")).IsEnabled = false;
-                foreach (UserPreset user in PresetLibrary.Presets)
+                foreach (VisualizerPreset user in _presets.Custom)
                 {
                     var item = new MenuFlyoutItem { Text = user.Name };
                     item.Click += (_, _) =>
                     {
-                        PresetLibrary.Apply(user, content);
-                        _editor?.SetContent(layerId, content);
+                        _editor?.UpdateLayer(layerId, l => l.Content = VisualizerPresetStore.CloneContent(user.Content));
                         statusText.Text = Strings.Format("status.appliedPreset", user.Name);
                         RenderAndPresent();
                     };
@@ -99,7 +98,7 @@ public sealed partial class MainWindow : Window
             {
                 return;
             }
-            PresetLibrary.Save(name, content);
+            _presets?.Save(content, name);
             statusText.Text = Strings.Format("status.savedPreset", name);
         };
         row.Children.Add(saveButton);
@@ -182,7 +181,7 @@ public sealed partial class MainWindow : Window
             PaletteMode.Solid => Strings.Get("palette.solid"),
             PaletteMode.Gradient2 => Strings.Get("palette.gradient2"),
             PaletteMode.Gradient3 => Strings.Get("palette.gradient3"),
-            PaletteMode.Artwork => Strings.Get("palette.artwork"),
+            PaletteMode.AutoFromArtwork => Strings.Get("palette.artwork"),
             _ => mode.ToString()
         };
     }
@@ -261,6 +260,9 @@ public sealed partial class MainWindow : Window
             return;
         }
 
+        // The export queue's worker renders with the same engine; both take its lock around the
+        // immediate context.
+        lock (_engine)
         try
         {
             _compositor.Render(_editor.Project, _analysis, PreviewTimeSeconds, _target);
@@ -298,7 +300,7 @@ public sealed partial class MainWindow : Window
         {
             Id = Guid.NewGuid(),
             Name = "Scaffold",
-            AspectRatio = AspectRatio.Youtube16x9
+            AspectRatio = AspectRatio.Landscape16x9
         };
         project.Layers.Add(new Layer
         {

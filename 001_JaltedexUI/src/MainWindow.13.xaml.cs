@@ -9,7 +9,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
-using Microsoft.Web.WebView2.Core;
 using Jaltedex.Automation;
 using Jaltedex.Core.Audio;
 using Jaltedex.Core.Export;
@@ -141,16 +140,13 @@ public sealed partial class MainWindow : Window
                 return;
             }
 
-            // The parsed list replaces the layer's lines in one update, and the old activities are
-            // cleared because they belonged to the previous lines.
+            // The parsed list replaces the layer's lines in one update.
             _editor.UpdateLayer(layerId, layer =>
             {
                 // A layer that is no longer lyrics content is left untouched; the status below
                 // still reports the import.
                 if (layer.Content is not LyricsContent lyrics) return;
-                lyrics.SourceKind = LyricsSourceKind.Imported;
                 lyrics.Lines = result;
-                lyrics.Activities.Clear();
             });
             StatusText.Text = Strings.Format("lyrics.imported", result.Count);
         }
@@ -194,7 +190,7 @@ public sealed partial class MainWindow : Window
                     FileName = file.Name,
                     WindowsFilePath = file.Path,
                 },
-                FitMode = MediaFitMode.Fill,
+                FitMode = MediaFitMode.FillCanvas,
             },
         });
         if (!added)

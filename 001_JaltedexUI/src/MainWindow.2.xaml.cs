@@ -21,7 +21,6 @@ using Jaltedex.Editor;
 using Jaltedex.Model;
 using Jaltedex.Persistence;
 using Jaltedex.Services;
-using MediaItem = Jaltedex.Model.MediaItem;
 using WinRT.Interop;
 
 namespace Jaltedex.UI;
@@ -195,7 +194,8 @@ public sealed partial class MainWindow : Window
         // margin, say) returns here without touching the GPU resources.
         if (_target.Width == pixelWidth && _target.Height == pixelHeight) return;
 
-        var hr = _swapChain.ResizeBuffers(2, pixelWidth, pixelHeight, Format.R8G8B8A8_UNorm, SwapChainFlags.None);
+        SharpGen.Runtime.Result hr;
+        lock (_engine) hr = _swapChain.ResizeBuffers(2, (uint)pixelWidth, (uint)pixelHeight, Format.R8G8B8A8_UNorm, SwapChainFlags.None);
         // On failure the old target is kept, so it still matches the buffers the swap chain holds.
         if (hr.Failure)
         {
@@ -627,7 +627,7 @@ public sealed partial class MainWindow : Window
     }
 
     private async void OnAddImageLayerClick(object sender, RoutedEventArgs e) =>
-        await ImportImageViaPickerAsync();
+        await ImportImageAsync();
 
     private void OnAddShapeLayerClick(object sender, RoutedEventArgs e)
     {

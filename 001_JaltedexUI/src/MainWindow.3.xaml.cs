@@ -43,76 +43,15 @@ namespace Jaltedex.UI;
 
 public sealed partial class MainWindow
 {
-    private async Task ImportVideoViaPickerAsync()
-    {
-        if (_editor == null) return;
-        var picker = new FileOpenPicker();
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-        picker.SuggestedStartLocation = PickerLocationId.VideosLibrary;
-        picker.FileTypeFilter.Add(".mp4");
-        picker.FileTypeFilter.Add(".mov");
-        picker.FileTypeFilter.Add(".m4v");
-        StorageFile? file;
-        // A failing picker is treated like a cancel.
-        try { file = await picker.PickSingleFileAsync(); } catch { return; }
-        if (file == null) return;
-
-        // The video fills the whole frame, centred, at full opacity, and starts at the current
-        // playhead.
-        var track = new VideoTrackRef
-        {
-            Media = new MediaReference
-            {
-                FileName = file.Name,
-                WindowsFilePath = file.Path,
-            },
-            CenterX = _editor.Project.AspectRatio.Width / 2.0,
-            CenterY = _editor.Project.AspectRatio.Height / 2.0,
-            Width = _editor.Project.AspectRatio.Width,
-            Height = _editor.Project.AspectRatio.Height,
-            Opacity = 1.0,
-        };
-        _editor.Mutate(p =>
-        {
-            p.Layers.Add(new Layer { Kind = LayerKind.Video, PositionSeconds = _editor.PreviewTime, Name = file.Name, Video = track });
-        });
-    }
-
     private async Task ReconcileImageLayersAsync(Project project)
     {
         if (_compositor == null) return;
         await ImageLayerReconciler.ReconcileAsync(project, _compositor, _catalog);
     }
 
-    private async Task ReplaceImageViaPickerAsync(Guid layerId)
-    {
-        if (_editor == null) return;
-        var picker = new FileOpenPicker();
-        InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(this));
-        picker.SuggestedStartLocation = PickerLocationId.PicturesLibrary;
-        picker.FileTypeFilter.Add(".png");
-        picker.FileTypeFilter.Add(".jpg");
-        picker.FileTypeFilter.Add(".jpeg");
-        picker.FileTypeFilter.Add(".webp");
-        StorageFile? file;
-        try { file = await picker.PickSingleFileAsync(); } catch { return; }
-        if (file == null) return;
-
-        _editor.Mutate(p =>
-        {
-            var layer = p.Layers.FirstOrDefault(l => l.Id == layerId);
-            // The layer may have been removed or may not be an image; then nothing changes.
-            if (layer?.Image == null) return;
-            layer.Image.Media = new MediaReference { FileName = file.Name, WindowsFilePath = file.Path };
-            // The sizes are cleared so the old image's dimensions are not applied to the new file.
-            layer.Image.IntrinsicWidth = null;
-            layer.Image.IntrinsicHeight = null;
-        });
-    }
-
     private async void OnAddVideoLayerClick(object sender, RoutedEventArgs e)
     {
-        await ImportVideoViaPickerAsync();
+        await ImportVideoAsync();
     }
 
     private async void OnAddStockBackgroundClick(object sender, RoutedEventArgs e)
@@ -740,37 +679,6 @@ public sealed partial class MainWindow
         e.AcceptedOperation = DataPackageOperation.Copy;
         e.DragUIOverride.Caption = Strings.Get("menu.openMusic");
         e.DragUIOverride.IsGlyphVisible = false;
-    }
-
-    private async void OnCanvasDrop(object sender, DragEventArgs e)
-    {
-        // Only dropped storage items are considered. Text or links are ignored.
-        if (!e.DataView.Contains(StandardDataFormats.StorageItems)) return;
-        IReadOnlyList<IStorageItem> items;
-        try { items = await e.DataView.GetStorageItemsAsync(); } catch { return; }
-
-        var filePaths = new List<string>();
-        foreach (var item in items)
-        {
-            if (item is StorageFile file && !string.IsNullOrEmpty(file.Path))
-                filePaths.Add(file.Path);
-        }
-
-        // A drop with nothing classifiable does nothing.
-        if (IdleRoute.Classify(filePaths) is IdleRoute.Aggregate.Empty) return;
-
-        // The first audio file wins. Otherwise the first file is used, so a lone non-audio file
-        // still goes to the audio import, which reports its own failure.
-        var audioPath = filePaths.Find(path => IdleRoute.Classify(new[] { path }) is IdleRoute.Aggregate.Audio)
-            ?? filePaths[0];
-
-        if (_editor != null)
-        {
-            await ImportAudioAsync(audioPath);
-            return;
-        }
-        // A video or an unrecognized file is offered to the wizard too — it decides what the drop is worth.
-        await NewProjectFromBackgroundCardAsync(AppRoute.Editor, audioPath);
     }
 
     private async Task ImportAudioViaPickerAsync()

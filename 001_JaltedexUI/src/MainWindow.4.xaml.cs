@@ -2,15 +2,11 @@ using System.Text.Unicode;
 using Jaltedex.Automation;
 using Jaltedex.Core.Audio;
 using Jaltedex.Core.Export;
-using Jaltedex.Core.Media;
-using Jaltedex.Core.Rendering.D2D;
 using Jaltedex.Editor;
 using Jaltedex.Model;
 using Jaltedex.Persistence;
 using Jaltedex.Services;
 using Jaltedex.UI.Editor;
-using Jaltedex.UI.Panels;
-using Jaltedex.UI.Preview;
 using Microsoft.UI;
 using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
@@ -44,6 +40,7 @@ public sealed partial class MainWindow : Window
 
         LayerCountText.Text = Strings.Format("layers.count", layers.Count, 50);
         LayersEmptyState.Visibility = layers.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
+        LayersList.Visibility = layers.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
 
         var any = _editor.SelectedLayerIds.Count > 0;
         DuplicateButton.IsEnabled = any;
@@ -101,6 +98,34 @@ public sealed partial class MainWindow : Window
         _selectedTimelineSceneId = null;
     }
 
+    /// <summary>
+    /// Redraws the whole timeline: the draw area is the viewport's width times the zoom, and tall
+    /// enough for every layer row.
+    /// </summary>
+    private void RebuildTimeline()
+    {
+        if (_editor is null)
+            return;
+
+        TimelineDrawArea.Children.Clear();
+        var width = Math.Max(1, TimelineScrollViewer.ViewportWidth * _editor.TimelineZoom);
+        // The same 1 s floor as UpdateTimelinePlayhead, so an empty project never divides by zero.
+        var duration = Math.Max(1, _editor.Project.Duration);
+        TimelineDrawArea.Width = width;
+        TimelineDrawArea.Height = TimelineLayerRowsTop
+            + _editor.Project.Layers.Count * (TimelineLayerRowHeight + TimelineLayerRowSpacing);
+        // The layer rows and the playhead read the area's actual size, so the new size is laid
+        // out before drawing.
+        TimelineDrawArea.UpdateLayout();
+
+        DrawTimelineRuler(width, duration);
+        DrawTimelineWaveform(width);
+        DrawTimelineSceneBars(width, duration);
+        DrawTimelineLayerRows(width, duration);
+        DrawTimelinePlayhead(width, duration);
+        UpdateTimelineZoomLabel();
+    }
+
     private void DrawTimelineRuler(double width, double duration)
     {
         // Ticks are spaced about 80 px apart, with at least 2 on the ruler.
@@ -121,16 +146,16 @@ public sealed partial class MainWindow : Window
             {
                 Width = 1, Height = 6, Background = Theme.Brush(Theme.TextTertiary, 0.6), IsHitTestVisible = false,
             };
-            Canvas.SetLeft(tick, x);
-            Canvas.SetTop(tick, 12);
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(tick, x);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(tick, 12);
             TimelineDrawArea.Children.Add(tick);
 
             var labelBlock = new TextBlock
             {
                 Text = FormatClock(t), FontSize = 9, Opacity = 0.6, IsHitTestVisible = false,
             };
-            Canvas.SetLeft(labelBlock, x + 3);
-            Canvas.SetTop(labelBlock, 0);
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(labelBlock, x + 3);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(labelBlock, 0);
             TimelineDrawArea.Children.Add(labelBlock);
         }
     }
@@ -145,8 +170,8 @@ public sealed partial class MainWindow : Window
             Background = new SolidColorBrush(Colors.Black) { Opacity = 0.25 },
             IsHitTestVisible = false,
         };
-        Canvas.SetLeft(trackBg, 0);
-        Canvas.SetTop(trackBg, 20);
+        Microsoft.UI.Xaml.Controls.Canvas.SetLeft(trackBg, 0);
+        Microsoft.UI.Xaml.Controls.Canvas.SetTop(trackBg, 20);
         TimelineDrawArea.Children.Add(trackBg);
 
         var peaks = _analysis?.WaveformEnvelope;
@@ -161,8 +186,8 @@ public sealed partial class MainWindow : Window
                 Foreground = Theme.Brush(Theme.TextTertiary),
                 IsHitTestVisible = false,
             };
-            Canvas.SetLeft(hint, 8);
-            Canvas.SetTop(hint, 36);
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(hint, 8);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(hint, 36);
             TimelineDrawArea.Children.Add(hint);
         }
 
@@ -200,8 +225,8 @@ public sealed partial class MainWindow : Window
                 Background = Theme.Brush(Theme.Bright, 0.75),
                 IsHitTestVisible = false,
             };
-            Canvas.SetLeft(bar, c);
-            Canvas.SetTop(bar, centerY - barHeight / 2);
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(bar, c);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(bar, centerY - barHeight / 2);
             TimelineDrawArea.Children.Add(bar);
         }
     }
@@ -225,8 +250,8 @@ public sealed partial class MainWindow : Window
             IsHitTestVisible = false,
             Tag = "TrimShadeBefore",
         };
-        Canvas.SetLeft(shadeBefore, 0);
-        Canvas.SetTop(shadeBefore, 20);
+        Microsoft.UI.Xaml.Controls.Canvas.SetLeft(shadeBefore, 0);
+        Microsoft.UI.Xaml.Controls.Canvas.SetTop(shadeBefore, 20);
         TimelineDrawArea.Children.Add(shadeBefore);
 
         var shadeAfter = new Border
@@ -237,8 +262,8 @@ public sealed partial class MainWindow : Window
             IsHitTestVisible = false,
             Tag = "TrimShadeAfter",
         };
-        Canvas.SetLeft(shadeAfter, endX);
-        Canvas.SetTop(shadeAfter, 20);
+        Microsoft.UI.Xaml.Controls.Canvas.SetLeft(shadeAfter, endX);
+        Microsoft.UI.Xaml.Controls.Canvas.SetTop(shadeAfter, 20);
         TimelineDrawArea.Children.Add(shadeAfter);
 
         foreach (var (x, tag) in new[] { (startX, "TrimHandleStart"), (endX, "TrimHandleEnd") })
@@ -253,8 +278,8 @@ public sealed partial class MainWindow : Window
             };
             // Handles are 4 px wide and shifted left by 2 px so they sit centred on the trim
             // point.
-            Canvas.SetLeft(handle, x - 2);
-            Canvas.SetTop(handle, 20);
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(handle, x - 2);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(handle, 20);
             TimelineDrawArea.Children.Add(handle);
         }
     }
@@ -288,8 +313,8 @@ public sealed partial class MainWindow : Window
                 // bar while its own pointer handler is still running.
                 DispatcherQueue.TryEnqueue(() => RebuildTimeline());
             };
-            Canvas.SetLeft(bar, x);
-            Canvas.SetTop(bar, TimelineSceneRowTop);
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(bar, x);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(bar, TimelineSceneRowTop);
             TimelineDrawArea.Children.Add(bar);
         }
     }
@@ -410,7 +435,7 @@ public sealed partial class MainWindow : Window
 
                 // Live repaint of just this bar, then the preview and overlay.
                 barLocal.Width = Math.Max(8, width * ((newUpper - newLower) / duration));
-                Canvas.SetLeft(barLocal, width * (newLower / duration));
+                Microsoft.UI.Xaml.Controls.Canvas.SetLeft(barLocal, width * (newLower / duration));
                 RenderAndPresent();
                 UpdateSelectionOverlay();
             };
@@ -422,8 +447,8 @@ public sealed partial class MainWindow : Window
             // Lost capture, for example from a focus change, ends the drag just like a release
             // does. EndTimelineLayerDrag returns early if the release already ended it.
             barLocal.PointerCaptureLost += (_, _) => EndTimelineLayerDrag();
-            Canvas.SetLeft(barLocal, x);
-            Canvas.SetTop(barLocal, rowTop + 2);
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(barLocal, x);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(barLocal, rowTop + 2);
             TimelineDrawArea.Children.Add(barLocal);
 
             // Keyframe diamonds along the bar.
@@ -431,8 +456,8 @@ public sealed partial class MainWindow : Window
             {
                 var diamondX = width * (keyframeTime / duration);
                 var diamond = new TextBlock { Text = "◆", FontSize = 8, Foreground = new SolidColorBrush(Colors.Yellow), IsHitTestVisible = false };
-                Canvas.SetLeft(diamond, diamondX - 4);
-                Canvas.SetTop(diamond, rowTop + 10 - 6);
+                Microsoft.UI.Xaml.Controls.Canvas.SetLeft(diamond, diamondX - 4);
+                Microsoft.UI.Xaml.Controls.Canvas.SetTop(diamond, rowTop + 10 - 6);
                 TimelineDrawArea.Children.Add(diamond);
             }
         }
@@ -464,8 +489,8 @@ public sealed partial class MainWindow : Window
             IsHitTestVisible = false,
             Tag = "Playhead",
         };
-        Canvas.SetLeft(playhead, x);
-        Canvas.SetTop(playhead, 0);
+        Microsoft.UI.Xaml.Controls.Canvas.SetLeft(playhead, x);
+        Microsoft.UI.Xaml.Controls.Canvas.SetTop(playhead, 0);
         TimelineDrawArea.Children.Add(playhead);
     }
 
@@ -495,7 +520,7 @@ public sealed partial class MainWindow : Window
         if (playhead is null)
             return;
 
-        Canvas.SetLeft(playhead, x);
+        Microsoft.UI.Xaml.Controls.Canvas.SetLeft(playhead, x);
     }
 
     private void OnTimelineDrawAreaPointerPressed(object sender, PointerRoutedEventArgs e)

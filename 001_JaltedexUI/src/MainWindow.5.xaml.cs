@@ -2,14 +2,8 @@ using System.Globalization;
 using Jaltedex.Automation;
 using Jaltedex.Editor;
 using Jaltedex.Model;
-using Jaltedex.Model.Overlays;
-using Jaltedex.Model.Palette;
-using Jaltedex.Model.Transitions;
 using Jaltedex.Persistence;
 using Jaltedex.Services;
-using Jaltedex.Services.Export;
-using Jaltedex.Services.Rendering;
-using Jaltedex.Services.Types;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Input;
@@ -20,6 +14,7 @@ using Microsoft.UI.Windowing;
 using WinRT.Interop;
 using Windows.Storage.Pickers;
 using System.Runtime.InteropServices;
+using PaletteMode = Jaltedex.Model.Palette.PaletteMode;
 
 namespace Jaltedex.UI;
 
@@ -123,8 +118,8 @@ public sealed partial class MainWindow : Window
         var aspectRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         foreach (var (aspect, label) in new[]
         {
-            (AspectRatio.Widescreen16x9, "16:9"),
-            (AspectRatio.Vertical9x16, "9:16"),
+            (AspectRatio.Landscape16x9, "16:9"),
+            (AspectRatio.Portrait9x16, "9:16"),
             (AspectRatio.Square1x1, "1:1"),
         })
         {
@@ -284,10 +279,10 @@ public sealed partial class MainWindow : Window
                 : double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out var invariantParsed)
                     ? invariantParsed
                     : value;
-            // Opening a mutation session before a no-push mutate groups the edit into one undo
-            // entry rather than pushing one per keystroke or commit.
-            _editor?.BeginMutation();           // one coalesced undo entry per edit session
-            _editor?.MutateNoPush(p => setter(p, v));
+            // Opening an interactive change before an interactive mutate groups the edit into one
+            // undo entry rather than pushing one per keystroke or commit.
+            _editor?.BeginInteractiveChange();  // one coalesced undo entry per edit session
+            _editor?.MutateInteractive(p => setter(p, v));
         }
 
         box = new TextBox { Header = header, Text = seededText, Width = width };

@@ -26,7 +26,6 @@ using WinRT.Interop;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using Windows.System;
-using Jaltedex.UI.Services;
 
 namespace Jaltedex.UI;
 
@@ -142,6 +141,14 @@ public sealed partial class MainWindow
             Add(scene.Name, scene.Id);
         ApplySceneSelection(layer.SceneId);
         return row;
+
+        // The button of the layer's scene gets the accent background; the others keep their
+        // default style.
+        void ApplySceneSelection(Guid? selectedId)
+        {
+            foreach (var (id, button) in buttons)
+                button.Background = id == selectedId ? Theme.Brush(Theme.Accent) : null;
+        }
     }
 
     private StackPanel BuildKeyframeRow(string label, EditorViewModel.AnimatableProperty property)
@@ -166,8 +173,8 @@ public sealed partial class MainWindow
         bool committed = false;
         // The flag makes each box commit at most once. Pressing Enter and then losing focus would
         // otherwise rename the layer twice. A rebuilt inspector creates a new box with a new flag.
-        box.LostFocus += (_, _) => { if (committed) return; committed = true; _editor?.RenameLayer(layerId, box.Text); };
-        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) { if (committed) return; committed = true; _editor?.RenameLayer(layerId, box.Text); } };
+        box.LostFocus += (_, _) => { if (committed) return; committed = true; _editor?.UpdateLayer(layerId, l => l.Name = box.Text); };
+        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) { if (committed) return; committed = true; _editor?.UpdateLayer(layerId, l => l.Name = box.Text); } };
         return box;
     }
 
@@ -192,9 +199,9 @@ public sealed partial class MainWindow
             if (Math.Abs(parsed - value) < 1e-6) return;
             // The setter runs inside UpdateLayer against the layer looked up by id, with a
             // snapshot so the edit can be undone as one step.
-            _editor.UpdateLayer(layerId, l => setter(l, parsed), createOperationSnapshot: true);
+            _editor.UpdateLayer(layerId, l => setter(l, parsed));
         };
-        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) { if (committed) return; committed = true; if (_editor is not null && double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double parsed)) _editor.UpdateLayer(layerId, l => setter(l, parsed), createOperationSnapshot: true); } };
+        box.KeyDown += (_, e) => { if (e.Key == VirtualKey.Enter) { if (committed) return; committed = true; if (_editor is not null && double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double parsed)) _editor.UpdateLayer(layerId, l => setter(l, parsed)); } };
         return box;
     }
 
@@ -261,7 +268,7 @@ public sealed partial class MainWindow
             var menu = new MenuFlyout();
             // Each loop iteration gets its own band variable, so every menu item sets the band it
             // was built for.
-            foreach (ReactiveBand band in new[] { ReactiveBand.Bass, ReactiveBand.Mid, ReactiveBand.Treble, ReactiveBand.Full })
+            foreach (ReactiveBand band in new[] { ReactiveBand.Bass, ReactiveBand.Mid, ReactiveBand.Treble, ReactiveBand.FullRange })
             {
                 var item = new MenuFlyoutItem { Text = BandLabel(band) };
                 item.Click += (_, _) => _editor?.UpdateLayer(layerId, l =>

@@ -33,7 +33,7 @@ public sealed partial class MainWindow : Window
         // Shape kind picker
         var kindButton = new Button { AllowFocusOnInteraction = false, Content = ShapeKindLabel(content.ShapeKind) };
         var kindFlyout = new MenuFlyout();
-        foreach (var kind in new[] { ShapeKind.Circle, ShapeKind.Square, ShapeKind.Star, ShapeKind.Triangle })
+        foreach (var kind in new[] { ShapeKind.Ellipse, ShapeKind.Rectangle, ShapeKind.Triangle })
         {
             var item = new MenuFlyoutItem { Text = ShapeKindLabel(kind) };
             // Closes over the loop variable `kind`. C# foreach gives each iteration its own
@@ -69,7 +69,7 @@ public sealed partial class MainWindow : Window
         // them are used.
         var modeButton = new Button { AllowFocusOnInteraction = false, Content = PaletteModeLabel(content.Fill.Mode) };
         var modeFlyout = new MenuFlyout();
-        foreach (var mode in new[] { Jaltedex.Model.Palette.PaletteMode.StaticSingle, Jaltedex.Model.Palette.PaletteMode.Gradient2, Jaltedex.Model.Palette.PaletteMode.Gradient3 })
+        foreach (var mode in new[] { Jaltedex.Model.Palette.PaletteMode.Solid, Jaltedex.Model.Palette.PaletteMode.Gradient2, Jaltedex.Model.Palette.PaletteMode.Gradient3 })
         {
             var item = new MenuFlyoutItem { Text = PaletteModeLabel(mode) };
             item.Click += (_, _) =>
@@ -98,13 +98,13 @@ public sealed partial class MainWindow : Window
         // the rows never throw on a changed content type.
         AddPaletteColorRows(panel, Jaltedex.Services.Strings.Get("palette.stop1"), content.Fill.Primary, layerId,
             l => (l.Content as ShapeContent)?.Fill.Primary ?? default,
-            (l, c) => { if (l.Content is ShapeContent sc) sc.Fill.Primary = c; }, isStroke: false);
+            (l, c) => { if (l.Content is ShapeContent sc) sc.Fill.Primary = c; });
         AddPaletteColorRows(panel, Jaltedex.Services.Strings.Get("palette.stop2"), content.Fill.Secondary, layerId,
             l => (l.Content as ShapeContent)?.Fill.Secondary ?? default,
-            (l, c) => { if (l.Content is ShapeContent sc) sc.Fill.Secondary = c; }, isStroke: false);
+            (l, c) => { if (l.Content is ShapeContent sc) sc.Fill.Secondary = c; });
         AddPaletteColorRows(panel, Jaltedex.Services.Strings.Get("palette.stop3"), content.Fill.Tertiary, layerId,
             l => (l.Content as ShapeContent)?.Fill.Tertiary ?? default,
-            (l, c) => { if (l.Content is ShapeContent sc) sc.Fill.Tertiary = c; }, isStroke: false);
+            (l, c) => { if (l.Content is ShapeContent sc) sc.Fill.Tertiary = c; });
 
         // Input outside 0..1 is clamped before storing, so typing 2 gives a radius of 1 and -0.5
         // gives 0.
@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
 
             AddPaletteColorRows(panel, Jaltedex.Services.Strings.Get("inspector.strokeColor"), content.StrokeColor, layerId,
                 l => (l.Content as ShapeContent)?.StrokeColor ?? default,
-                (l, c) => { if (l.Content is ShapeContent sc) sc.StrokeColor = c; }, isStroke: true);
+                (l, c) => { if (l.Content is ShapeContent sc) sc.StrokeColor = c; });
         }
 
         // Reactive section
@@ -160,7 +160,7 @@ public sealed partial class MainWindow : Window
 
         var bandButton = new Button { AllowFocusOnInteraction = false, Content = BandLabel(content.Reactivity.Band) };
         var bandFlyout = new MenuFlyout();
-        foreach (var band in new[] { ReactiveBand.All, ReactiveBand.Bass, ReactiveBand.Mid, ReactiveBand.Treble })
+        foreach (var band in new[] { ReactiveBand.FullRange, ReactiveBand.Bass, ReactiveBand.Mid, ReactiveBand.Treble })
         {
             var bandItem = new MenuFlyoutItem { Text = BandLabel(band) };
             bandItem.Click += (_, _) =>
@@ -225,14 +225,14 @@ public sealed partial class MainWindow : Window
         var kindFlyout = new MenuFlyout();
         foreach (var kind in new[]
         {
-            EffectKind.ScanLines,
-            EffectKind.Vignette,
+            EffectKind.Shake,
+            EffectKind.PulseZoom,
             EffectKind.Bloom,
-            EffectKind.RGBSplit,
-            EffectKind.Glow,
-            EffectKind.ReactiveWarp,
-            EffectKind.ReactiveGlow,
-            EffectKind.ReactivePulse,
+            EffectKind.Grain,
+            EffectKind.VhsGlitch,
+            EffectKind.ChromaticAberration,
+            EffectKind.Vignette,
+            EffectKind.Mirror,
         })
         {
             var item = new MenuFlyoutItem { Text = EffectKindLabel(kind) };
@@ -264,7 +264,7 @@ public sealed partial class MainWindow : Window
         // Effect layers reuse the shape band list, so both offer the same four bands.
         var bandButton = new Button { AllowFocusOnInteraction = false, Content = BandLabel(content.Reactivity.Band) };
         var bandFlyout = new MenuFlyout();
-        foreach (var band in new[] { ReactiveBand.All, ReactiveBand.Bass, ReactiveBand.Mid, ReactiveBand.Treble })
+        foreach (var band in new[] { ReactiveBand.FullRange, ReactiveBand.Bass, ReactiveBand.Mid, ReactiveBand.Treble })
         {
             var bandItem = new MenuFlyoutItem { Text = BandLabel(band) };
             bandItem.Click += (_, _) =>
@@ -296,7 +296,7 @@ public sealed partial class MainWindow : Window
         return panel;
     }
 
-    private TextBox BuildTextContentBox(string header, string value, Guid layerId, Action<Layer, string> setter, bool multiline)
+    private TextBox BuildTextContentBox(string header, string value, Guid layerId, Action<Layer, string> setter, bool multiline = false)
     {
         var box = new TextBox { Header = header };
         if (multiline)

@@ -137,7 +137,7 @@ public sealed partial class MainWindow : Window
         // The import runs without awaiting, so the click handler returns right away.
         importButton.Click += (s, e) => {
             if (_editor is null) return;
-            _ = ImportLyricsFileAsync(layerId);
+            _ = ImportLyricsAsync(layerId);
         };
 
         var actionStack = new Microsoft.UI.Xaml.Controls.StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
@@ -153,7 +153,7 @@ public sealed partial class MainWindow : Window
         var modeButton = new Microsoft.UI.Xaml.Controls.Button { Content = LyricModeLabel(content.Mode), AllowFocusOnInteraction = false };
         var modeFlyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
         // Each menu item captures its own mode value through the foreach variable.
-        foreach (var mode in new[] { LyricDisplayMode.AllLines, LyricDisplayMode.FirstOnly, LyricDisplayMode.ScrollingLines })
+        foreach (var mode in new[] { LyricDisplayMode.LineByLine, LyricDisplayMode.Karaoke, LyricDisplayMode.VerticalScroll })
         {
             var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = LyricModeLabel(mode) };
             item.Click += (s, e) => {
@@ -165,10 +165,10 @@ public sealed partial class MainWindow : Window
         modeButton.Flyout = modeFlyout;
         section.Children.Add(modeButton);
 
-        // The karaoke highlight colour is only shown in FirstOnly mode, and opacity and context
-        // only in ScrollingLines mode. Changing the mode shows the other fields only once the
+        // The karaoke highlight colour is only shown in Karaoke mode, and opacity and context
+        // only in VerticalScroll mode. Changing the mode shows the other fields only once the
         // panel is rebuilt.
-        if (content.Mode == LyricDisplayMode.FirstOnly)
+        if (content.Mode == LyricDisplayMode.Karaoke)
         {
             section.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = Strings.Get("inspector.lyrics.highlight"), Margin = new Microsoft.UI.Xaml.Thickness(0, 4, 0, 0) });
             var colorRow = new Microsoft.UI.Xaml.Controls.StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
@@ -181,7 +181,7 @@ public sealed partial class MainWindow : Window
         }
 
         // Scrolling mode: inactive opacity + scroll context
-        if (content.Mode == LyricDisplayMode.ScrollingLines)
+        if (content.Mode == LyricDisplayMode.VerticalScroll)
         {
             section.Children.Add(BuildNumericField(Strings.Get("inspector.lyrics.inactiveOpacity"), content.InactiveOpacity, layerId,
                 (l, v) => { if (l.Content is LyricsContent c) c.InactiveOpacity = Math.Clamp(v, 0, 1); }, DefaultNumericFieldWidth));

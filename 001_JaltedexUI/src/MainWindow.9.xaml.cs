@@ -57,7 +57,7 @@ public sealed partial class MainWindow : Window
         var replaceButton = new Button { Content = Jaltedex.Services.Strings.Get("inspector.replaceImage"), AllowFocusOnInteraction = false };
         // The picker works on the layer id, not on this content object, so the new image lands on
         // whatever layer holds that id when the picker returns.
-        replaceButton.Click += async (_, _) => await ReplaceImageViaPickerAsync(layerId);
+        replaceButton.Click += async (_, _) => await ReplaceLayerImageAsync(layerId);
         section.Children.Add(replaceButton);
 
         // Fit-mode dropdown — Fit / Fill Canvas / Stretch.

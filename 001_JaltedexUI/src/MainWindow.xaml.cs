@@ -50,20 +50,12 @@ public sealed partial class MainWindow : Window
     private Guid? _timelineLayerDragId;
     private bool? _timelineLayerDragIsStart;
     private double _timelineLayerDragStartPointerX;
-    private (double, double) _timelineLayerDragStartRange;
+    private (double start, double end) _timelineLayerDragStartRange;
     private bool _timelineLayerDragCommitted;
 
     private bool _importInProgress;
     private bool _lyricSyncDialogOpen;   // gates the Space play/pause shortcut while modal
 
-    /// <summary>
-    /// 14400 seconds is a four-hour limit on imported audio.
-    /// </summary>
-    private const double MaxImportDurationSeconds = 14400;
-    /// <summary>
-    /// About 2 GB cap on the size of an imported file.
-    /// </summary>
-    private const long MaxImportFileSizeBytes = 2_000_000_000L;
     private ExportQueue? _exportQueue;
     private LocalAnalyticsRecorder? _analytics;
     private FontManager? _fonts;

@@ -15,9 +15,9 @@ public static class ExportDialog
     public static async Task ShowAsync(
         Microsoft.UI.Xaml.Window owner,
         Project project,
-        ExportQueue queue,
+        ExportQueue? queue,
         string? renderEngineError,
-        Jaltedex.Core.Audio.AudioAnalysis analysis,
+        Jaltedex.Core.Audio.AudioAnalysis? analysis,
         AppState? appState = null,
         FontManager? fonts = null,
         CatalogAssetLocator? catalog = null)
@@ -195,11 +195,11 @@ public static class ExportDialog
                 statusText.Text = current.Status switch
                 {
                     ExportJobStatus.Queued => "Queued...",
-                    ExportJobStatus.Rendering =>
+                    ExportJobStatus.Running =>
                         current.EstimatedSecondsRemaining is { } s
                             ? $"Rendering... {(int)(current.Fraction * 100)}% ({(int)s}s left)"
                             : $"Rendering... {(int)(current.Fraction * 100)}%",
-                    ExportJobStatus.Done => "Done: " + current.OutputPath,
+                    ExportJobStatus.Completed => "Done: " + current.OutputPath,
                     ExportJobStatus.Failed => "Failed: " + current.ErrorMessage,
                     ExportJobStatus.Cancelled => "Cancelled.",
                     _ => statusText.Text

@@ -104,10 +104,10 @@ public static class ProjectDialogs
         };
 
         // Aspect selection as toggle-style buttons.
-        var selected = AspectRatio.Landscape;
+        var selected = AspectRatio.Landscape16x9;
         var ratios = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         var buttons = new List<(AspectRatio Ratio, Button Button)>();
-        foreach (var (ratio, label) in new[] { (AspectRatio.Landscape, Strings.Get("aspect.landscape")), (AspectRatio.Portrait, Strings.Get("aspect.portrait")), (AspectRatio.Square, Strings.Get("aspect.square")) })
+        foreach (var (ratio, label) in new[] { (AspectRatio.Landscape16x9, Strings.Get("aspect.landscape")), (AspectRatio.Portrait9x16, Strings.Get("aspect.portrait")), (AspectRatio.Square1x1, Strings.Get("aspect.square")) })
         {
             // Each button captures its own ratio from the loop. Exactly one button is highlighted,
             // starting with Landscape.

@@ -21,6 +21,7 @@ using System.Threading.Tasks;
 using Windows.ApplicationModel.DataTransfer;
 using Windows.Storage;
 using Windows.UI;
+using TextAlignment = Microsoft.UI.Xaml.TextAlignment;
 
 namespace Jaltedex.UI.Screens;
 
@@ -715,8 +716,8 @@ public sealed class HomeScreen
 
 	private static string AspectRatioLocalizationKey(AspectRatio ratio) => ratio switch
 	{
-		AspectRatio.Portrait => "aspect.portrait",
-		AspectRatio.Square => "aspect.square",
+		AspectRatio.Portrait9x16 => "aspect.portrait",
+		AspectRatio.Square1x1 => "aspect.square",
 		_ => "aspect.landscape"
 	};
 

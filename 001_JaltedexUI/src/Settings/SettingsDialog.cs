@@ -24,9 +24,9 @@ public static class SettingsDialog
         [Tab.General, Tab.Fonts, Tab.Storage, Tab.Automation, Tab.About];
 
     public static async Task ShowAsync(
-        Microsoft.UI.Xaml.Window owner, AppState appState, LocalAnalyticsRecorder analytics,
-        ExportQueue exportQueue, ProjectStore projectStore, FontManager fonts,
-        CatalogAssetLocator catalog, AutomationServer automationServer,
+        Microsoft.UI.Xaml.Window owner, AppState appState, LocalAnalyticsRecorder? analytics,
+        ExportQueue? exportQueue, ProjectStore projectStore, FontManager fonts,
+        CatalogAssetLocator catalog, AutomationServer? automationServer,
         Action<int> startAutomationServer)
     {
         ContentDialog dialog = new()
@@ -131,7 +131,7 @@ public static class SettingsDialog
     };
 
     private static FrameworkElement BuildGeneralTab(
-        Microsoft.UI.Xaml.Window owner, AppState appState, LocalAnalyticsRecorder analytics)
+        Microsoft.UI.Xaml.Window owner, AppState appState, LocalAnalyticsRecorder? analytics)
     {
         var panel = new StackPanel { Spacing = 14, Padding = new Thickness(4) };
 
@@ -264,7 +264,7 @@ public static class SettingsDialog
     // Storage tab — on-disk sizes of the project store, the export checkpoints root and the catalog-asset
     // disk cache, with a destructive clear for the latter two. Pruning keeps the checkpoints of the queue's
     // unfinished jobs.
-    private static FrameworkElement BuildStorageTab(ProjectStore projectStore, ExportQueue exportQueue, CatalogAssetLocator catalog)
+    private static FrameworkElement BuildStorageTab(ProjectStore projectStore, ExportQueue? exportQueue, CatalogAssetLocator catalog)
     {
         var panel = new StackPanel { Spacing = 14, Padding = new Thickness(4) };
         panel.Children.Add(BuildStorageRow("settings.storage.projects", () => DirectorySize(projectStore.ProjectsDirectory), null));
@@ -331,7 +331,7 @@ public static class SettingsDialog
     /// status, and request counters once any request was served.
     /// </summary>
     private static FrameworkElement BuildAutomationTab(
-        AppState appState, AutomationServer automationServer, Action<int> startAutomationServer)
+        AppState appState, AutomationServer? automationServer, Action<int> startAutomationServer)
     {
         var panel = new StackPanel { Spacing = 14, Padding = new Thickness(4) };
 
@@ -501,7 +501,7 @@ public static class SettingsDialog
                 statusValue.Text = Strings.Get("settings.automation.status.starting");
                 statusValue.Foreground = Theme.Brush(Theme.TextTertiary);
                 break;
-            case AutomationServerStateKind.Listening:
+            case AutomationServerStateKind.Running:
                 statusValue.Text = AutomationServer.BaseUrl(state.Port);
                 statusValue.Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.SeaGreen);
                 break;

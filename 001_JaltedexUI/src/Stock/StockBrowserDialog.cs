@@ -156,7 +156,7 @@ public static class StockBrowserDialog
         var image = new ImageContent
         {
             Media = MediaReference.Catalog(asset.Id, asset.Title),
-            FitMode = MediaFitMode.Fill
+            FitMode = MediaFitMode.FillCanvas
         };
         // New backgrounds start dimmed by 0.2 so layers above them stay readable; the user can
         // change it afterwards.
@@ -260,7 +260,7 @@ public static class StockBrowserDialog
     /// Unlisted theme values fall back to the enum name, so a new theme still gets a label before
     /// it has a string.
     /// </summary>
-    private static string ThemeLabel(CatalogTheme theme) => theme switch
+    private static string ThemeLabel(CatalogTheme? theme) => theme switch
     {
         CatalogTheme.Space    => Strings.Get("catalog.theme.space"),
         CatalogTheme.NeonRain => Strings.Get("catalog.theme.neonRain"),
@@ -270,6 +270,6 @@ public static class StockBrowserDialog
         CatalogTheme.Abstract => Strings.Get("catalog.theme.abstract"),
         CatalogTheme.Retro    => Strings.Get("catalog.theme.retro"),
         CatalogTheme.Minimal  => Strings.Get("catalog.theme.minimal"),
-        _ => theme.ToString()
+        _ => theme.ToString() ?? ""
     };
 }

@@ -239,10 +239,10 @@ public static class TemplateBrowserDialog
         null => Strings.Get("newProject.allCategories"),
         TemplateCategory.Lofi => Strings.Get("template.category.lofi"),
         TemplateCategory.Edm => Strings.Get("template.category.edm"),
-        TemplateCategory.HipHop => Strings.Get("template.category.hiphop"),
+        TemplateCategory.Hiphop => Strings.Get("template.category.hiphop"),
         TemplateCategory.Acoustic => Strings.Get("template.category.acoustic"),
         TemplateCategory.Podcast => Strings.Get("template.category.podcast"),
-        TemplateCategory.LyricVideo => Strings.Get("template.category.lyric"),
+        TemplateCategory.Lyric => Strings.Get("template.category.lyric"),
         _ => category.ToString() ?? "",
     };
 }

@@ -28,7 +28,7 @@ public sealed class TemplatePreviewRenderer : IDisposable
 
     private readonly RenderEngine _engine;
     private readonly FrameCompositor _compositor;
-    private readonly CatalogAssetLocator _catalog;
+    private readonly CatalogAssetLocator? _catalog;
     private readonly Dictionary<string, ImageSource> _cache = new();
     /// <summary>
     /// Targets are keyed by pixel size, so templates that share an aspect also share one offscreen
@@ -37,7 +37,7 @@ public sealed class TemplatePreviewRenderer : IDisposable
     private readonly Dictionary<(int Width, int Height), OffscreenTarget> _targets = new();
     private readonly SemaphoreSlim _renderGate = new(1, 1);
 
-    public TemplatePreviewRenderer(RenderEngine engine, CatalogAssetLocator catalog)
+    public TemplatePreviewRenderer(RenderEngine engine, CatalogAssetLocator? catalog)
     {
         _engine = engine;
         _compositor = new FrameCompositor(engine);
@@ -91,8 +91,12 @@ public sealed class TemplatePreviewRenderer : IDisposable
         // Image layers are reconciled before rendering so that photo layers are loaded into the
         // compositor when the frame is drawn.
         await ImageLayerReconciler.ReconcileAsync(template.Project, _compositor, _catalog);
-        _compositor.Render(template.Project, SyntheticAnalysis, PreviewTimeSeconds, target);
-        var rgba = _engine.ReadPixelsRgba(target);
+        byte[] rgba;
+        lock (_engine)
+        {
+            _compositor.Render(template.Project, SyntheticAnalysis, PreviewTimeSeconds, target);
+            rgba = _engine.ReadPixelsRgba(target);
+        }
         var bitmap = new WriteableBitmap(width, height);
         using (var stream = bitmap.PixelBuffer.AsStream())
         {
