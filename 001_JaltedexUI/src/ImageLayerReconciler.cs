@@ -11,7 +11,7 @@ internal static class ImageLayerReconciler
     public static async Task ReconcileAsync(Project project, FrameCompositor compositor,
                                             CatalogAssetLocator? catalog)
     {
-        foreach (var layer in project.Layers)
+        foreach (var layer in project.Layers.ToList())
         {
             if (layer.Content is not ImageContent image) continue;
 

@@ -146,6 +146,10 @@ public sealed partial class MainWindow : Window
         {
             ResizeRenderTargets(pixelWidth, pixelHeight);
         }
+        // The panel shows one buffer pixel per DIP, so the inverse scale brings the
+        // physical-pixel buffers back to the canvas's DIP size.
+        using (var swapChain2 = _swapChain.QueryInterface<IDXGISwapChain2>())
+            swapChain2.MatrixTransform = System.Numerics.Matrix3x2.CreateScale((float)(1 / dipToPixelX), (float)(1 / dipToPixelY));
 
         RenderAndPresent();
         UpdateSelectionOverlay();
@@ -512,10 +516,10 @@ public sealed partial class MainWindow : Window
         UpdateProjectChrome();
         ArmAutosaveTimer();
 
-        // A live trim drag mutates the project on every pointer move and already updates
-        // the clip visually — rebuilding the whole panel mid-drag would
+        // A live trim or layer-bar drag mutates the project on every pointer move and already
+        // updates the clip visually — rebuilding the whole panel mid-drag would
         // tear down the very Border being dragged and cancel the gesture.
-        if (_draggingTrimHandleIsStart is not null) return;
+        if (_draggingTrimHandleIsStart is not null || _timelineLayerDragId is not null) return;
         RebuildPanels();
     }
 

@@ -273,9 +273,8 @@ public sealed partial class MainWindow
     private async Task ChooseMusicForNewProjectAsync()
     {
         if (_projectStore == null) return;
-        var details = await ProjectDialogs.ShowNewProjectDetailsAsync(this, null, _templates, TemplatePreviews());
-        if (details == null) return;
-        await NewProjectAsync(details.AudioPath, details.Template);
+        // NewProjectAsync shows the details dialog, whose music row picks the song.
+        await NewProjectAsync();
     }
 
     /// <summary>

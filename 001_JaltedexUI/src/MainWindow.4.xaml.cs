@@ -87,6 +87,8 @@ public sealed partial class MainWindow : Window
     private void OnAddSceneButtonClick(object sender, RoutedEventArgs e)
     {
         _editor?.AddScene();
+        // AddScene reports the scene limit through ErrorMessage rather than by throwing.
+        if (_editor?.ErrorMessage is { } reason) StatusText.Text = reason;
     }
 
     private void OnDeleteSceneButtonClick(object sender, RoutedEventArgs e)

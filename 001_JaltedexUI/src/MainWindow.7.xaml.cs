@@ -121,7 +121,7 @@ public sealed partial class MainWindow : Window
 
             AddPaletteColorRows(panel, Jaltedex.Services.Strings.Get("inspector.strokeColor"), content.StrokeColor, layerId,
                 l => (l.Content as ShapeContent)?.StrokeColor ?? default,
-                (l, c) => { if (l.Content is ShapeContent sc) sc.StrokeColor = c; });
+                (l, c) => { if (l.Content is ShapeContent sc) sc.StrokeColor = c; }, includeAlpha: true);
         }
 
         // Reactive section

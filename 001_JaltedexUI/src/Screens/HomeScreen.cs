@@ -725,7 +725,7 @@ public sealed class HomeScreen
 	{
 		if (_templates is null)
 			return;
-		var template = await TemplateBrowserDialog.PickAsync(_owner, _templates, null);
+		var template = await TemplateBrowserDialog.PickAsync(_owner, _templates, _templatePreviews());
 		if (template is not null)
 			_onTemplateRequested(template);
 	}
