@@ -241,9 +241,13 @@ public sealed class ExportQueue : IDisposable
         }
     }
 
-    /// <summary>Ends the job; its checkpoint goes, since a finished job never resumes.</summary>
+    /// <summary>
+    /// Ends the job; its checkpoint goes first, since a finished job never resumes, so a job seen
+    /// finished has none.
+    /// </summary>
     private void Finish(ExportJob job, ExportJobStatus status, string? errorMessage)
     {
+        ExportCheckpoint.Delete(ExportCheckpoint.Folder(_checkpointRoot, job.Id));
         lock (_gate)
         {
             job.Status = status;
@@ -253,7 +257,6 @@ public sealed class ExportQueue : IDisposable
             if (status == ExportJobStatus.Completed) job.Fraction = 1;
             SaveStateLocked();
         }
-        ExportCheckpoint.Delete(ExportCheckpoint.Folder(_checkpointRoot, job.Id));
         Changed?.Invoke();
     }
 

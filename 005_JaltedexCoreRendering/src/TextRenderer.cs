@@ -41,9 +41,11 @@ public class TextRenderer : ILayerRenderer, IDisposable
     public void Render(RenderEngine engine, OffscreenTarget target, Project project, Layer layer,
                        LayerGeometry geometry, AudioAnalysis? analysis, double time, double audioTime)
     {
+        // Lyric lines are stamped in timeline time (tap-sync, the inspector's stamp and seek), so
+        // they are looked up at time, not at the audio source's time.
         if (layer.Content is LyricsContent lyricsContent)
         {
-            RenderLyrics(engine, target, geometry, lyricsContent, audioTime);
+            RenderLyrics(engine, target, geometry, lyricsContent, time);
             return;
         }
 

@@ -174,6 +174,10 @@ public class EditorViewModel
         Project = Deserialize(snapshot);
         // Selected layers that don't exist in the restored state are dropped from the selection.
         PruneSelection();
+        // The player holds the replaced project's audio track: load the restored one, at the same
+        // playhead.
+        RestoreAudio();
+        Seek(PlayheadTime);
         // An undo counts as an edit too, so it bumps EditGeneration and invalidates an in-flight
         // save.
         MarkDirty();
@@ -187,6 +191,8 @@ public class EditorViewModel
         _undoStack.Add(Serialize(Project));
         Project = Deserialize(snapshot);
         PruneSelection();
+        RestoreAudio();
+        Seek(PlayheadTime);
         MarkDirty();
     }
 
