@@ -93,6 +93,7 @@ public sealed partial class MainWindow : Window
             var modelError = _editor.ErrorMessage;
             if (modelError is not null) StatusText.Text = modelError;
         }
+        else _analytics?.Record(new AnalyticsEvent.LayerAdded("image"));
     }
 
     /// <summary>
@@ -198,6 +199,7 @@ public sealed partial class MainWindow : Window
             var modelError = _editor.ErrorMessage;
             if (modelError is not null) StatusText.Text = modelError;
         }
+        else _analytics?.Record(new AnalyticsEvent.LayerAdded("video"));
     }
 
     /// <summary>

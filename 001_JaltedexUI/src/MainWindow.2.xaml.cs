@@ -588,6 +588,7 @@ public sealed partial class MainWindow : Window
             var reason = _editor.ErrorMessage;
             if (reason is not null) StatusText.Text = reason;
         }
+        else _analytics?.Record(new AnalyticsEvent.LayerAdded(layer.Kind.ToString().ToLowerInvariant()));
     }
 
     private void OnAddTextLayerClick(object sender, RoutedEventArgs e)
@@ -604,6 +605,7 @@ public sealed partial class MainWindow : Window
             var reason = _editor.ErrorMessage;
             if (reason is not null) StatusText.Text = reason;
         }
+        else _analytics?.Record(new AnalyticsEvent.LayerAdded(layer.Kind.ToString().ToLowerInvariant()));
     }
 
     /// <summary>
@@ -628,6 +630,7 @@ public sealed partial class MainWindow : Window
             var reason = _editor.ErrorMessage;
             if (reason is not null) StatusText.Text = reason;
         }
+        else _analytics?.Record(new AnalyticsEvent.LayerAdded(layer.Kind.ToString().ToLowerInvariant()));
     }
 
     private async void OnAddImageLayerClick(object sender, RoutedEventArgs e) =>
@@ -647,6 +650,7 @@ public sealed partial class MainWindow : Window
             var reason = _editor.ErrorMessage;
             if (reason is not null) StatusText.Text = reason;
         }
+        else _analytics?.Record(new AnalyticsEvent.LayerAdded(layer.Kind.ToString().ToLowerInvariant()));
     }
 
     private void OnAddEffectLayerClick(object sender, RoutedEventArgs e)
@@ -669,6 +673,7 @@ public sealed partial class MainWindow : Window
             var reason = _editor.ErrorMessage;
             if (reason is not null) StatusText.Text = reason;
         }
+        else _analytics?.Record(new AnalyticsEvent.LayerAdded(layer.Kind.ToString().ToLowerInvariant()));
     }
 
     private async System.Threading.Tasks.Task<(bool succeeded, string? error)> DecodeAndRegisterImageAsync(string path, string key)

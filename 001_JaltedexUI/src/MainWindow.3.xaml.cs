@@ -764,6 +764,7 @@ public sealed partial class MainWindow
             _editor.Mutate(p => p.Audio = newTrack);
             _editor.RestoreAudio();
             StatusText.Text = Strings.Format("status.imported", newTrack.Media.FileName, TimeSpan.FromSeconds(durationSeconds).ToString(@"mm\:ss"));
+            _analytics?.Record(new AnalyticsEvent.AudioImported((int)durationSeconds, Path.GetExtension(filePath).TrimStart('.').ToLowerInvariant()));
         }
         catch (Exception ex)
         {

@@ -169,6 +169,8 @@ public static class SettingsDialog
             // Both the stored setting and the live recorder are updated, so the change applies
             // right away in this session.
             if (analytics is not null) analytics.IsEnabled = isOn;
+            // Turning analytics off also deletes what was recorded so far.
+            if (!isOn) analytics?.Clear();
         });
         panel.Children.Add(analyticsToggle);
         panel.Children.Add(HelpText("settings.analytics.help"));
