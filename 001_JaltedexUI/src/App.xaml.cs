@@ -21,7 +21,11 @@ public partial class App : Application
         // A second copy would fight the first over the automation port and endpoint file, so it
         // quits. Without a mutex (Windows refused one) the app runs unguarded.
         _instanceMutex = InstanceMutex.TryCreate();
-        if (_instanceMutex is not null && !_instanceMutex.WaitOne(0))
+        bool first;
+        // A copy that ended without releasing the mutex leaves it abandoned: this copy then owns it.
+        try { first = _instanceMutex?.WaitOne(0) ?? true; }
+        catch (AbandonedMutexException) { first = true; }
+        if (!first)
         {
             Exit();
             return;
