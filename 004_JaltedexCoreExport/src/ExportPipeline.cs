@@ -261,8 +261,8 @@ internal static class ExportPipeline
     /// <summary>The next sample of the reader's only stream; null at its end.</summary>
     private static IMFSample? ReadNext(IMFSourceReader reader)
     {
-        reader.ReadSample(0, 0, out int _, out int flags, out long _, out IMFSample? sample);
-        if ((flags & (int)SourceReaderFlags.Endofstream) == 0) return sample;
+        IMFSample? sample = reader.ReadSample(0, SourceReaderControlFlag.None, out _, out SourceReaderFlag flags, out _);
+        if ((flags & SourceReaderFlag.EndOfStream) == 0) return sample;
         sample?.Dispose();
         return null;
     }

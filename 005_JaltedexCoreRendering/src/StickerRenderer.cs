@@ -329,7 +329,7 @@ namespace Jaltedex.Core.Rendering
                 using var brush = _d2dContext.CreateSolidColorBrush(
                     new Vortice.Mathematics.Color4(tint.R, tint.G, tint.B, tint.A));
 
-                var rect = new RectangleF(0, 0, RasterSize, RasterSize);
+                var rect = new Vortice.Mathematics.Rect(0, 0, RasterSize, RasterSize);
                 _d2dContext.DrawText(glyph, textFormat, rect, brush);
                 _d2dContext.EndDraw();
                 // The target is cleared before the bitmap is disposed, so the context holds no

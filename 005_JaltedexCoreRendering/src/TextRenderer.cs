@@ -485,7 +485,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
         float top = geometry.Y * target.Height;
         float boxWidth = SysMath.Max(1f, geometry.Width * target.Width);
         float boxHeight = SysMath.Max(1f, geometry.Height * target.Height);
-        var rect = new RectangleF(left, top, boxWidth, boxHeight);
+        var rect = new Vortice.Mathematics.Rect(left, top, boxWidth, boxHeight);
         _d2dContext.DrawText(text, format, rect, brush);
         _d2dContext.EndDraw();
     }

@@ -266,8 +266,7 @@ public sealed class VideoFrameProvider:IDisposable
         double seekTime = Math.Max(0, time - BackwardSeekWindow);
         try
         {
-            _reader.SetCurrentPosition(Guid.Empty,
-                new Variant { Value = (long)(seekTime * 10_000_000.0) });
+            _reader.SetCurrentPosition((long)(seekTime * 10_000_000.0));
             // Marks the position as the stamp base so the forward loop reads from the seek point;
             // a failed seek keeps the old value.
             _currentTextureTime = seekTime;
@@ -284,11 +283,11 @@ public sealed class VideoFrameProvider:IDisposable
     {
         bgrxBytes = [];
         stamp = 0;
-        _reader.ReadSample(_videoStreamIndex, 0,
-            out int _, out int flags, out long timestamp, out IMFSample? sample);
+        IMFSample? sample = _reader.ReadSample(_videoStreamIndex, SourceReaderControlFlag.None,
+            out _, out SourceReaderFlag flags, out long timestamp);
         // A null sample without end-of-stream (for example a stream tick) is treated as end of
         // data for this request.
-        if ((flags & (int)SourceReaderFlags.Endofstream) != 0 || sample is null)
+        if ((flags & SourceReaderFlag.EndOfStream) != 0 || sample is null)
         {
             return false;
         }

@@ -30,7 +30,7 @@ public static class BackgroundImageGenerator {
         // Hardware device first, WARP software rasterization as the fallback
         // so rendering still works on systems without a usable GPU driver.
         var creationFlags = DeviceCreationFlags.BgraSupport;
-        var featureLevels = new[] { FeatureLevel.Level_11_1, FeatureLevel.Level_11_0 };
+        var featureLevels = new[] { Vortice.Direct3D.FeatureLevel.Level_11_1, Vortice.Direct3D.FeatureLevel.Level_11_0 };
         // BgraSupport is required for Direct2D to share the Direct3D device; the level list
         // accepts 11.1 or 11.0 and nothing older.
         var result = D3D11.D3D11CreateDevice(

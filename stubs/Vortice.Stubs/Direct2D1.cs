@@ -39,6 +39,15 @@ public static class D2D1
 // Enumerations
 // ---------------------------------------------------------------------------------------------
 
+/// <summary>
+/// Direct2D's own feature level; declared because the real package has it, so a file that imports
+/// both Vortice.Direct2D1 and Vortice.Direct3D must name Direct3D's FeatureLevel in full.
+/// </summary>
+public enum FeatureLevel
+{
+    Default = 0,
+}
+
 public enum FactoryType
 {
     SingleThreaded = 0,
@@ -401,7 +410,7 @@ public class ID2D1RenderTarget : ID2D1Resource
     {
     }
 
-    public void DrawText(string text, DirectWrite.IDWriteTextFormat textFormat, RawRectF layoutRect,
+    public void DrawText(string text, DirectWrite.IDWriteTextFormat textFormat, Rect layoutRect,
         ID2D1Brush defaultFillBrush)
     {
     }

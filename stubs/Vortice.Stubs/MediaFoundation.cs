@@ -89,9 +89,16 @@ public static class MediaFactory
 
 /// <summary>Stream flags ReadSample reports.</summary>
 [Flags]
-public enum SourceReaderFlags
+public enum SourceReaderFlag
 {
-    Endofstream = 0x2,
+    EndOfStream = 0x2,
+}
+
+/// <summary>Control flags ReadSample takes.</summary>
+[Flags]
+public enum SourceReaderControlFlag
+{
+    None = 0,
 }
 
 public enum VideoInterlaceMode
@@ -287,11 +294,12 @@ public class IMFSourceReader : StubComObject
     public void SetCurrentMediaType(int streamIndex, IMFMediaType mediaType)
         => throw MediaFactory.Unavailable(nameof(SetCurrentMediaType));
 
-    public void SetCurrentPosition(Guid guidTimeFormat, Variant varPosition)
+    /// <summary>Seeks to a position in 100-ns units.</summary>
+    public void SetCurrentPosition(long position)
         => throw MediaFactory.Unavailable(nameof(SetCurrentPosition));
 
-    public void ReadSample(int streamIndex, int controlFlags, out int actualStreamIndex, out int streamFlags,
-        out long timestamp, out IMFSample? sample)
+    public IMFSample ReadSample(int streamIndex, SourceReaderControlFlag controlFlags, out int actualStreamIndex,
+        out SourceReaderFlag streamFlags, out long timestamp)
         => throw MediaFactory.Unavailable(nameof(ReadSample));
 
     public Variant GetPresentationAttribute(int streamIndex, Guid guidAttribute)
