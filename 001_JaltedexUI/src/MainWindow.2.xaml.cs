@@ -121,6 +121,8 @@ public sealed partial class MainWindow : Window
         Canvas.Height = fittedHeight;
         SelectionOverlay.Width = fittedWidth;
         SelectionOverlay.Height = fittedHeight;
+        // Centred in the space above the transport bar, which sits at the container's bottom.
+        Canvas.Margin = SelectionOverlay.Margin = new Thickness(0, 0, 0, TransportBarHeight);
 
         // Canvas / SelectionOverlay Width/Height are DIPs, but the swap chain
         // and render-target buffer sizes must be in PHYSICAL pixels. At 150%/

@@ -344,6 +344,7 @@ public sealed partial class MainWindow
         catch (Exception ex)
         {
             StatusText.Text = Strings.Format("status.openFailed", ex.Message);
+            _homeScreen?.ShowError(StatusText.Text);
             return;
         }
         // This returns how many media references were resolved. Zero selects the plain "opened"

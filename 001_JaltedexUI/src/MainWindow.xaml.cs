@@ -41,7 +41,7 @@ public sealed partial class MainWindow : Window
     private Jaltedex.Automation.AutomationServer? _automationServer;
     private Microsoft.UI.Dispatching.DispatcherQueueTimer? _transportTimer;
     private bool _isScrubbing;
-    private const double TransportBarHeight = 48;
+    private const double TransportBarHeight = 80;
     private bool _isDraggingTimeline;
     private bool? _draggingTrimHandleIsStart;
     private Guid? _selectedTimelineSceneId;
