@@ -806,6 +806,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
 
     private async Task SaveAsync(Project project)
     {
+        project.Touch();
         try
         {
             // Saves always go to the bundle path derived from the project's own id.

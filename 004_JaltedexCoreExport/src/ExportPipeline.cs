@@ -4,6 +4,8 @@ using System.Runtime.InteropServices;
 using Jaltedex.Core.Audio;
 using Jaltedex.Core.Rendering;
 using Jaltedex.Model;
+using NAudio.Wave;
+using NAudio.Wave.SampleProviders;
 using Vortice.MediaFoundation;
 
 namespace Jaltedex.Core.Export;
@@ -125,7 +127,11 @@ internal static class ExportPipeline
         using var decoder = new AudioFileDecoder(job.AudioPath);
         decoder.OpenAsync().GetAwaiter().GetResult();
         decoder.Seek(track?.TrimStart ?? 0);
-        int rate = decoder.SampleRate, channels = decoder.Channels;
+        // The AAC encoder takes only 44.1 or 48 kHz, mono or stereo: more channels are mixed down to
+        // stereo, and any other rate is resampled to 48 kHz.
+        ISampleProvider samples = new DecodedSamples(decoder);
+        if (samples.WaveFormat.SampleRate is not (44100 or 48000)) samples = new WdlResamplingSampleProvider(samples, 48000);
+        int rate = samples.WaveFormat.SampleRate, channels = samples.WaveFormat.Channels;
 
         IMFSinkWriter writer = CreateSinkWriter(Path.Combine(folder, AudioFileName), ExportErrorKind.AudioSetupFailed);
         try
@@ -172,7 +178,7 @@ internal static class ExportPipeline
             while (written < totalFrames)
             {
                 ThrowIfCancelled(token);
-                int frames = decoder.ReadSamples(chunk, 0, (int)Math.Min(rate, totalFrames - written) * channels) / channels;
+                int frames = samples.Read(chunk, 0, (int)Math.Min(rate, totalFrames - written) * channels) / channels;
                 // A file shorter than its trim ends the audio early.
                 if (frames == 0) break;
                 for (int f = 0; f < frames; f++)
@@ -295,5 +301,36 @@ internal static class ExportPipeline
         sample.SampleTime = time;
         sample.SampleDuration = duration;
         writer.WriteSample(stream, sample);
+    }
+
+    /// <summary>The decoder's samples, with more than two channels mixed down to stereo.</summary>
+    private sealed class DecodedSamples(AudioFileDecoder decoder) : ISampleProvider
+    {
+        private readonly int _channels = decoder.Channels;
+        private float[] _frames = [];
+
+        public WaveFormat WaveFormat { get; } =
+            WaveFormat.CreateIeeeFloatWaveFormat(decoder.SampleRate, Math.Min(decoder.Channels, 2));
+
+        public int Read(float[] buffer, int offset, int count)
+        {
+            if (_channels <= 2) return decoder.ReadSamples(buffer, offset, count);
+            int frames = count / 2;
+            if (_frames.Length < frames * _channels) _frames = new float[frames * _channels];
+            frames = decoder.ReadSamples(_frames, 0, frames * _channels) / _channels;
+            // The first two channels are left and right; each other channel goes to both at -3 dB,
+            // and the sum is scaled so that full-scale input stays in range.
+            const float Shared = 0.7071f;
+            float scale = 1f / (1f + (_channels - 2) * Shared);
+            for (int f = 0; f < frames; f++)
+            {
+                int first = f * _channels;
+                float both = 0;
+                for (int c = 2; c < _channels; c++) both += _frames[first + c] * Shared;
+                buffer[offset + f * 2] = (_frames[first] + both) * scale;
+                buffer[offset + f * 2 + 1] = (_frames[first + 1] + both) * scale;
+            }
+            return frames * 2;
+        }
     }
 }

@@ -116,7 +116,9 @@ public class AutomationApiTests : IDisposable
         Assert.Equal(templateId, templated.GetProperty("templateId").GetString());
         Assert.Equal(2, (await SendAsync("GET", "/v1/projects")).Json.GetArrayLength());
         Assert.Equal("Plain", (await SendAsync("GET", $"/v1/projects/{id}")).Json.GetProperty("name").GetString());
-        Assert.Equal("Renamed", (await SendAsync("PATCH", $"/v1/projects/{id}", Json("""{"name":" Renamed "}"""))).Json.GetProperty("name").GetString());
+        var renamed = (await SendAsync("PATCH", $"/v1/projects/{id}", Json("""{"name":" Renamed "}"""))).Json;
+        Assert.Equal("Renamed", renamed.GetProperty("name").GetString());
+        Assert.True(renamed.GetProperty("modifiedAt").GetDateTime() > plain.GetProperty("createdAt").GetDateTime());
         Assert.Equal(HttpStatusCode.NoContent, (await SendAsync("DELETE", $"/v1/projects/{id}")).Status);
         var (gone, error) = await SendAsync("GET", $"/v1/projects/{id}");
         Assert.Equal(HttpStatusCode.NotFound, gone);
