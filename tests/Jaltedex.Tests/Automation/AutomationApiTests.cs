@@ -116,6 +116,7 @@ public class AutomationApiTests : IDisposable
         Assert.Equal(templateId, templated.GetProperty("templateId").GetString());
         Assert.Equal(2, (await SendAsync("GET", "/v1/projects")).Json.GetArrayLength());
         Assert.Equal("Plain", (await SendAsync("GET", $"/v1/projects/{id}")).Json.GetProperty("name").GetString());
+        await Task.Delay(1000); // the API's times are whole seconds
         var renamed = (await SendAsync("PATCH", $"/v1/projects/{id}", Json("""{"name":" Renamed "}"""))).Json;
         Assert.Equal("Renamed", renamed.GetProperty("name").GetString());
         Assert.True(renamed.GetProperty("modifiedAt").GetDateTime() > plain.GetProperty("createdAt").GetDateTime());
