@@ -1,6 +1,5 @@
 using System.Buffers.Binary;
 using System.Diagnostics;
-using System.Runtime.InteropServices;
 using Jaltedex.Core.Audio;
 using Jaltedex.Core.Rendering;
 using Jaltedex.Model;
@@ -191,7 +190,8 @@ internal static class ExportPipeline
                     }
                 }
                 long time = written * 10_000_000L / rate;
-                WriteBytes(writer, stream, pcm, frames * channels * 2, time, (written + frames) * 10_000_000L / rate - time);
+                using (var sample = VideoSegmentWriter.CreateSample(pcm, frames * channels * 2, time, (written + frames) * 10_000_000L / rate - time))
+                    writer.WriteSample(stream, sample);
                 written += frames;
             }
             writer.Finalize();
@@ -287,20 +287,6 @@ internal static class ExportPipeline
         {
             throw new ExportException(failure, $"sink writer creation failed: {ex.Message}", ex);
         }
-    }
-
-    private static void WriteBytes(IMFSinkWriter writer, int stream, byte[] bytes, int length, long time, long duration)
-    {
-        using var buffer = MediaFactory.MFCreateMemoryBuffer(length);
-        buffer.Lock(out IntPtr ptr, out _, out _);
-        try { Marshal.Copy(bytes, 0, ptr, length); }
-        finally { buffer.Unlock(); }
-        buffer.CurrentLength = length;
-        using var sample = MediaFactory.MFCreateSample();
-        sample.AddBuffer(buffer);
-        sample.SampleTime = time;
-        sample.SampleDuration = duration;
-        writer.WriteSample(stream, sample);
     }
 
     /// <summary>The decoder's samples, with more than two channels mixed down to stereo.</summary>

@@ -78,14 +78,6 @@ public sealed class VideoSegmentWriter : IDisposable
 
         SwizzleRgbaToBgrx(rgba, _bgraScratch);
 
-        using var buffer = MediaFactory.MFCreateMemoryBuffer(_bgraScratch.Length);
-        buffer.Lock(out var ptr, out _, out _);
-        try { Marshal.Copy(_bgraScratch, 0, ptr, _bgraScratch.Length); }
-        finally { buffer.Unlock(); }
-        // Without setting the current length the buffer counts as holding zero valid bytes and the
-        // sample carries no picture.
-        buffer.CurrentLength = _bgraScratch.Length;
-
         // Time is in 100-ns units and computed from the frame index, so rounding never
         // accumulates; at 30 fps frame 1 starts at 333333 and frame 2 at 666666.
         long sampleTime = frameIndexInSegment * 10_000_000L / _fps;
@@ -93,13 +85,35 @@ public sealed class VideoSegmentWriter : IDisposable
         // even when 10^7/fps isn't whole (333333, then 333333, then 333334).
         long sampleDuration = ((frameIndexInSegment + 1) * 10_000_000L / _fps) - sampleTime;
 
-        using var sample = MediaFactory.MFCreateSample();
-        sample.AddBuffer(buffer);
-        sample.SampleTime = sampleTime;
-        sample.SampleDuration = sampleDuration;
-
+        using var sample = CreateSample(_bgraScratch, _bgraScratch.Length, sampleTime, sampleDuration);
         try { _sinkWriter.WriteSample(_streamIndex, sample); }
         catch (Exception ex) { throw new ExportException(ExportErrorKind.FrameWriteFailed, $"frame {frameIndexInSegment} write failed: {ex.Message}", ex); }
+    }
+
+    /// <summary>A sample holding the first length bytes, at the time and for the duration given (100-ns units).</summary>
+    internal static IMFSample CreateSample(byte[] bytes, int length, long time, long duration)
+    {
+        using var buffer = MediaFactory.MFCreateMemoryBuffer(length);
+        buffer.Lock(out var ptr, out _, out _);
+        try { Marshal.Copy(bytes, 0, ptr, length); }
+        finally { buffer.Unlock(); }
+        // Without setting the current length the buffer counts as holding zero valid bytes and the
+        // sample carries no data.
+        buffer.CurrentLength = length;
+
+        var sample = MediaFactory.MFCreateSample();
+        try
+        {
+            sample.AddBuffer(buffer);
+            sample.SampleTime = time;
+            sample.SampleDuration = duration;
+            return sample;
+        }
+        catch
+        {
+            sample.Dispose();
+            throw;
+        }
     }
 
     private static void SwizzleRgbaToBgrx(byte[] rgba, byte[] bgrx)
