@@ -33,6 +33,8 @@ public class AudioFileDecoder : System.IDisposable
         {
             try
             {
+                // A reader from an earlier OpenAsync is closed before the file is reopened.
+                _audioReader?.Dispose();
                 _audioReader = new AudioFileReader(_filePath);
                 _waveProvider = _audioReader;
                 WaveFormat waveFormat = _waveProvider.WaveFormat;

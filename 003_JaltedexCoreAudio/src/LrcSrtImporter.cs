@@ -90,8 +90,8 @@ public class LrcSrtImporter
     {
         List<LyricLine> lines = new List<LyricLine>();
         string normalized = text.Replace("\r\n", "\n");
-        // Blocks split on one blank line; blank lines holding spaces do not separate blocks.
-        string[] blocks = normalized.Split(new[] { "\n\n" }, System.StringSplitOptions.None);
+        // Blocks split on one blank line, which may hold spaces or tabs.
+        string[] blocks = Regex.Split(normalized, "\n[ \t]*\n");
         foreach (string block in blocks)
         {
             string[] blockLines = block.Split('\n').Where(l => l.Trim().Length > 0).ToArray();

@@ -14,7 +14,7 @@ public sealed class LyricSyncSession
     public IReadOnlyList<LyricLine> Lines => _lines;
     public int Cursor { get; private set; }
 
-    private readonly List<List<LyricLine>> _undoStack = new List<List<LyricLine>>();
+    private readonly List<(List<LyricLine> Lines, int Cursor)> _undoStack = new List<(List<LyricLine> Lines, int Cursor)>();
     public LyricSyncSession(IEnumerable<LyricLine> lines)
     {
         // Works on a copy, so the caller's lines are not changed.
@@ -65,11 +65,9 @@ public sealed class LyricSyncSession
         {
             return;
         }
-        // Restores the snapshot but only steps Cursor back one, even when the undone action was
-        // Restamp or Reset.
-        _lines = _undoStack.Last();
+        // Restores the lines and the Cursor as they were before the undone Tap, Restamp or Reset.
+        (_lines, Cursor) = _undoStack.Last();
         _undoStack.RemoveAt(_undoStack.Count - 1);
-        Cursor = System.Math.Max(0, Cursor - 1);
     }
 
     public void Reset()
@@ -102,7 +100,7 @@ public sealed class LyricSyncSession
 
     private void PushUndoSnapshot()
     {
-        _undoStack.Add(CloneLines(_lines));
+        _undoStack.Add((CloneLines(_lines), Cursor));
     }
 
     private static List<LyricLine> CloneLines(List<LyricLine> lines)

@@ -168,13 +168,15 @@ public class StreamingAudioAnalyzer
         _waveformEnvelope.Add(rms);
 
         // FFT processing
+        // A window longer than the FFT (high rates, low fps) is analyzed over its first FFT_SIZE samples.
         var complexBuffer = new MathNet.Numerics.Complex32[FFT_SIZE];
-        for (int i = 0; i < _windowBuffer.Count; i++)
+        int fftSamples = Math.Min(_windowBuffer.Count, FFT_SIZE);
+        for (int i = 0; i < fftSamples; i++)
         {
             complexBuffer[i] = new(_windowBuffer[i], 0f);
         }
 
-        ApplyHannWindow(complexBuffer, _windowBuffer.Count);
+        ApplyHannWindow(complexBuffer, fftSamples);
         Fourier.Forward(complexBuffer);
 
         var magnitudes = ExtractMagnitudes(complexBuffer);

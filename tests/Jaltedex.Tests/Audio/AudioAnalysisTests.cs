@@ -73,6 +73,7 @@ public class AudioAnalysisTests : IDisposable
     [InlineData(1.0, 30, 30)]
     [InlineData(1.0, 60, 60)]
     [InlineData(1.01, 30, 31)] // the partial window at the end is flushed as one more frame
+    [InlineData(1.0, 20, 20)] // a window longer than the 2048-sample FFT
     public void FrameCountFollowsDurationTimesFramesPerSecond(double seconds, int fps, int frames)
     {
         var samples = Tone(440, 44100, (int)Math.Round(seconds * 44100), 1);

@@ -40,6 +40,8 @@ public class LyricsTests : IDisposable
         var lines = await LrcSrtImporter.ImportAsync(path);
 
         Assert.Equal(new[] { ("first", 1.25, (double?)2.0), ("second line", 5.0, 6.5) }, lines.Select(l => (l.Text, l.Start, l.End)));
+        // A separator line holding spaces or tabs still ends the block.
+        Assert.Equal(new[] { "a", "b" }, LrcSrtImporter.ParseSrt("1\n00:00:01,000 --> 00:00:02,000\na\n \t\n2\n00:00:03,000 --> 00:00:04,000\nb\n").Select(l => l.Text));
     }
 
     [Fact]
@@ -73,6 +75,10 @@ public class LyricsTests : IDisposable
         Assert.True(session.IsFinished);
         session.Restamp(1, 3);
         Assert.Equal((3.0, (double?)3.0), (session.Lines[1].Start, session.Lines[0].End));
+        // Undoing a Restamp keeps the Cursor where it was before it.
+        session.Undo();
+        Assert.Equal((3, 2.5), (session.Cursor, session.Lines[1].Start));
+        session.Restamp(1, 3);
 
         var timed = session.Finalize(10);
 
@@ -81,6 +87,8 @@ public class LyricsTests : IDisposable
         session.Reset();
         Assert.Equal(0, session.Cursor);
         Assert.All(session.Lines, l => Assert.Equal((0.0, (double?)null), (l.Start, l.End)));
+        session.Undo();
+        Assert.Equal((3, 4.0), (session.Cursor, session.Lines[2].Start));
     }
 
     [Fact]
