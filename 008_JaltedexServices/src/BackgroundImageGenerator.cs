@@ -35,17 +35,18 @@ public static class BackgroundImageGenerator {
         // accepts 11.1 or 11.0 and nothing older.
         var result = D3D11.D3D11CreateDevice(
             IntPtr.Zero, DriverType.Hardware, creationFlags, featureLevels,
-            out var device, out _);
+            out var device, out var immediateContext);
         if (result.Failure || device is null) {
             result = D3D11.D3D11CreateDevice(
                 IntPtr.Zero, DriverType.Warp, creationFlags, featureLevels,
-                out device, out _);
+                out device, out immediateContext);
             if (result.Failure || device is null) return null;
         }
 
         // Everything created from the device is disposed inside this block, so no Direct2D object
         // outlives the call.
-        using (device) {
+        using (device)
+        using (immediateContext) {
             using var dxgiDevice = device.QueryInterface<IDXGIDevice>();
             using var d2dFactory = D2D1.D2D1CreateFactory<ID2D1Factory1>(
                 FactoryType.SingleThreaded);

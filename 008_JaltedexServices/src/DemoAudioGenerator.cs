@@ -63,14 +63,15 @@ public class DemoAudioGenerator {
         // the finished file.
         lock (_lock) {
             var path = Path.Combine(_cacheDirectory, id + ".wav");
-            // The file's presence alone marks the cache as valid, so a partial file left behind by
-            // a failed write would be served as is.
+            // The file's presence alone marks the cache as valid; a failed write deletes its
+            // partial file below.
             if (File.Exists(path)) return path;
             try {
                 Render(tone, path);
                 return path;
             } catch (IOException) {
                 // Best-effort cache write; null means the track is not available.
+                try { File.Delete(path); } catch (IOException) { }
                 return null;
             }
         }

@@ -28,7 +28,7 @@ public sealed class FontManager : IDisposable
     private readonly string _directory;
     private readonly IDWriteFactory5 _factory;
     /// <summary>
-    /// Replaced with a new list rather than edited in place wherever entries are dropped, so a list
+    /// Replaced with a new list rather than edited in place wherever entries change, so a list
     /// already handed to Changed subscribers keeps the contents it had.
     /// </summary>
     private List<CustomFont> _customFonts = [];
@@ -118,6 +118,7 @@ public sealed class FontManager : IDisposable
         // A missing directory leaves the set empty. Two files with the same PostScript name both
         // stay, each with the same Id.
         _customFonts = [.. fonts.OrderBy(f => f.DisplayName, StringComparer.OrdinalIgnoreCase)];
+        Changed?.Invoke(_customFonts);
     }
 
     /// <summary>
@@ -147,10 +148,16 @@ public sealed class FontManager : IDisposable
             Changed?.Invoke(_customFonts);
         }
 
+        // A file that already lies in the folder is registered where it is, not deleted and copied
+        // onto itself.
+        bool inPlace = string.Equals(Path.GetFullPath(sourcePath), Path.GetFullPath(destination), StringComparison.OrdinalIgnoreCase);
         try
         {
-            if (File.Exists(destination)) File.Delete(destination);
-            File.Copy(sourcePath, destination, overwrite: true);
+            if (!inPlace)
+            {
+                if (File.Exists(destination)) File.Delete(destination);
+                File.Copy(sourcePath, destination, overwrite: true);
+            }
         }
         catch (Exception e)
         {
@@ -162,8 +169,8 @@ public sealed class FontManager : IDisposable
         if (font is null)
         {
             // Parsing failed, so the copied file is removed to keep it from being picked up by the
-            // next RegisterAll.
-            try { File.Delete(destination); } catch { /* best effort */ }
+            // next RegisterAll; a file imported in place is left as it was.
+            if (!inPlace) try { File.Delete(destination); } catch { /* best effort */ }
             LastError = Strings.Format("error.font.registerFailed", Path.GetFileName(sourcePath));
             return null;
         }
@@ -172,8 +179,7 @@ public sealed class FontManager : IDisposable
         // another file is not added twice, yet this call still reports success.
         if (_customFonts.All(f => f.Id != font.Id))
         {
-            _customFonts.Add(font);
-            _customFonts = [.. _customFonts.OrderBy(f => f.DisplayName, StringComparer.OrdinalIgnoreCase)];
+            _customFonts = [.. _customFonts.Append(font).OrderBy(f => f.DisplayName, StringComparer.OrdinalIgnoreCase)];
         }
         LastError = null;
         Changed?.Invoke(_customFonts);

@@ -46,9 +46,15 @@ namespace Jaltedex.Services
             try
             {
                 // Serializes appends from concurrent callers so lines from different threads never
-                // interleave within one file.
+                // interleave within one file, and with Clear, so an append that was turned off while
+                // it waited does not recreate the cleared file.
                 lock (_writeLock)
                 {
+                    if (!IsEnabled)
+                    {
+                        return;
+                    }
+
                     var directory = Path.GetDirectoryName(_filePath);
                     if (!string.IsNullOrEmpty(directory))
                     {
@@ -73,9 +79,12 @@ namespace Jaltedex.Services
             {
                 // Deleting a missing file is skipped, so calling this twice or before any event is
                 // harmless.
-                if (File.Exists(_filePath))
+                lock (_writeLock)
                 {
-                    File.Delete(_filePath);
+                    if (File.Exists(_filePath))
+                    {
+                        File.Delete(_filePath);
+                    }
                 }
             }
             catch

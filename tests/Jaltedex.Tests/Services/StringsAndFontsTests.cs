@@ -35,5 +35,11 @@ public sealed class StringsAndFontsTests : IDisposable
         Assert.Equal(Strings.Get("error.font.unsupported"), fonts.LastError);
         Assert.StartsWith("Unsupported font file", fonts.LastError);
         Assert.Empty(Directory.GetFiles(folder));
+        // A file already in the folder is read where it lies, never deleted (the stand-in reads no font).
+        string inFolder = Path.Combine(folder, "mine.ttf");
+        File.WriteAllBytes(inFolder, new byte[16]);
+        Assert.Null(fonts.ImportFont(inFolder));
+        Assert.Equal(Strings.Format("error.font.registerFailed", "mine.ttf"), fonts.LastError);
+        Assert.True(File.Exists(inFolder));
     }
 }
