@@ -248,6 +248,8 @@ public class ImageRenderer : ILayerRenderer, IDisposable
         float uvOriginV = (float)cropOrigin.Y;
         float uvSizeU = (float)cropSize.Width;
         float uvSizeV = (float)cropSize.Height;
+        // Fit and Fill shape the quad from the crop's own aspect, not the whole texture's.
+        if (uvSizeV > 0) textureAspect *= uvSizeU / uvSizeV;
 
         float rotationDegrees = (float)geometry.Rotation;
 

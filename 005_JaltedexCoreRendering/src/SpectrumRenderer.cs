@@ -1142,9 +1142,9 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
             float magnitude = bandValues.Length == 0 ? 0f : bandValues[band];
             float sphericalRadius = 1f + sp.Displacement * magnitude;
             float px = x * radiusY * sphericalRadius;
-            // z becomes the vertical axis and y becomes depth. The negation puts z = 1 (the first
-            // particles, lowest bands) at the top of the layer.
-            float py = -(z * radiusY * sphericalRadius); // flipped for NDC y-up
+            // z becomes the vertical axis and y becomes depth. NDC y grows upward, so z = 1 (the
+            // first particles, lowest bands) sits at the top of the layer.
+            float py = z * radiusY * sphericalRadius;
 
             // Depth cue u runs from 0 at the back to 1 at the front. Opacity then scales from 25%
             // to 100% of the layer opacity, and size from 0.6 to 1.4 times the base.

@@ -18,6 +18,7 @@ namespace Jaltedex.Core.Rendering
     {
         private const string ShaderFile = "Sticker.hlsl";
         private const int RasterSize = 512;
+        private const int MaxCachedTextures = 64;
 
         private ID2D1Factory1? _d2dFactory;
         private ID2D1Device? _d2dDevice;
@@ -34,8 +35,8 @@ namespace Jaltedex.Core.Rendering
 
         /// <summary>
         /// Textures are cached per symbol name and tint, so the same symbol in two colours gets two
-        /// entries. The renderer owns every cached texture and view, and releases them only in
-        /// Dispose.
+        /// entries. The renderer owns every cached texture and view, and releases them in Dispose,
+        /// or all at once when the cache is full, so editing a tint through many values stays bounded.
         /// </summary>
         private readonly Dictionary<(string GlyphKey, RGBA Tint), (ID3D11Texture2D Texture, ID3D11ShaderResourceView Srv)> _texturesByKey
             = new();
@@ -276,6 +277,15 @@ namespace Jaltedex.Core.Rendering
 
             var key = (symbolName, tint);
             if (_texturesByKey.TryGetValue(key, out var cached)) return cached;
+            if (_texturesByKey.Count >= MaxCachedTextures)
+            {
+                foreach (var (oldTexture, oldSrv) in _texturesByKey.Values)
+                {
+                    oldSrv.Dispose();
+                    oldTexture.Dispose();
+                }
+                _texturesByKey.Clear();
+            }
 
             // Unknown names fall back to "?", and that fallback is cached under the unknown name
             // too.

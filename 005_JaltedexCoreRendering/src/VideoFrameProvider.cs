@@ -227,8 +227,9 @@ public sealed class VideoFrameProvider:IDisposable
         }
 
         // Keeps the last sample at or before the target; a sample past the target is only held
-        // back when an earlier one is already in hand, otherwise it becomes the frame.
-        while (stamp < target
+        // back when an earlier one is already in hand, otherwise it becomes the frame. A held
+        // sample still past the target is the next frame, so nothing further is read.
+        while (stamp < target && _pendingBytes is null
             && TryReadSample(out byte[] sampleBytes, out double sampleStamp))
         {
             if (sampleStamp > target && bytes is not null)
@@ -267,9 +268,10 @@ public sealed class VideoFrameProvider:IDisposable
         try
         {
             _reader.SetCurrentPosition((long)(seekTime * 10_000_000.0));
-            // Marks the position as the stamp base so the forward loop reads from the seek point;
-            // a failed seek keeps the old value.
-            _currentTextureTime = seekTime;
+            // Marks the stamp base one window before the target, below it even where the seek
+            // clamps to zero, so the forward loop reads from the seek point; a failed seek keeps
+            // the old value.
+            _currentTextureTime = time - BackwardSeekWindow;
         }
         catch (SharpGen.Runtime.SharpGenException)
         {
