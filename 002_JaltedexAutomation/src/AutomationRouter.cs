@@ -253,20 +253,19 @@ public sealed class AutomationRouter : IAutomationRequestHandling
     private async Task<HttpResponse> CreateProjectAsync(AutomationRequest request)
     {
         var body = Decode<CreateProjectRequest>(request, allowingEmpty: true);
-        var aspectRatio = AspectRatioFrom(body.AspectRatio).GetValueOrDefault();
+        var aspectRatio = AspectRatioFrom(body.AspectRatio);
         // A name that is whitespace only falls back to the timestamped default.
         var name = NilIfEmpty(body.Name?.Trim()) ?? DefaultProjectName();
 
-        var project = new Project { Name = name, AspectRatio = aspectRatio };
+        var project = new Project { Name = name, AspectRatio = aspectRatio.GetValueOrDefault() };
         VideoTemplate? template = null;
         if (body.TemplateId is { } templateId)
         {
             template = TemplateWithId(templateId);
             _templates.Apply(template, project);
-            // Apply overwrites the ratio, so it is written back afterwards. When the body names no
-            // ratio, GetValueOrDefault has already produced the enum's default value, and that
-            // value is what gets written back.
-            project.AspectRatio = aspectRatio; // Apply resets the project's own ratio; an explicit one wins.
+            // Apply keeps the project's own ratio, so it is set afterwards: a ratio named in the body
+            // wins, otherwise the project takes the ratio the template is designed for.
+            project.AspectRatio = aspectRatio ?? template.DesignedFor;
         }
 
         await SaveAsync(project);
@@ -882,10 +881,10 @@ public sealed class AutomationRouter : IAutomationRequestHandling
             return null;
         }
 
-        // Everything after the first "filename=" is taken, then outer quotes, apostrophes and
-        // semicolons are trimmed. 'attachment; filename="song.mp3"' gives song.mp3. A header whose
-        // value trims down to nothing gives null, so the caller falls back.
-        var name = value[(marker + "filename=".Length)..].Trim().Trim('"', '\'', ';');
+        // What follows the first "filename=" up to the next semicolon is taken, then outer quotes
+        // and apostrophes are trimmed. 'attachment; filename="song.mp3"; size=3' gives song.mp3. A
+        // header whose value trims down to nothing gives null, so the caller falls back.
+        var name = value[(marker + "filename=".Length)..].Split(';')[0].Trim().Trim('"', '\'', ';');
         return name.Length > 0 ? name : null;
     }
 

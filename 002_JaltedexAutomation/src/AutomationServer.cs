@@ -140,8 +140,11 @@ public sealed class AutomationServer : IDisposable
             // This is the actual bound port, which differs from the requested port when port 0 was
             // asked for.
             var boundPort = ((IPEndPoint)listener.LocalEndpoint).Port;
-            _cts = new CancellationTokenSource();
-            _acceptLoopTask = Task.Run(() => AcceptLoopAsync(listener, _handler, _cts!.Token));
+            // The loop gets this start's own source and handler, not the fields a later Stop or
+            // Start replaces.
+            var cts = new CancellationTokenSource();
+            _cts = cts;
+            _acceptLoopTask = Task.Run(() => AcceptLoopAsync(listener, handler, cts.Token));
             SetState(AutomationServerState.Running(boundPort));
             // The endpoint is published only after a successful bind, so the file never advertises
             // a port that failed.

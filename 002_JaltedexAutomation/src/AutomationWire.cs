@@ -218,24 +218,33 @@ internal static class AutomationWire
         // The GUID makes the file name unique, so concurrent uploads never share a spill file.
         var spillPath = Path.Combine(Path.GetTempPath(), $"jaltedex-upload-{Guid.NewGuid():N}");
         long written = 0;
-        await using (var file = new FileStream(spillPath, FileMode.Create, FileAccess.Write))
+        try
         {
-            if (prefix.Length > 0)
+            await using (var file = new FileStream(spillPath, FileMode.Create, FileAccess.Write))
             {
-                var counted = (int)Math.Min(prefix.Length, declared);
-                await file.WriteAsync(prefix.AsMemory(0, counted), token).ConfigureAwait(false);
-                written += counted;
+                if (prefix.Length > 0)
+                {
+                    var counted = (int)Math.Min(prefix.Length, declared);
+                    await file.WriteAsync(prefix.AsMemory(0, counted), token).ConfigureAwait(false);
+                    written += counted;
+                }
+                var chunk = new byte[ReceiveChunkBytes];
+                while (written < declared)
+                {
+                    var wanted = (int)Math.Min(chunk.Length, declared - written);
+                    var read = await stream.ReadAsync(chunk, 0, wanted, token).ConfigureAwait(false);
+                    if (read == 0)
+                        break;
+                    await file.WriteAsync(chunk.AsMemory(0, read), token).ConfigureAwait(false);
+                    written += read;
+                }
             }
-            var chunk = new byte[ReceiveChunkBytes];
-            while (written < declared)
-            {
-                var wanted = (int)Math.Min(chunk.Length, declared - written);
-                var read = await stream.ReadAsync(chunk, 0, wanted, token).ConfigureAwait(false);
-                if (read == 0)
-                    break;
-                await file.WriteAsync(chunk.AsMemory(0, read), token).ConfigureAwait(false);
-                written += read;
-            }
+        }
+        catch
+        {
+            // A body cut off by a reset or a cancellation leaves no partial spill file behind.
+            File.Delete(spillPath);
+            throw;
         }
         // The written count can be below the declared length if the peer closed early. The caller
         // deletes the spill file after the response.

@@ -105,7 +105,7 @@ public class AutomationApiTests : IDisposable
     [Fact]
     public async Task ProjectIsCreatedListedShownRenamedAndDeleted()
     {
-        var templateId = TemplateFactory.All()[0].Id;
+        var templateId = TemplateFactory.All().First(t => t.DesignedFor == Jaltedex.Model.AspectRatio.Portrait9x16).Id;
         var (created, plain) = await SendAsync("POST", "/v1/projects", Json("""{"name":"Plain","aspectRatio":"square1x1"}"""));
         var (createdFromTemplate, templated) = await SendAsync("POST", "/v1/projects", Json($$"""{"templateId":"{{templateId}}"}"""));
         var id = plain.GetProperty("id").GetString();
@@ -114,6 +114,7 @@ public class AutomationApiTests : IDisposable
         Assert.Equal("square1x1", plain.GetProperty("aspectRatio").GetString());
         Assert.Equal(JsonValueKind.Null, plain.GetProperty("templateId").ValueKind);
         Assert.Equal(templateId, templated.GetProperty("templateId").GetString());
+        Assert.Equal("portrait9x16", templated.GetProperty("aspectRatio").GetString());
         Assert.Equal(2, (await SendAsync("GET", "/v1/projects")).Json.GetArrayLength());
         Assert.Equal("Plain", (await SendAsync("GET", $"/v1/projects/{id}")).Json.GetProperty("name").GetString());
         await Task.Delay(1000); // the API's times are whole seconds
