@@ -47,7 +47,8 @@ public sealed class VideoSegmentWriter : IDisposable
             outType.Set(MediaTypeAttributeKeys.InterlaceMode, (uint)VideoInterlaceMode.Progressive);
             outType.Set(MediaTypeAttributeKeys.AvgBitrate, (uint)bitrateBps);
             try { _streamIndex = _sinkWriter.AddStream(outType); }
-            catch (Exception ex) { throw new ExportException(ExportErrorKind.WriterSetupFailed, $"video output type rejected: {ex.Message}", ex); }
+            // A rejected type releases the sink writer, and with it the output file, before the error goes up.
+            catch (Exception ex) { _sinkWriter.Dispose(); throw new ExportException(ExportErrorKind.WriterSetupFailed, $"video output type rejected: {ex.Message}", ex); }
 
             using var inType = MediaFactory.MFCreateMediaType();
             inType.Set(MediaTypeAttributeKeys.MajorType, MediaTypeGuids.Video);
@@ -66,7 +67,7 @@ public sealed class VideoSegmentWriter : IDisposable
                 // constructor returns.
                 _sinkWriter.BeginWriting();
             }
-            catch (Exception ex) { throw new ExportException(ExportErrorKind.WriterSetupFailed, $"video input type rejected: {ex.Message}", ex); }
+            catch (Exception ex) { _sinkWriter.Dispose(); throw new ExportException(ExportErrorKind.WriterSetupFailed, $"video input type rejected: {ex.Message}", ex); }
         }
     }
 
