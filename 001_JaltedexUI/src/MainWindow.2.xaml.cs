@@ -264,9 +264,10 @@ public sealed partial class MainWindow : Window
             _editor.Select(hit.Id);
         RebuildPanels();
 
-        // Only the layer that was hit is recorded, so a move drag moves only that layer even when
-        // others stay selected.
-        _dragStartTransforms[hit.Id] = hit.ResolvedTransform(PreviewTimeSeconds);
+        // Every selected layer that can be moved is recorded, so a move drag moves the whole
+        // selection together.
+        foreach (var layer in _editor.SelectedLayers.Where(l => l.Kind.IsDirectlyManipulable() && !l.IsLocked))
+            _dragStartTransforms[layer.Id] = layer.ResolvedTransform(PreviewTimeSeconds);
         Canvas.CapturePointer(e.Pointer);
     }
 

@@ -764,7 +764,7 @@ public sealed partial class MainWindow
             // the new track.
             _editor.Mutate(p => p.Audio = newTrack);
             _editor.RestoreAudio();
-            StatusText.Text = Strings.Format("status.imported", newTrack.Media.FileName, TimeSpan.FromSeconds(durationSeconds).ToString(@"mm\:ss"));
+            StatusText.Text = Strings.Format("status.imported", newTrack.Media.FileName, TimeSpan.FromSeconds(durationSeconds).ToString(durationSeconds >= 3600 ? @"h\:mm\:ss" : @"mm\:ss"));
             _analytics?.Record(new AnalyticsEvent.AudioImported((int)durationSeconds, Path.GetExtension(filePath).TrimStart('.').ToLowerInvariant()));
         }
         catch (Exception ex)

@@ -186,12 +186,14 @@ public sealed partial class MainWindow
         string seededText = value.ToString("0.###", System.Globalization.CultureInfo.InvariantCulture);
         var box = new TextBox { Header = header, Text = seededText, Width = width };
         bool committed = false;
+        // An edit after a commit clears the flag, so the box sends it when focus leaves again.
+        box.TextChanged += (_, _) => committed = false;
         box.LostFocus += (_, _) =>
         {
             if (committed || _editor is null) return;
             committed = true;
             // Unparseable text leaves the layer unchanged. The field is already marked committed,
-            // so a later Enter on the same box does nothing.
+            // so a later Enter on the same box does nothing until the text is edited again.
             if (!double.TryParse(box.Text, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double parsed)) return;
             // The comparison is against the value the box was built with, not the layer's current
             // value. Tabbing through a field without editing it therefore writes nothing and

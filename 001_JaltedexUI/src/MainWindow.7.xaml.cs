@@ -309,9 +309,10 @@ public sealed partial class MainWindow : Window
         box.Text = value;
 
         // Set once a value has been sent, so the LostFocus that follows an Enter commit (or a
-        // second LostFocus) does not push the same text again. It is never reset except by Enter,
-        // so after one commit later focus losses send nothing.
+        // second LostFocus) does not push the same text again. Any later edit clears it, so the
+        // next focus loss sends that edit.
         var committed = false;
+        box.TextChanged += (_, _) => committed = false;
         box.LostFocus += (_, _) =>
         {
             if (committed || _editor is null)

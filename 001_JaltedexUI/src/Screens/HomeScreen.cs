@@ -668,7 +668,7 @@ public sealed class HomeScreen
 			{
 				column.Children.Add(new TextBlock
 				{
-					Text = Strings.Get("templates.empty"), Foreground = Theme.Brush(Theme.TextSecondary),
+					Text = Strings.Get("home.search.empty"), Foreground = Theme.Brush(Theme.TextSecondary),
 					Margin = new Thickness(0, 8, 0, 0)
 				});
 			}
