@@ -277,15 +277,7 @@ namespace Jaltedex.Core.Rendering
 
             var key = (symbolName, tint);
             if (_texturesByKey.TryGetValue(key, out var cached)) return cached;
-            if (_texturesByKey.Count >= MaxCachedTextures)
-            {
-                foreach (var (oldTexture, oldSrv) in _texturesByKey.Values)
-                {
-                    oldSrv.Dispose();
-                    oldTexture.Dispose();
-                }
-                _texturesByKey.Clear();
-            }
+            if (_texturesByKey.Count >= MaxCachedTextures) ReleaseCachedTextures();
 
             // Unknown names fall back to "?", and that fallback is cached under the unknown name
             // too.
@@ -451,7 +443,7 @@ namespace Jaltedex.Core.Rendering
             public float Pad2;
         }
 
-        public void Dispose()
+        private void ReleaseCachedTextures()
         {
             // Each view is disposed before the texture it refers to.
             foreach (var (tex, srv) in _texturesByKey.Values)
@@ -460,6 +452,11 @@ namespace Jaltedex.Core.Rendering
                 tex.Dispose();
             }
             _texturesByKey.Clear();
+        }
+
+        public void Dispose()
+        {
+            ReleaseCachedTextures();
 
             _premultipliedBlendState?.Dispose();
             _sampler?.Dispose();
