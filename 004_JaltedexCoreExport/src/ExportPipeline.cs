@@ -132,7 +132,7 @@ internal static class ExportPipeline
         if (samples.WaveFormat.SampleRate is not (44100 or 48000)) samples = new WdlResamplingSampleProvider(samples, 48000);
         int rate = samples.WaveFormat.SampleRate, channels = samples.WaveFormat.Channels;
 
-        IMFSinkWriter writer = CreateSinkWriter(Path.Combine(folder, AudioFileName), ExportErrorKind.AudioSetupFailed);
+        IMFSinkWriter writer = VideoSegmentWriter.CreateSinkWriter(Path.Combine(folder, AudioFileName), ExportErrorKind.AudioSetupFailed);
         try
         {
             int stream;
@@ -207,7 +207,7 @@ internal static class ExportPipeline
     {
         MediaFoundationRuntime.EnsureStarted();
         var (fps, _, framesPerSegment, segmentCount) = Layout(job);
-        IMFSinkWriter writer = CreateSinkWriter(job.OutputPath, ExportErrorKind.WriterSetupFailed);
+        IMFSinkWriter writer = VideoSegmentWriter.CreateSinkWriter(job.OutputPath, ExportErrorKind.WriterSetupFailed);
         IMFSourceReader? video = null, audio = null;
         int segment = 0;
         try
@@ -271,22 +271,6 @@ internal static class ExportPipeline
         if ((flags & SourceReaderFlag.EndOfStream) == 0) return sample;
         sample?.Dispose();
         return null;
-    }
-
-    /// <summary>A sink writer over a fresh file at the path; throttling is off, as in VideoSegmentWriter.</summary>
-    private static IMFSinkWriter CreateSinkWriter(string path, ExportErrorKind failure)
-    {
-        if (File.Exists(path)) File.Delete(path);
-        try
-        {
-            using var attributes = MediaFactory.MFCreateAttributes(1);
-            attributes.Set(SinkWriterAttributeKeys.DisableThrottling, 1u);
-            return MediaFactory.MFCreateSinkWriterFromURL(path, null, attributes);
-        }
-        catch (Exception ex)
-        {
-            throw new ExportException(failure, $"sink writer creation failed: {ex.Message}", ex);
-        }
     }
 
     /// <summary>The decoder's samples, with more than two channels mixed down to stereo.</summary>

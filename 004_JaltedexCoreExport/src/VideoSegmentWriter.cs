@@ -21,21 +21,11 @@ public sealed class VideoSegmentWriter : IDisposable
     public VideoSegmentWriter(string path, int width, int height, int fps, int bitrateBps, ExportCodec codec)
     {
         MediaFoundationRuntime.EnsureStarted();
-        // Any existing file at the path is deleted first, so each segment starts empty rather than
-        // appending to old output.
-        if (File.Exists(path)) File.Delete(path);
         _width = width; _height = height; _fps = fps;
         // One reusable BGRX buffer per writer; its length, width*height*4, is also the exact size
         // WriteFrame requires of every input frame.
         _bgraScratch = new byte[width * height * 4];
-
-        using var attr = MediaFactory.MFCreateAttributes(1);
-        // Throttling is off so WriteSample doesn't block on encoder pacing; frames are pushed as
-        // fast as they are rendered.
-        attr.Set(SinkWriterAttributeKeys.DisableThrottling, 1u);
-
-        try { _sinkWriter = MediaFactory.MFCreateSinkWriterFromURL(path, null, attr); }
-        catch (Exception ex) { throw new ExportException(ExportErrorKind.WriterSetupFailed, $"sink writer creation failed: {ex.Message}", ex); }
+        _sinkWriter = CreateSinkWriter(path, ExportErrorKind.WriterSetupFailed);
 
         using (var outType = MediaFactory.MFCreateMediaType())
         {
@@ -89,6 +79,21 @@ public sealed class VideoSegmentWriter : IDisposable
         using var sample = CreateSample(_bgraScratch, _bgraScratch.Length, sampleTime, sampleDuration);
         try { _sinkWriter.WriteSample(_streamIndex, sample); }
         catch (Exception ex) { throw new ExportException(ExportErrorKind.FrameWriteFailed, $"frame {frameIndexInSegment} write failed: {ex.Message}", ex); }
+    }
+
+    /// <summary>A sink writer over a fresh file at the path; a failure to create it is reported as <paramref name="failure"/>.</summary>
+    internal static IMFSinkWriter CreateSinkWriter(string path, ExportErrorKind failure)
+    {
+        // Any existing file at the path is deleted first, so each output starts empty rather than
+        // appending to old output.
+        if (File.Exists(path)) File.Delete(path);
+        using var attr = MediaFactory.MFCreateAttributes(1);
+        // Throttling is off so WriteSample doesn't block on encoder pacing; samples are pushed as
+        // fast as they are produced.
+        attr.Set(SinkWriterAttributeKeys.DisableThrottling, 1u);
+
+        try { return MediaFactory.MFCreateSinkWriterFromURL(path, null, attr); }
+        catch (Exception ex) { throw new ExportException(failure, $"sink writer creation failed: {ex.Message}", ex); }
     }
 
     /// <summary>A sample holding the first length bytes, at the time and for the duration given (100-ns units).</summary>
