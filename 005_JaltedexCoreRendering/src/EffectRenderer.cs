@@ -71,6 +71,9 @@ public class EffectRenderer : IDisposable
 
         var cb = new EffectParamsCBuffer
         {
+            // Source and destination are the two scene targets, which share one size.
+            TexelSizeX = 1f / destination.Width,
+            TexelSizeY = 1f / destination.Height,
             Aspect = destination.Height > 0 ? destination.Width / (float)destination.Height : 1f,
             Time = (float)time,
             Kind = (float)effect.EffectKind,

@@ -2,7 +2,7 @@
 
 cbuffer EffectParams : register(b0)
 {
-    float2 TexelSize;   // 0 means "take it from the scene texture"
+    float2 TexelSize;   // 1 / scene size in pixels
     float2 Direction;
     float Amount;       // effect strength, already scaled by the layer's opacity
     float Time;         // seconds
@@ -57,12 +57,6 @@ float4 PSMain(VSOut input) : SV_Target
     float amount = saturate(Amount);
 
     float2 texel = TexelSize;
-    if (texel.x <= 0 || texel.y <= 0)
-    {
-        float w, h;
-        SceneTexture.GetDimensions(w, h);
-        texel = 1 / max(float2(w, h), 1);
-    }
 
     if (kind == KindShake)
     {
