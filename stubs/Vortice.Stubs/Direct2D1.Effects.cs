@@ -1,8 +1,9 @@
 // Stand-in for the built-in effects (namespace Vortice.Direct2D1.Effects) of the Vortice.Direct2D1
 // 3.8.3 package, used on non-Windows builds only; Windows builds reference the real package.
 //
-// Written from the calls the application makes (BackgroundImageGenerator in 008): only the Blend
-// effect is declared. It constructs and keeps its settings; nothing is ever rendered.
+// Written from the calls the application makes (BackgroundImageGenerator in Jaltedex.Services):
+// only the Blend effect is declared. It constructs and keeps its settings; nothing is ever
+// rendered.
 
 namespace Vortice.Direct2D1.Effects;
 

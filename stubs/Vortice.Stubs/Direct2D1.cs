@@ -1,12 +1,12 @@
 // Stand-in for the Direct2D part (namespace Vortice.Direct2D1) of the Vortice.Direct2D1 3.8.3
 // package, used on non-Windows builds only; Windows builds reference the real package.
 //
-// Written from the calls the application makes (BackgroundImageGenerator in 008, TextRenderer and
-// StickerRenderer in 005). Only those types and members are declared, with the names, parameter
-// types and return types the real 3.8.3 API has, so the same caller code compiles against either.
-// Types the served packages already hold (Vortice.DCommon.PixelFormat/AlphaMode, Vortice.RawRectF,
-// Vortice.Mathematics.Color4/SizeI, the DXGI interfaces, SharpGen.Runtime.Result) are used, not
-// redeclared.
+// Written from the calls the application makes (BackgroundImageGenerator in Jaltedex.Services,
+// TextRenderer and StickerRenderer in Jaltedex.Core.Rendering). Only those types and members are
+// declared, with the names, parameter types and return types the real 3.8.3 API has, so the same
+// caller code compiles against either. Types the served packages already hold
+// (Vortice.DCommon.PixelFormat/AlphaMode, Vortice.RawRectF, Vortice.Mathematics.Color4/SizeI, the
+// DXGI interfaces, SharpGen.Runtime.Result) are used, not redeclared.
 //
 // Behaviour: the factory, device, context, bitmaps, brushes and effects construct; drawing does
 // nothing. A bitmap created with a size can be mapped and reads back as zeroed (transparent) pixels.

@@ -1,10 +1,10 @@
 // Stand-in for the DirectWrite part (namespace Vortice.DirectWrite) of the Vortice.Direct2D1 3.8.3
 // package, used on non-Windows builds only; Windows builds reference the real package.
 //
-// Written from the calls the application makes (FontManager in 008, TextRenderer, StickerRenderer
-// and FontResolver in 005). Only those types and members are declared, with the names, parameter
-// types and return types the real 3.8.3 API has (UINT32 counts and indices are uint there), so the
-// same caller code compiles against either.
+// Written from the calls the application makes (FontManager in Jaltedex.Services, TextRenderer,
+// StickerRenderer and FontResolver in Jaltedex.Core.Rendering). Only those types and members are
+// declared, with the names, parameter types and return types the real 3.8.3 API has (UINT32 counts
+// and indices are uint there), so the same caller code compiles against either.
 //
 // Behaviour: the factory, text formats and layouts construct; every font set and font collection —
 // the system ones and those built from font files — is empty, so no font file is ever read and a

@@ -2,10 +2,11 @@
 // on non-Windows builds only; Windows builds reference the real package.
 //
 // Written from the calls the application makes (MediaFoundationRuntime and VideoFrameProvider in
-// 005, VideoSegmentWriter and ExportPipeline in 004). Only those types and members are declared, with the names,
-// parameter types and return types the real 3.8.3 API has (UINT32 is uint there, DWORD is int), so
-// the same caller code compiles against either. SharpGen.Runtime.Result, SharpGenException and
-// SharpGen.Runtime.Win32.Variant come from the served packages.
+// Jaltedex.Core.Rendering, VideoSegmentWriter and ExportPipeline in Jaltedex.Core.Export). Only
+// those types and members are declared, with the names, parameter types and return types the real
+// 3.8.3 API has (UINT32 is uint there, DWORD is int), so the same caller code compiles against
+// either. SharpGen.Runtime.Result, SharpGenException and SharpGen.Runtime.Win32.Variant come from
+// the served packages.
 //
 // Behaviour — there is no Media Foundation here:
 // - MediaFactory.MFStartup answers a failed Result (E_NOTIMPL) instead of throwing;
