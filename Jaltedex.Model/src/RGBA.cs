@@ -46,7 +46,7 @@ public struct RGBA : IEquatable<RGBA>
         if ((s.Length != 6 && s.Length != 8) ||
             !uint.TryParse(s, NumberStyles.HexNumber, null, out uint value))
         {
-            return new RGBA(0f, 0f, 0f, 1f);
+            return Black;
         }
 
         if (s.Length == 6)
