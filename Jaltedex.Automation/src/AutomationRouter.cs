@@ -477,7 +477,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
             }
             else
             {
-                if (project.Layers.Count >= 50)
+                if (project.Layers.Count >= Project.MaxLayers)
                 {
                     throw new AutomationFailure(409, "layer_limit_reached", "A project can hold up to 50 layers.");
                 }
@@ -566,7 +566,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
         }
         else
         {
-            if (project.Layers.Count >= 50)
+            if (project.Layers.Count >= Project.MaxLayers)
             {
                 throw new AutomationFailure(409, "layer_limit_reached", "A project can hold up to 50 layers.");
             }

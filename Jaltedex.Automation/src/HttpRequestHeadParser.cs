@@ -31,12 +31,12 @@ public static class HttpRequestHeadParser
         {
             // Without a terminator the whole buffer counts against the 32768 limit, so a client
             // cannot keep it growing forever.
-            if (buffer.Length > 32768) throw HttpParseException.HeadTooLarge();
+            if (buffer.Length > Http.MaxHeadBytes) throw HttpParseException.HeadTooLarge();
             return null;
         }
 
         // A terminator past 32768 bytes still rejects, even when the buffer arrived all at once.
-        if (terminator > 32768) throw HttpParseException.HeadTooLarge();
+        if (terminator > Http.MaxHeadBytes) throw HttpParseException.HeadTooLarge();
 
         string head = Encoding.UTF8.GetString(buffer, 0, terminator);
         List<string> lines = new(head.Split("\r\n"));
@@ -84,7 +84,7 @@ public static class HttpRequestHeadParser
                 throw HttpParseException.MalformedHeader("content-length: " + headerValue);
             // The cap is 536870912 bytes (512 MiB); this rejects on the declared size before any
             // body bytes are read.
-            if (length > 536870912L) throw HttpParseException.BodyTooLarge(length);
+            if (length > Http.MaxBodyBytes) throw HttpParseException.BodyTooLarge(length);
         }
         else if (method is "POST" or "PUT" or "PATCH")
         {
