@@ -255,7 +255,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
         var body = Decode<CreateProjectRequest>(request, allowingEmpty: true);
         var aspectRatio = AspectRatioFrom(body.AspectRatio);
         // A name that is whitespace only falls back to the timestamped default.
-        var name = NilIfEmpty(body.Name?.Trim()) ?? DefaultProjectName();
+        var name = NullIfEmpty(body.Name?.Trim()) ?? DefaultProjectName();
 
         var project = new Project { Name = name, AspectRatio = aspectRatio.GetValueOrDefault() };
         VideoTemplate? template = null;
@@ -285,7 +285,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
         var project = await LoadProjectForWritingAsync(id);
         var body = Decode<UpdateProjectRequest>(request);
 
-        if (NilIfEmpty(body.Name?.Trim()) is { } name)
+        if (NullIfEmpty(body.Name?.Trim()) is { } name)
         {
             project.Name = name;
         }
@@ -601,7 +601,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
 
         var body = Decode<UpdateLayerRequest>(request);
         var layer = project.Layers[index];
-        if (NilIfEmpty(body.Name?.Trim()) is { } name)
+        if (NullIfEmpty(body.Name?.Trim()) is { } name)
         {
             layer.Name = name;
         }
@@ -1126,7 +1126,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
         throw new AutomationFailure(400, "bad_aspect_ratio", $"Unknown aspect ratio '{raw}'. Use {expected}.");
     }
 
-    private static string? NilIfEmpty(string? value) => string.IsNullOrEmpty(value) ? null : value;
+    private static string? NullIfEmpty(string? value) => string.IsNullOrEmpty(value) ? null : value;
 
     private static HttpResponse NotFound() =>
         AutomationError.Response(404, "not_found", "Unknown endpoint. GET /v1/health lists what this build speaks.");
