@@ -106,8 +106,8 @@ public sealed class LyricSyncSession
     private static List<LyricLine> CloneLines(List<LyricLine> lines)
     {
         // Deep copy through a JSON round-trip.
-                string bytes = JsonSerializer.Serialize(lines);
-        return JsonSerializer.Deserialize<List<LyricLine>>(bytes)
+                string json = JsonSerializer.Serialize(lines);
+        return JsonSerializer.Deserialize<List<LyricLine>>(json)
             ?? throw new System.InvalidOperationException("LyricLine list clone deserialized to null.");
     }
 }
