@@ -70,7 +70,7 @@ public class LrcSrtImporter
                 });
             }
         }
-        return Normalize(lines);
+        return SortByStart(lines);
     }
 
     public static async Task<List<LyricLine>> ImportSrtAsync(string filePath)
@@ -109,7 +109,7 @@ public class LrcSrtImporter
             if (lyricText.Length == 0) continue;
             lines.Add(new LyricLine { Id = System.Guid.NewGuid(), Start = start.Value, End = end.Value, Text = lyricText });
         }
-        return Normalize(lines);
+        return SortByStart(lines);
     }
 
     private static double? ParseSrtTimestamp(string raw)
@@ -123,7 +123,7 @@ public class LrcSrtImporter
         return hours * 3600 + minutes * 60 + seconds;
     }
 
-    private static List<LyricLine> Normalize(List<LyricLine> lines)
+    private static List<LyricLine> SortByStart(List<LyricLine> lines)
     {
         return lines.OrderBy(l => l.Start).ToList();
     }
