@@ -57,10 +57,10 @@ public class LrcSrtImporter
             {
                 int minutes = int.Parse(match.Groups[1].Value, CultureInfo.InvariantCulture);
                 int seconds = int.Parse(match.Groups[2].Value, CultureInfo.InvariantCulture);
-                System.String fractionText = match.Groups[3].Success ? match.Groups[3].Value : "";
+                string fractionText = match.Groups[3].Success ? match.Groups[3].Value : "";
                 // Digits are read as a decimal fraction: "45" gives 0.45 and "5" gives 0.5, not
                 // milliseconds.
-                System.Double fraction = System.Double.Parse("0." + (fractionText.Length == 0 ? "0" : fractionText), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture);
+                double fraction = double.Parse("0." + (fractionText.Length == 0 ? "0" : fractionText), System.Globalization.NumberStyles.Float, CultureInfo.InvariantCulture);
                 double start = minutes * 60 + seconds + fraction;
                 lines.Add(new LyricLine
                 {
