@@ -353,7 +353,7 @@ public class StreamingAudioAnalyzer
         }
     }
 
-    private float[] MixToMono(float[] stereo, int sampleCount, int channels)
+    private float[] MixToMono(float[] interleaved, int sampleCount, int channels)
     {
         var mono = new float[sampleCount / channels];
         for (int i = 0; i < mono.Length; i++)
@@ -361,7 +361,7 @@ public class StreamingAudioAnalyzer
             float sum = 0;
             for (int c = 0; c < channels; c++)
             {
-                sum += stereo[i * channels + c];
+                sum += interleaved[i * channels + c];
             }
 
             mono[i] = sum / channels;
