@@ -26,7 +26,7 @@ public static class PreviewAnalysis
             for (int i = 0; i < BinCount; i++)
             {
                 // Energy falls from 1 at bin 0 toward 0 at the top bin, giving a bass-heavy shape.
-                double binEnergy = System.Math.Pow(1.0 - (i / 128.0), 1.6);
+                double binEnergy = System.Math.Pow(1.0 - (i / (double)BinCount), 1.6);
                 // Jitter ranges from 0.3 to 1.0 and moves with frame index.
                 double jitter = 0.35 * System.Math.Sin((i * 0.55) + (f * 0.2)) + 0.65;
                 bars[i] = (byte)System.Math.Clamp(255 * binEnergy * jitter, 0, 255);
