@@ -94,15 +94,15 @@ public class EditorViewModel
 
     public void RestoreAudio()
     {
-        var a = Project.Audio;
-        string? path = a?.Media.WindowsFilePath;
+        var audio = Project.Audio;
+        string? path = audio?.Media.WindowsFilePath;
         // A project with no audio, or a file path of null, unloads any player left over from an
         // earlier project.
         if (path is null) { Player.Unload(); return; }
         try
         {
-            // a is non-null here because path could only be non-null through a.
-            Player.Load(path, a!);
+            // audio is non-null here because path could only be non-null through audio.
+            Player.Load(path, audio!);
             ErrorMessage = null;
         }
         catch (Exception ex)
@@ -114,17 +114,17 @@ public class EditorViewModel
 
     public void SetTrim(double start, double end)
     {
-        var a = Project.Audio;
-        if (a is null) return;
+        var audio = Project.Audio;
+        if (audio is null) return;
         // Both ends keep at least 0.5 s of trimmed audio; e.g. source 10 s, start 9.8 and end 9.9
         // become 9.5 to 10.
-        double clampedStart = Math.Max(0, Math.Min(start, a.SourceDuration - 0.5));
-        double clampedEnd = Math.Max(clampedStart + 0.5, Math.Min(end, a.SourceDuration));
+        double clampedStart = Math.Max(0, Math.Min(start, audio.SourceDuration - 0.5));
+        double clampedEnd = Math.Max(clampedStart + 0.5, Math.Min(end, audio.SourceDuration));
         // The range is clamped before Mutate, so the undo snapshot captures the state before the
         // trim.
         Mutate(p => { p.Audio!.TrimStart = clampedStart; p.Audio.TrimEnd = clampedEnd; });
         // Afterwards the playhead is kept within the new trimmed length.
-        Seek(Math.Min(PlayheadTime, a.TrimmedDuration));
+        Seek(Math.Min(PlayheadTime, audio.TrimmedDuration));
     }
 
     // Every mutation pushes an undo snapshot first, so any editor action stays reversible.
