@@ -237,7 +237,7 @@ public class EditorViewModel
         if (layer is null) throw new ArgumentNullException(nameof(layer));
         ErrorMessage = null;
         // The 50-layer ceiling is checked against the current count before the layer is added.
-        if (Project.Layers.Count >= 50)
+        if (Project.Layers.Count >= Project.MaxLayers)
         {
             ErrorMessage = "A project can hold up to 50 layers. Delete one to add another.";
             return false;
@@ -282,7 +282,7 @@ public class EditorViewModel
         ErrorMessage = null;
         if (selected.Count == 0) return;
         // All or nothing: e.g. 48 layers plus 3 selected would exceed 50, so nothing is copied.
-        if (Project.Layers.Count + selected.Count > 50)
+        if (Project.Layers.Count + selected.Count > Project.MaxLayers)
         {
             ErrorMessage = "A project can hold up to 50 layers. Delete one to add another.";
             return;
@@ -403,7 +403,7 @@ public class EditorViewModel
     public void AddScene()
     {
         ErrorMessage = null;
-        if (Project.Scenes.Count >= 20)
+        if (Project.Scenes.Count >= Project.MaxScenes)
         {
             ErrorMessage = "A project can hold up to 20 scenes.";
             return;
