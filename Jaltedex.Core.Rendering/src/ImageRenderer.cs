@@ -251,7 +251,7 @@ public class ImageRenderer : ILayerRenderer, IDisposable
         // Fit and Fill shape the quad from the crop's own aspect, not the whole texture's.
         if (uvSizeV > 0) textureAspect *= uvSizeU / uvSizeV;
 
-        float rotationDegrees = (float)geometry.Rotation;
+        float rotationDegrees = geometry.Rotation;
 
         switch (fitMode)
         {

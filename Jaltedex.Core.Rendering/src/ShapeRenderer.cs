@@ -86,7 +86,7 @@ public class ShapeRenderer : ILayerRenderer, IDisposable
             : 1f;
 
         var scale = 1f;
-        var opacity = (float)geometry.Opacity;
+        var opacity = geometry.Opacity;
 
         if (shape.Reactivity.IsEnabled && analysis != null)
         {
@@ -104,7 +104,7 @@ public class ShapeRenderer : ILayerRenderer, IDisposable
         var rotation = 0f;
         if (shape.ShapeKind == ShapeKind.Rectangle || shape.ShapeKind == ShapeKind.Ellipse)
         {
-            rotation = -(float)geometry.Rotation * (MathF.PI / 180.0f);
+            rotation = -geometry.Rotation * (MathF.PI / 180.0f);
         }
 
         // The fill is sampled at its midpoint, so gradients are drawn as one flat color.

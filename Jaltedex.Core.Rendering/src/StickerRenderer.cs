@@ -98,7 +98,7 @@ namespace Jaltedex.Core.Rendering
 
             // The opacity passed to the shader is the layer opacity times the gain, so a gain of
             // 0.7 at silence draws the sticker at 70 % of that opacity.
-            UpdateParamsBuffer(engine, left, top, scaledWidth, scaledHeight, (float)geometry.Opacity * gainMul);
+            UpdateParamsBuffer(engine, left, top, scaledWidth, scaledHeight, geometry.Opacity * gainMul);
 
             var context = engine.Context;
             context.OMSetRenderTargets(target.RenderTargetView, null);

@@ -109,7 +109,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
                 }
             case LyricDisplayMode.VerticalScroll:
                 {
-                    DrawScroll(target, lyrics, audioTime, centerX, centerY, (float)geometry.Height);
+                    DrawScroll(target, lyrics, audioTime, centerX, centerY, geometry.Height);
 
                     break;
                 }
