@@ -237,7 +237,7 @@ public class ImageRenderer : ILayerRenderer, IDisposable
 
         // Start from the layer's resolved geometry quad.
         var ndc = geometry.ToNdc();
-        float left = ndc.Item1, top = ndc.Item2, width = ndc.Item3, height = ndc.Item4;
+        float left = ndc.Left, top = ndc.Top, width = ndc.Width, height = ndc.Height;
 
         // A zero-height target or texture falls back to aspect 1 to avoid dividing by zero.
         float canvasAspect = target.Height > 0 ? (float)target.Width / target.Height : 1f;
