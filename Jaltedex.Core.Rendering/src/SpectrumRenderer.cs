@@ -914,7 +914,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
 
         float canvasAspect = target.Height > 0 ? (float)target.Width / target.Height : 1f;
 
-        var instances = new List<float>(rayCount * 8);
+        var instances = new List<float>(rayCount * WaveformInstanceFloats);
         var colors = new List<float>(rayCount * 4);
         BuildCircleInstances(instances, colors, visualizer.Palette, magnitudes, cp, cx, cy,
             ndcWidth, layerHeight, canvasAspect, phaseRadians, geometry.Opacity);
@@ -1074,7 +1074,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         // height and its aspect-corrected width, so the sphere fits the layer either way.
         float baseRadiusY = Math.Min(layerHeight, ndcWidth * canvasAspect) * 0.5f;
 
-        var instances = new List<float>(particleCount * 8);
+        var instances = new List<float>(particleCount * WaveformInstanceFloats);
         var colors = new List<float>(particleCount * 4);
         BuildSphericalInstances(instances, colors, visualizer.Palette, bandValues, sp,
             particleCount, bandCount, cx, cy, baseRadiusY, canvasAspect, phaseRadians, overall,
