@@ -645,10 +645,10 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         AudioAnalysis? analysis,
         double audioTime)
     {
-        var sp = visualizer.Waveform;
+        var wp = visualizer.Waveform;
         // The point count is clamped to 512. Mirrored draws at most 2 * 511 = 1022 segments, which
         // still fits the 1024-instance shared buffer.
-        int pointCount = Math.Clamp(sp.PointCount, 8, 512);
+        int pointCount = Math.Clamp(wp.PointCount, 8, 512);
 
         _smoothedBarsByLayer.TryGetValue(layer.Id, out var previous);
         var magnitudes = DownsampleToFloats(spectrum, pointCount, visualizer.Reactivity.Sensitivity,
@@ -656,7 +656,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         magnitudes = ApplyBandBlend(magnitudes, layer.Id, visualizer.Reactivity, analysis, audioTime);
         _smoothedBarsByLayer[layer.Id] = magnitudes;
 
-        var smoothed = ApplySpatialSmoothing(magnitudes, sp.Smoothness);
+        var smoothed = ApplySpatialSmoothing(magnitudes, wp.Smoothness);
 
         var (left, top, ndcWidth, layerHeight) = geometry.ToNdc();
         float centerY = top - layerHeight * 0.5f;
@@ -668,17 +668,17 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         var instances = new List<float>(pointCount * WaveformInstanceFloats);
         var colors = new List<float>(pointCount * 4);
 
-        if (sp.Style == WaveformStyle.Filled)
+        if (wp.Style == WaveformStyle.Filled)
         {
             BuildFilledInstances(instances, colors, visualizer.Palette, smoothed,
                 left, step, centerY, layerHeight, geometry.Opacity);
         }
         else
         {
-            bool mirrored = sp.Style == WaveformStyle.Mirrored;
+            bool mirrored = wp.Style == WaveformStyle.Mirrored;
             // Thickness is a fraction of the layer height, floored so a zero setting still draws a
             // visible line.
-            float thickness = Math.Max(0.004f, sp.Thickness * layerHeight);
+            float thickness = Math.Max(0.004f, wp.Thickness * layerHeight);
             BuildSegmentInstances(instances, colors, visualizer.Palette, smoothed,
                 left, step, centerY, layerHeight, canvasAspect, thickness, geometry.Opacity, mirrored);
         }
@@ -942,15 +942,15 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
     }
 
     /// <summary>
-    /// The center and radius, in clip space, of the disc enclosed by the
+    /// The center and diameter, in clip space, of the disc enclosed by the
     /// circle visualizer's inner ring for the given layer geometry.
     /// </summary>
-    public static (float centerX, float centerY, float discRadius) ComputeArtworkDiscGeometry(
+    public static (float centerX, float centerY, float discDiameter) ComputeArtworkDiscGeometry(
         LayerGeometry geometry, CircleParams cp, float canvasAspect)
     {
         var (left, top, ndcWidth, ndcHeight) = geometry.ToNdc();
         float centerX = left + ndcWidth * 0.5f;
-        float cpCenterY = top - ndcHeight * 0.5f;
+        float centerY = top - ndcHeight * 0.5f;
         // This must match BuildCircleInstances, which uses the same min(height, width times
         // aspect) half-size; otherwise the disc and the ring drift apart.
         float baseClampedRadius = Math.Min(ndcHeight, ndcWidth * canvasAspect) * 0.5f;
@@ -958,8 +958,8 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         // The disc diameter reaches 94% of the ring, so the artwork sits slightly inside the ray
         // bases. For example, a half-height of 0.5 with InnerRadius 0.3 gives 0.5 * 0.3 * 2 * 0.94
         // = 0.282.
-        float discRadius = baseClampedRadius * innerRadius * 2.0f * 0.94f;
-        return (centerX, cpCenterY, discRadius);
+        float discDiameter = baseClampedRadius * innerRadius * 2.0f * 0.94f;
+        return (centerX, centerY, discDiameter);
     }
 
     /// <summary>
@@ -1194,7 +1194,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
 
         float halfThickness = Math.Max(0.008f, ndcHeight * Math.Clamp(pp.Thickness, 0.02f, 1f)) * 0.5f;
         // Bar gives square ends; every other style is drawn fully rounded.
-        float capsuleRadiusFloat = pp.Style == ProgressBarStyle.Bar ? 0f : 1f;
+        float cornerRadius = pp.Style == ProgressBarStyle.Bar ? 0f : 1f;
 
         // Capacity covers the track plus up to 40 segment dots.
         var instances = new List<float>(41 * WaveformInstanceFloats);
@@ -1203,7 +1203,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
         // Background track.
         PrimitiveInstanceBuilder.AppendQuadInstance(
             instances, left + ndcWidth * 0.5f, centerY,
-            ndcWidth * 0.5f, halfThickness, capsuleRadiusFloat, 0f, 0f);
+            ndcWidth * 0.5f, halfThickness, cornerRadius, 0f, 0f);
         var trackColor = pp.TrackColor.MultiplyingAlpha(geometry.Opacity);
         colors.Add(trackColor.R);
         colors.Add(trackColor.G);
@@ -1244,7 +1244,7 @@ public class SpectrumRenderer : ILayerRenderer, IDisposable
                 float fillWidth = ndcWidth * progress;
                 PrimitiveInstanceBuilder.AppendQuadInstance(
                     instances, left + fillWidth * 0.5f, centerY,
-                    fillWidth * 0.5f, halfThickness, capsuleRadiusFloat, 0f, 0f);
+                    fillWidth * 0.5f, halfThickness, cornerRadius, 0f, 0f);
                 var fillColor = visualizer.Palette.ColorAt(progress).MultiplyingAlpha(geometry.Opacity);
                 colors.Add(fillColor.R);
                 colors.Add(fillColor.G);
