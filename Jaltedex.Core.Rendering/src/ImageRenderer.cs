@@ -281,8 +281,8 @@ public class ImageRenderer : ILayerRenderer, IDisposable
                 break;
             case MediaFitMode.Fit:
                 // The whole (cropped) texture, letterboxed/pillarboxed inside the layer's rectangle.
-                float croppedAspect = height > 1e-5f ? width * canvasAspect / height : 1f;
-                if (textureAspect > croppedAspect)
+                float rectAspect = height > 1e-5f ? width * canvasAspect / height : 1f;
+                if (textureAspect > rectAspect)
                 {
                     float fitHeight = width * canvasAspect / textureAspect;
                     // Top is the upper edge and Y grows upward in NDC, so centering vertically
@@ -302,8 +302,8 @@ public class ImageRenderer : ILayerRenderer, IDisposable
         }
         // Motion progress p runs 0..1 over the project duration; a zero or negative duration
         // freezes motion at its start.
-        double clamped = project.Duration > 0 ? Math.Clamp(time, 0, project.Duration) : 0;
-        float p = project.Duration > 0 ? (float)(clamped / project.Duration) : 0f;
+        double clampedTime = project.Duration > 0 ? Math.Clamp(time, 0, project.Duration) : 0;
+        float p = project.Duration > 0 ? (float)(clampedTime / project.Duration) : 0f;
         // Motion intensity is clamped to 0..1 before it scales any effect.
         float strength = Math.Clamp(motionIntensity, 0f, 1f);
 
@@ -325,13 +325,13 @@ public class ImageRenderer : ILayerRenderer, IDisposable
             case StillMotion.Sway:
                 // Different sine and cosine frequencies make the drift path not repeat as a simple
                 // circle; offsets stay within about 0.024 and 0.02 NDC units.
-                float phase = (float)clamped * 0.6f;
+                float phase = (float)clampedTime * 0.6f;
                 left += 2f * MathF.Sin(phase) * 0.012f * strength;
                 top -= 2f * MathF.Cos(phase * 0.8f) * 0.01f * strength;
                 break;
             case StillMotion.SlowRotate:
                 // Spins 3 degrees per second at full strength, added to the layer's own rotation.
-                rotationDegrees += (float)clamped * 3f * strength;
+                rotationDegrees += (float)clampedTime * 3f * strength;
                 break;
             case StillMotion.PulseToBeat:
                 // With no audio analysis the pulse energy is 0, so the quad keeps its size.

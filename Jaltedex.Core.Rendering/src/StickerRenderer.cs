@@ -63,7 +63,7 @@ namespace Jaltedex.Core.Rendering
 
             // The first render of a symbol and tint pair rasterizes the glyph. Later frames reuse
             // the cached texture.
-            var (_, sticker_srv) = GetOrRasterizeGlyph(engine, sticker.CatalogId, sticker.Tint);
+            var (_, glyphSrv) = GetOrRasterizeGlyph(engine, sticker.CatalogId, sticker.Tint);
 
             float pulseScale   = 1f;
             float gainMul      = 1f;
@@ -108,7 +108,7 @@ namespace Jaltedex.Core.Rendering
             context.PSSetShader(_pixelShader!);
             context.VSSetConstantBuffer(0, _paramsBuffer!);
             context.PSSetConstantBuffer(0, _paramsBuffer!);
-            context.PSSetShaderResource(0, sticker_srv);
+            context.PSSetShaderResource(0, glyphSrv);
             context.PSSetSampler(0, _sampler!);
             context.OMSetBlendState(_premultipliedBlendState!);
             // Six vertices in a triangle list make the two triangles of the sticker quad. No

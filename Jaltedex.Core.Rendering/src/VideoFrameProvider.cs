@@ -153,18 +153,18 @@ public sealed class VideoFrameProvider:IDisposable
         // that answered.
         for (int index = 0; index < MaxProbedStreams; index++)
         {
-            IMFMediaType? subType;
+            IMFMediaType? mediaType;
             try
             {
-                subType = reader.GetCurrentMediaType(index);
+                mediaType = reader.GetCurrentMediaType(index);
             }
             catch (SharpGen.Runtime.SharpGenException)
             {
                 break;
             }
-            using (subType)
+            using (mediaType)
             {
-                if (firstVideoIndex < 0 && subType.MajorType
+                if (firstVideoIndex < 0 && mediaType.MajorType
                     == MediaTypeGuids.Video)
                 {
                     firstVideoIndex = index;
