@@ -78,7 +78,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
     /// display modes (line-by-line, karaoke fill, scroll).
     /// </summary>
     private void RenderLyrics(RenderEngine engine, OffscreenTarget target, LayerGeometry geometry,
-                              LyricsContent lyrics, double audioTime)
+                              LyricsContent lyrics, double time)
     {
         if (lyrics.Lines.Count == 0)
         {
@@ -97,19 +97,19 @@ public class TextRenderer : ILayerRenderer, IDisposable
         {
             case LyricDisplayMode.LineByLine:
                 {
-                    DrawLineByLine(target, lyrics, audioTime, centerX, centerY);
+                    DrawLineByLine(target, lyrics, time, centerX, centerY);
 
                     break;
                 }
             case LyricDisplayMode.Karaoke:
                 {
-                    DrawKaraoke(target, lyrics, audioTime, centerX, centerY);
+                    DrawKaraoke(target, lyrics, time, centerX, centerY);
 
                     break;
                 }
             case LyricDisplayMode.VerticalScroll:
                 {
-                    DrawScroll(target, lyrics, audioTime, centerX, centerY, geometry.Height);
+                    DrawScroll(target, lyrics, time, centerX, centerY, geometry.Height);
 
                     break;
                 }
@@ -120,9 +120,9 @@ public class TextRenderer : ILayerRenderer, IDisposable
         CompositeScratchOntoTarget(engine, geometry.Opacity);
     }
 
-    private void DrawLineByLine(OffscreenTarget target, LyricsContent lyrics, double audioTime, float centerX, float centerY)
+    private void DrawLineByLine(OffscreenTarget target, LyricsContent lyrics, double time, float centerX, float centerY)
     {
-        int? activeIndex = lyrics.ActiveLineIndex(audioTime);
+        int? activeIndex = lyrics.ActiveLineIndex(time);
         // ActiveLineIndex returning null means no line is active at this time; nothing is drawn,
         // and the scratch stays cleared, so the composite adds nothing visible.
         if (activeIndex is not { } index)
@@ -134,12 +134,12 @@ public class TextRenderer : ILayerRenderer, IDisposable
         double end = EndTimeOfLine(lyrics, index);
 
         // Fade in over the first 0.25s after the line starts, fade out over the last 0.25s before it ends.
-        double elapsed = audioTime - item.Start;
-        double remaining = end - audioTime;
+        double elapsed = time - item.Start;
+        double remaining = end - time;
         double fade = 1.0;
         if (elapsed < 0.25)
         {
-            // The Max guard keeps the factor at zero if audioTime is before the line's start.
+            // The Max guard keeps the factor at zero if time is before the line's start.
             // Example: 0.1s after the start gives a fade of 0.4.
             fade *= SysMath.Max(0.0, elapsed / 0.25);
         }
@@ -160,25 +160,25 @@ public class TextRenderer : ILayerRenderer, IDisposable
         DrawLyricLineIntoScratch(target, lyrics.Style, item.Text, null, 0.0, centerX, centerY, 1.0f, (float)fade);
     }
 
-    private void DrawKaraoke(OffscreenTarget target, LyricsContent lyrics, double audioTime, float centerX, float centerY)
+    private void DrawKaraoke(OffscreenTarget target, LyricsContent lyrics, double time, float centerX, float centerY)
     {
-        int? activeIndex = lyrics.ActiveLineIndex(audioTime);
+        int? activeIndex = lyrics.ActiveLineIndex(time);
         if (activeIndex is not { } index)
         {
             return;
         }
 
         var item = lyrics.Lines[index];
-        double progress = lyrics.ProgressOfLine(index, audioTime);
+        double progress = lyrics.ProgressOfLine(index, time);
         DrawLyricLineIntoScratch(target, lyrics.Style, item.Text, lyrics.KaraokeHighlight, progress, centerX, centerY, 1.0f, 1.0f);
     }
 
-    private void DrawScroll(OffscreenTarget target, LyricsContent lyrics, double audioTime, float centerX, float centerY, float boxHeightFraction)
+    private void DrawScroll(OffscreenTarget target, LyricsContent lyrics, double time, float centerX, float centerY, float boxHeightFraction)
     {
-        int? active = lyrics.ActiveLineIndex(audioTime);
+        int? active = lyrics.ActiveLineIndex(time);
         // When no line is active, the view centres on the next upcoming line. After the last line
         // it falls back to index 0.
-        int focus = active ?? NextLineIndex(lyrics, audioTime) ?? 0;
+        int focus = active ?? NextLineIndex(lyrics, time) ?? 0;
         // The context is clamped to 0..5 lines on each side, so a bad setting cannot widen the
         // loop or the fade range.
         int contextCount = SysMath.Clamp(lyrics.ScrollContext, 0, 5);
@@ -192,7 +192,7 @@ public class TextRenderer : ILayerRenderer, IDisposable
             // The focus moves smoothly toward the next line as the active line progresses. The
             // 0.999 factor keeps the position just short of activeIndex + 1 at full progress, so
             // it never reaches the next line exactly.
-            focusLinePosition = activeIndex + (float)(lyrics.ProgressOfLine(activeIndex, audioTime) * 0.999);
+            focusLinePosition = activeIndex + (float)(lyrics.ProgressOfLine(activeIndex, time) * 0.999);
         }
 
         // One extra line is included on each side so lines sliding in or out can still be drawn
@@ -238,13 +238,13 @@ public class TextRenderer : ILayerRenderer, IDisposable
         }
     }
 
-    private static int? NextLineIndex(LyricsContent lyrics, double audioTime)
+    private static int? NextLineIndex(LyricsContent lyrics, double time)
     {
         for (int index = 0; index < lyrics.Lines.Count; index++)
         {
-            // The comparison includes a line starting exactly at audioTime. The search is linear
+            // The comparison includes a line starting exactly at time. The search is linear
             // and assumes the lines are in start order.
-            if (lyrics.Lines[index].Start >= audioTime)
+            if (lyrics.Lines[index].Start >= time)
             {
                 return index;
             }
