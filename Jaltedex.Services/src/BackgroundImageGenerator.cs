@@ -56,11 +56,11 @@ public static class BackgroundImageGenerator {
 
             // Premultiplied BGRA, matching the Format32bppPArgb bitmap that EncodePng copies rows
             // into byte for byte.
-            var bitmapProperties = new PixelFormat(Format.B8G8R8A8_UNorm, Vortice.DCommon.AlphaMode.Premultiplied);
+            var pixelFormat = new PixelFormat(Format.B8G8R8A8_UNorm, Vortice.DCommon.AlphaMode.Premultiplied);
             var size = new System.Drawing.Size(width, height);
             using var targetBitmap = context.CreateBitmap(
                 new SizeI(size.Width, size.Height), IntPtr.Zero, 0,
-                new BitmapProperties1(bitmapProperties, 96f, 96f, BitmapOptions.Target));
+                new BitmapProperties1(pixelFormat, 96f, 96f, BitmapOptions.Target));
             context.Target = targetBitmap;
 
             // An empty palette falls back to black and white, so every later colors[...] index and
@@ -93,7 +93,7 @@ public static class BackgroundImageGenerator {
                     break;
                 case BackgroundRecipe.Pattern.NoiseClouds:
                     DrawNoiseClouds(context, width, height, colors, recipe.Density, ref random,
-                        bitmapProperties, size, targetBitmap);
+                        pixelFormat, size, targetBitmap);
                     break;
                 case BackgroundRecipe.Pattern.Stripes:
                     DrawStripes(context, width, height, colors, recipe.Angle, recipe.Density);
@@ -108,7 +108,7 @@ public static class BackgroundImageGenerator {
                 // base-gradient pass above.
             }
 
-            return EncodePng(context, targetBitmap, bitmapProperties, size, width, height);
+            return EncodePng(context, targetBitmap, pixelFormat, size, width, height);
         }
     }
 
@@ -233,12 +233,12 @@ public static class BackgroundImageGenerator {
 
         // Build the cloud layer on a scratch bitmap, then soft-light it over
         // a copy of the already-rendered gradient.
-        using var blurSource = context.CreateBitmap(
+        using var gradientCopy = context.CreateBitmap(
             new SizeI(size.Width, size.Height), IntPtr.Zero, 0,
             new BitmapProperties1(pixelFormat, 96f, 96f, BitmapOptions.Target));
         // The current target holds the finished gradient; the copy becomes blend input 0, because
         // the target is overwritten by the composite below.
-        blurSource.CopyFromBitmap(targetBitmap);
+        gradientCopy.CopyFromBitmap(targetBitmap);
 
         using var cloudLayer = context.CreateBitmap(
             new SizeI(size.Width, size.Height), IntPtr.Zero, 0,
@@ -280,7 +280,7 @@ public static class BackgroundImageGenerator {
         // A D2D Blend effect combines the gradient copy with the cloud layer
         // in soft-light mode and draws the result back onto the target.
         using var blend = new Vortice.Direct2D1.Effects.Blend(context);
-        blend.SetInput(0, blurSource, true);
+        blend.SetInput(0, gradientCopy, true);
         blend.SetInput(1, cloudLayer, true);
         blend.Mode = BlendMode.SoftLight;
 
