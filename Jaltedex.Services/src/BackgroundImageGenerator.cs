@@ -73,7 +73,7 @@ public static class BackgroundImageGenerator {
             var random = new SplitMix64(recipe.Seed);
 
             context.BeginDraw();
-            context.Clear(new Color4((byte)0, (byte)0, (byte)0, (byte)1));
+            context.Clear(new Color4(0f, 0f, 0f, 1f));
 
             // The base gradient is always drawn; some patterns layer on top
             // of it rather than replacing it.

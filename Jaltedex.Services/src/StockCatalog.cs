@@ -175,5 +175,5 @@ public sealed class StockCatalog
             Kind = CatalogAssetKind.SampleMusic,
             Title = tone.Title,
             Theme = CatalogTheme.Abstract
-        }).ToList<CatalogAsset>();
+        }).ToList();
 }
