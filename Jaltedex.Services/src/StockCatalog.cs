@@ -87,9 +87,9 @@ public sealed class StockCatalog
                     // variant + 1, so row 1, variant 2 gives "Neonrain 7".
                     assets.Add(new CatalogAsset
                     {
-                        Id = $"bg-{ToSwiftRawValue(palette.Theme)}-{i}-{variantIndex}",
+                        Id = $"bg-{LowerCamelThemeName(palette.Theme)}-{i}-{variantIndex}",
                         Kind = CatalogAssetKind.Background,
-                        Title = $"{SwiftCapitalized(ToSwiftRawValue(palette.Theme))} {i * 4 + variantIndex + 1}",
+                        Title = $"{Capitalized(LowerCamelThemeName(palette.Theme))} {i * 4 + variantIndex + 1}",
                         Theme = palette.Theme,
                         Recipe = recipe
                     });
@@ -104,7 +104,7 @@ public sealed class StockCatalog
     /// Themes not listed here throw, so adding a CatalogTheme member without a case breaks the
     /// build of the whole catalog at first use of Shared.
     /// </summary>
-    private static string ToSwiftRawValue(CatalogTheme theme) => theme switch
+    private static string LowerCamelThemeName(CatalogTheme theme) => theme switch
     {
         CatalogTheme.Space => "space",
         CatalogTheme.NeonRain => "neonRain",
@@ -121,8 +121,8 @@ public sealed class StockCatalog
     /// Only the first character is upper-cased and the rest lower-cased, so "neonRain" becomes
     /// "Neonrain". Empty input is returned unchanged.
     /// </summary>
-    private static string SwiftCapitalized(string rawValue) =>
-        rawValue.Length == 0 ? rawValue : char.ToUpperInvariant(rawValue[0]) + rawValue[1..].ToLowerInvariant();
+    private static string Capitalized(string word) =>
+        word.Length == 0 ? word : char.ToUpperInvariant(word[0]) + word[1..].ToLowerInvariant();
 
     private static List<CatalogAsset> MakeStickers()
     {
@@ -156,7 +156,7 @@ public sealed class StockCatalog
             {
                 Id = $"sticker-{symbol}",
                 Kind = CatalogAssetKind.Sticker,
-                Title = string.Join(" ", symbol.Split('.').Select(SwiftCapitalized)),
+                Title = string.Join(" ", symbol.Split('.').Select(Capitalized)),
                 Theme = theme,
                 SymbolName = symbol
             });
