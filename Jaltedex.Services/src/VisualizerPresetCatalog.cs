@@ -25,10 +25,10 @@ internal static class VisualizerPresetCatalog
     /// Two colours build a Duo palette and a third colour switches it to Trio. Single-colour
     /// palettes are built inline in the presets because this helper always needs at least two.
     /// </summary>
-    static Palette MakePalette(string a, string b, string? c = null)
-        => c is null
-            ? new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex(a), Secondary = RGBA.FromHex(b) }
-            : new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex(a), Secondary = RGBA.FromHex(b), Tertiary = RGBA.FromHex(c) };
+    static Palette MakePalette(string primaryHex, string secondaryHex, string? tertiaryHex = null)
+        => tertiaryHex is null
+            ? new Palette { Mode = Palette.PaletteMode.Gradient2, Primary = RGBA.FromHex(primaryHex), Secondary = RGBA.FromHex(secondaryHex) }
+            : new Palette { Mode = Palette.PaletteMode.Gradient3, Primary = RGBA.FromHex(primaryHex), Secondary = RGBA.FromHex(secondaryHex), Tertiary = RGBA.FromHex(tertiaryHex) };
 
     // Bungkus content lengkap jadi preset. `configure` mengatur palette +
     // params tipe; Type ditetapkan otomatis di sini agar preset tak bisa
