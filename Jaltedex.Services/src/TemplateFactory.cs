@@ -193,7 +193,7 @@ public static class TemplateFactory
                        backgroundHexes.Length == 2 ? Palette.PaletteMode.Gradient2 : Palette.PaletteMode.Solid;
             // This background palette is separate from the recipe's Palette argument, which
             // colours the visualizer and the text.
-            var effective = new Palette
+            var backgroundPalette = new Palette
             {
                 Mode = mode,
                 Primary = RGBA.FromHex(backgroundHexes[0]),
@@ -207,7 +207,7 @@ public static class TemplateFactory
                 Category = category,
                 Aspect = aspect,
                 Palette = palette,
-                Background = new BackgroundContent { Palette = effective, Angle = 25 },
+                Background = new BackgroundContent { Palette = backgroundPalette, Angle = 25 },
                 Visualizer = visualizer,
                 LayoutKind = layout,
                 BackgroundAssetId = backgroundAssetId
