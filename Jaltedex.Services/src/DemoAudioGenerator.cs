@@ -93,23 +93,23 @@ public class DemoAudioGenerator {
 
             // Triad: the active chord changes once per bar.
             var barIndex = (int)(t / barSeconds) % ChordSemitones.Length;
-            double pad = 0;
+            double mix = 0;
             foreach (var semitone in ChordSemitones[barIndex]) {
                 var freq = tone.RootFrequencyHz * Math.Pow(2, semitone / 12.0);
-                pad += Math.Sin(2 * Math.PI * freq * t) * 0.16;
-                pad += Math.Sin(2 * Math.PI * freq * 2 * t) * 0.05;
+                mix += Math.Sin(2 * Math.PI * freq * t) * 0.16;
+                mix += Math.Sin(2 * Math.PI * freq * 2 * t) * 0.05;
             }
 
             // Kick on every beat, with a decaying sine body.
             var beatT = t % beatSeconds;
             // Decay rate 18 per second brings the kick to about 1/e within 56 ms.
             var kickDecay = Math.Exp(-beatT * 18.0);
-            pad += Math.Sin(2 * Math.PI * 52.0 * beatT) * kickDecay * 0.55;
+            mix += Math.Sin(2 * Math.PI * 52.0 * beatT) * kickDecay * 0.55;
 
             // Off-beat hat-ish noise for a little extra character.
             var hatT = (t + beatSeconds / 2) % beatSeconds;
             var hatDecay = Math.Exp(-hatT * 90.0);
-            pad += (Math.Sin(t * 91_000) * 0.5 + Math.Sin(t * 71_337) * 0.5) * hatDecay * 0.12;
+            mix += (Math.Sin(t * 91_000) * 0.5 + Math.Sin(t * 71_337) * 0.5) * hatDecay * 0.12;
 
             // Short fade-in/out so the loop doesn't click.
             double envelope = 1.0;
@@ -121,7 +121,7 @@ public class DemoAudioGenerator {
 
             // Clamped to ±1 because the summed voices and the kick can go beyond the float PCM
             // range.
-            var sample = (float)Math.Clamp(pad * envelope, -1.0, 1.0);
+            var sample = (float)Math.Clamp(mix * envelope, -1.0, 1.0);
             for (var ch = 0; ch < Channels; ch++) frame[ch] = sample;
             writer.WriteSamples(frame, 0, frame.Length);
         }
