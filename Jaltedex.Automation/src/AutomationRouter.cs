@@ -1022,7 +1022,7 @@ public sealed class AutomationRouter : IAutomationRequestHandling
             // Catalog media is located through the catalog; uploaded media uses its stored file
             // path.
             var path = image.Media.CatalogId is not null
-                ? _catalog.Url(image.Media.CatalogId)
+                ? _catalog.LocalPath(image.Media.CatalogId)
                 : image.Media.WindowsFilePath;
             if (string.IsNullOrEmpty(path) || !File.Exists(path))
             {

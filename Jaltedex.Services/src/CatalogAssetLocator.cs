@@ -27,7 +27,7 @@ public class CatalogAssetLocator
     /// The local file path for a catalog id, or null if we can't produce one (unknown id, missing
     /// recipe, or encoding failure). Blocking: rendering happens on first request — call off-thread.
     /// </summary>
-    public string? Url(string catalogId)
+    public string? LocalPath(string catalogId)
     {
         // One lock serialises cache checks, rendering and writes, so two callers asking for the
         // same id never render it twice or write the file at the same time.
@@ -35,7 +35,7 @@ public class CatalogAssetLocator
         {
             // Free demo audio (no recipe).
             if (catalogId.StartsWith("demo-tone-", StringComparison.Ordinal))
-                return _demoAudio.Url(catalogId);
+                return _demoAudio.LocalPath(catalogId);
 
             // The id is used directly as the file name, so ids must be valid file-name text.
             string cached = Path.Combine(CacheDirectory, catalogId + ".png");

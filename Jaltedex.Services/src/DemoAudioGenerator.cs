@@ -56,7 +56,7 @@ public class DemoAudioGenerator {
     }
 
     /// <summary>Ensures the tone's WAV exists on disk, rendering it if needed, and returns its path.</summary>
-    public string? Url(string id) {
+    public string? LocalPath(string id) {
         var tone = Find(id);
         if (tone == null) return null;
         // The lock keeps two callers from rendering the same file at once; a second caller finds

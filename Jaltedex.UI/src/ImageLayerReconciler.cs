@@ -25,7 +25,7 @@ internal static class ImageLayerReconciler
             // An image with a catalog id never falls back to its Windows file path. Without a
             // locator it is treated as missing.
             if (image.Media.CatalogId is { } cid)
-                src = catalog is null ? null : await Task.Run(() => catalog.Url(cid));
+                src = catalog is null ? null : await Task.Run(() => catalog.LocalPath(cid));
             else
                 src = image.Media.WindowsFilePath;
 

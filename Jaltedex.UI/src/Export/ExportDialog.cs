@@ -223,7 +223,7 @@ public static class ExportDialog
                 var path = image.Media.CatalogId switch
                 {
                     { } catalogId when catalog is not null =>
-                        await Task.Run(() => catalog.Url(catalogId)),
+                        await Task.Run(() => catalog.LocalPath(catalogId)),
                     { } => null,
                     null => image.Media.WindowsFilePath
                 };

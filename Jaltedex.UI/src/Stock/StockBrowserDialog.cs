@@ -194,7 +194,7 @@ public static class StockBrowserDialog
         var row = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 10 };
 
         // Thumbnail, shown only when the asset resolves to a URL.
-        string? url = catalog.Url(asset.Id);
+        string? url = catalog.LocalPath(asset.Id);
         // Assets that resolve to no URL get no thumbnail, so their row starts with the text.
         if (url != null)
         {

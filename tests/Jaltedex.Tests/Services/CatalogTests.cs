@@ -17,7 +17,7 @@ public sealed class CatalogTests : IDisposable
     {
         var locator = new CatalogAssetLocator(_root);
 
-        string? path = locator.Url("demo-tone-edm");
+        string? path = locator.LocalPath("demo-tone-edm");
 
         Assert.Equal(Path.Combine(_root, "demo-tone-edm.wav"), path);
         using (var reader = new WaveFileReader(path))
@@ -25,9 +25,9 @@ public sealed class CatalogTests : IDisposable
             Assert.Equal((44100, 2), (reader.WaveFormat.SampleRate, reader.WaveFormat.Channels));
             Assert.Equal(45, reader.TotalTime.TotalSeconds, 2);
         }
-        Assert.Equal(path, locator.Url("demo-tone-edm"));
-        Assert.Null(locator.Url("demo-tone-missing"));
-        Assert.Null(locator.Url("no-such-asset"));
+        Assert.Equal(path, locator.LocalPath("demo-tone-edm"));
+        Assert.Null(locator.LocalPath("demo-tone-missing"));
+        Assert.Null(locator.LocalPath("no-such-asset"));
     }
 
     [Theory]
