@@ -194,7 +194,7 @@ public static class ExportQueueDialog
             var eta = job.EstimatedSecondsRemaining;
             vstack.Children.Add(new TextBlock
             {
-                Text = eta is { } g && g > 1 ? $"{pct} · {(int)g}s left" : pct,
+                Text = eta is { } secondsLeft && secondsLeft > 1 ? $"{pct} · {(int)secondsLeft}s left" : pct,
                 FontSize = 11,
                 Opacity = 0.7,
             });

@@ -46,10 +46,10 @@ public static class ProjectDialogs
         Button musicButton;
         void RefreshMusicRow()
         {
-            var has = audioPath is not null;
-            musicName.Text = has ? Path.GetFileName(audioPath) : Strings.Get("newProject.chooseMusic");
-            musicName.Foreground = Theme.Brush(has ? Theme.Text : Theme.TextTertiary);
-            musicButton.Content = has ? Strings.Get("inspector.replaceAudio") : Strings.Get("home.chooseMusic");
+            var hasMusic = audioPath is not null;
+            musicName.Text = hasMusic ? Path.GetFileName(audioPath) : Strings.Get("newProject.chooseMusic");
+            musicName.Foreground = Theme.Brush(hasMusic ? Theme.Text : Theme.TextTertiary);
+            musicButton.Content = hasMusic ? Strings.Get("inspector.replaceAudio") : Strings.Get("home.chooseMusic");
         }
 
         async void ChooseMusic(object s, RoutedEventArgs e)

@@ -610,10 +610,10 @@ public sealed class HomeScreen
 		{
 			// Only the first dropped file with a supported audio path is used. Folders and
 			// unsupported files are ignored without any message.
-			var item = (await e.DataView.GetStorageItemsAsync()).OfType<StorageFile>()
+			var musicPath = (await e.DataView.GetStorageItemsAsync()).OfType<StorageFile>()
 				.Select(f => f.Path).FirstOrDefault(MainWindow.IsSupportedAudioPath);
-			if (item is not null)
-				MusicFileDropped?.Invoke(item);
+			if (musicPath is not null)
+				MusicFileDropped?.Invoke(musicPath);
 		}
 		catch (Exception ex)
 		{

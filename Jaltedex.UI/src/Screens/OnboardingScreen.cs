@@ -107,7 +107,7 @@ public sealed class OnboardingScreen
         {
             // Height 8 holds only until the first tick overwrites it. Bottom alignment makes bars
             // grow upward from the row's bottom margin.
-            var b = new Border
+            var bar = new Border
             {
                 Width = 6, Height = 8, CornerRadius = new CornerRadius(2),
                 VerticalAlignment = VerticalAlignment.Bottom,
@@ -121,8 +121,8 @@ public sealed class OnboardingScreen
                     },
                 },
             };
-            _bars[i] = b;
-            barsRow.Children.Add(b);
+            _bars[i] = bar;
+            barsRow.Children.Add(bar);
         }
         grid.Children.Add(barsRow);
 
@@ -176,8 +176,8 @@ public sealed class OnboardingScreen
             // about 10.4 to about 107.7 pixels. Phase advances 2.4 radians per second, one full
             // cycle every 2.6 seconds or so, and each bar lags its neighbour by 0.32 radians, so
             // the 40 bars span about two waves.
-            double h = (Math.Sin(_phase * 2.4 + i * 0.32) * 0.5 + 0.5) * 0.75 + 0.08;
-            _bars[i].Height = Math.Max(2, 129.8 * h);
+            double level = (Math.Sin(_phase * 2.4 + i * 0.32) * 0.5 + 0.5) * 0.75 + 0.08;
+            _bars[i].Height = Math.Max(2, 129.8 * level);
         }
     }
 }

@@ -48,7 +48,7 @@ public static class SettingsDialog
         Dictionary<Tab, Button> tabButtons = [];
         Tab selected = Tab.General;
 
-        void SelectTab()
+        void HighlightSelectedTab()
         {
             foreach (KeyValuePair<Tab, Button> kv in tabButtons)
                 kv.Value.Background = kv.Key == selected ? Theme.Brush(Theme.Accent) : null;
@@ -57,7 +57,7 @@ public static class SettingsDialog
         void Open(Tab tab)
         {
             selected = tab;
-            SelectTab();
+            HighlightSelectedTab();
             // Only one tab's content is in the host at a time. Clearing the host first stops tabs
             // from piling up.
             contentHost.Children.Clear();
