@@ -163,7 +163,6 @@ public static class LyricSyncDialog {
             grid.Children.Add(glyphText);
 
             // Column 1 — timestamp (display or editable TextBox), click-to-edit while that index holds the editing token.
-            UIElement stampEdit;
             // Only one row can be in edit mode at a time, the one whose index equals editingIndex.
             // A tap on another stamp moves the editing token to that row.
             if (editingIndex == index) {

@@ -185,8 +185,7 @@ public static class SettingsDialog
         replayTour.Click += (_, _) => appState.ResetOnboarding();
         panel.Children.Add(replayTour);
 
-        var scroller = new ScrollViewer { Content = panel, MaxHeight = 380 };
-        return scroller;
+        return new ScrollViewer { Content = panel, MaxHeight = 380 };
     }
 
     private static StackPanel BuildLanguageRow(AppState appState)
@@ -259,8 +258,7 @@ public static class SettingsDialog
         if (fonts.LastError is string error)
             panel.Children.Add(new TextBlock { Text = error, FontSize = 12, Foreground = new Microsoft.UI.Xaml.Media.SolidColorBrush(Microsoft.UI.Colors.OrangeRed), TextWrapping = TextWrapping.Wrap });
 
-        var scroller = new ScrollViewer { Content = panel, MaxHeight = 380 };
-        return scroller;
+        return new ScrollViewer { Content = panel, MaxHeight = 380 };
     }
 
     // Storage tab — on-disk sizes of the project store, the export checkpoints root and the catalog-asset
@@ -280,8 +278,7 @@ public static class SettingsDialog
         }));
         panel.Children.Add(BuildStorageRow("settings.storage.catalog", () => DirectorySize(catalog.CacheDirectory), catalog.ClearCache));
         panel.Children.Add(HelpText("settings.storage.help"));
-        var scroller = new ScrollViewer { Content = panel, MaxHeight = 380 };
-        return scroller;
+        return new ScrollViewer { Content = panel, MaxHeight = 380 };
     }
 
     /// <summary>
@@ -555,8 +552,7 @@ public static class SettingsDialog
         legal.Children.Add(privacy);
         panel.Children.Add(legal);
 
-        var scroller = new ScrollViewer { Content = panel, MaxHeight = 380 };
-        return scroller;
+        return new ScrollViewer { Content = panel, MaxHeight = 380 };
     }
 
     /// <summary>
