@@ -28,7 +28,7 @@ public sealed class OnboardingScreen
             EndPoint = new Windows.Foundation.Point(0, 1),
             GradientStops =
             {
-                new GradientStop { Color = Windows.UI.Color.FromArgb(0xFF, 0x14, 0x14, 0x1C), Offset = 0 },
+                new GradientStop { Color = Theme.Window, Offset = 0 },
                 new GradientStop { Color = Windows.UI.Color.FromArgb(0xFF, 0x2B, 0x44, 0x61), Offset = 1 },
             },
         }};
@@ -116,8 +116,8 @@ public sealed class OnboardingScreen
                     StartPoint = new Windows.Foundation.Point(0, 1), EndPoint = new Windows.Foundation.Point(0, 0),
                     GradientStops =
                     {
-                        new GradientStop { Color = Windows.UI.Color.FromArgb(0xFF, 0x3A, 0xA0, 0xFF), Offset = 0 },
-                        new GradientStop { Color = Windows.UI.Color.FromArgb(0xFF, 0xFF, 0x5F, 0xBF), Offset = 1 },
+                        new GradientStop { Color = Theme.Bright, Offset = 0 },
+                        new GradientStop { Color = Theme.Pink, Offset = 1 },
                     },
                 },
             };
