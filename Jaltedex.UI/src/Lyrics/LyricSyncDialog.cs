@@ -131,7 +131,7 @@ public static class LyricSyncDialog {
             session.Tap(editor.PreviewTime); RefreshLines();
         };
 
-        // 60 Hz clock label — component-scoped DispatcherQueueTimer, stopped on Closed (never static/boot-wiring).
+        // 60 Hz clock label — component-scoped DispatcherQueueTimer, stopped on Closed.
         var timer = owner.DispatcherQueue.CreateTimer();
         // 1000 / 60 gives about 16.67 ms per tick, roughly one label update per frame at 60 Hz.
         timer.Interval = TimeSpan.FromMilliseconds(1000.0 / 60.0);

@@ -8,7 +8,7 @@ using Jaltedex.Services;
 
 namespace Jaltedex.UI.Templates;
 
-/// <summary>The video-template browser (specs/19-video-templates.md): filter
+/// <summary>The video-template browser: filter
 /// built-in/mine by category, search by name, preview the look over the real
 /// `RenderEngine`, apply to a fresh copy of the project. Also a new-project
 /// shortcut — `PickAsync` returns the chosen template instead of applying it.</summary>

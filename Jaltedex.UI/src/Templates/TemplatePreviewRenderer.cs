@@ -10,8 +10,7 @@ using Vortice.DXGI;
 namespace Jaltedex.UI.Templates;
 
 /// <summary>Renders a template's look over the bare editor backdrop for the
-/// browser swatches (specs/19-video-templates.md: "real video frames now render,
-/// so when present we show a real preview"): one cached offscreen target per
+/// browser swatches: one cached offscreen target per
 /// template aspect, cached `ImageSource`s per template, the project's image
 /// layers reconciled through the shared slot cache first so sketch photos show.</summary>
 public sealed class TemplatePreviewRenderer : IDisposable
