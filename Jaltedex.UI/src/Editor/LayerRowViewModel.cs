@@ -6,7 +6,7 @@ using Jaltedex.Services;
 namespace Jaltedex.UI.Editor;
 
 /// <summary>
-/// Precomputed per-row state for <see cref="LayersPanel"/>. Passed to every binding.
+/// Precomputed per-row state for the layers list. Passed to every binding.
 /// </summary>
 public sealed class LayerRowViewModel
 {

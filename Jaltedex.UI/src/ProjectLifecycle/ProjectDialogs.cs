@@ -42,7 +42,7 @@ public static class ProjectDialogs
         TextBlock musicName;
         // Both controls are declared before the local function that uses them but assigned further
         // down. RefreshMusicRow may only run after those assignments, which is why its first call
-        // comes after line 82.
+        // comes after them.
         Button musicButton;
         void RefreshMusicRow()
         {
@@ -146,7 +146,7 @@ public static class ProjectDialogs
         var starts = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 6 };
         starts.Children.Add(blankButton);
         // The template choice is shown only when a library is passed. The flag is checked against
-        // the library again at line 178.
+        // the library again once the dialog closes.
         if (templates is not null)
         {
             starts.Children.Add(templateButton);
