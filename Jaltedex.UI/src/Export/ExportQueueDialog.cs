@@ -151,7 +151,7 @@ public static class ExportQueueDialog
             FontWeight = FontWeights.SemiBold,
         });
 
-        // The frame rate is truncated for display, so 29.97 shows as 29.
+        // The frame rate's enum value is its frames per second, so Fps30 shows as 30.
         var subtitle = $"{StatusLabel(job.Status)} · {job.Settings.Resolution.DisplayName()} · {Strings.Format("export.fpsUnit", (int)job.Settings.FrameRate)} · {job.Settings.Codec.DisplayName()}";
         vstack.Children.Add(new TextBlock
         {
