@@ -81,7 +81,7 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private const double DragThreshold = 2;
 
-    // UI polish 8a Agent A - keyboard accelerators for transport + Ctrl zoom.
+    // Keyboard accelerators for transport + Ctrl zoom.
     private const VirtualKey CommaKey = (VirtualKey)188;
     private const VirtualKey PeriodKey = (VirtualKey)190;
     private const VirtualKey MinusKey = (VirtualKey)189;
@@ -89,7 +89,7 @@ public sealed partial class MainWindow : Window
 
     private AspectRatio? _lastLaidOutAspectRatio;
 
-    // UI polish 6c Agent B - timeline geometry.
+    // Timeline geometry.
     private const double TimelineRulerHeight = 18;
     private const double TimelineWaveformTop = 20;
     private const double TimelineWaveformHeight = 46;
@@ -103,7 +103,7 @@ public sealed partial class MainWindow : Window
     private const double TimelineLayerRowHeight = 20;
     private const double TimelineLayerRowSpacing = 1;
 
-    // UI polish 6c Agent F - single numeric-field width baseline for the numeric inspector builder.
+    // Single numeric-field width baseline for the numeric inspector builder.
     private const double DefaultNumericFieldWidth = 115;
     /// <summary>
     /// Narrower width for rows that hold three numeric fields side by side.
