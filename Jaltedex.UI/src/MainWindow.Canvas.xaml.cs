@@ -282,7 +282,7 @@ public sealed partial class MainWindow : Window
             var dx = point.X - _dragStartPointerPos.X;
             var dy = point.Y - _dragStartPointerPos.Y;
             // 2px dead zone so a click without movement doesn't commit a change
-            if (Math.Sqrt(dx * dx + dy * dy) < 2)
+            if (Math.Sqrt(dx * dx + dy * dy) < DragThreshold)
                 return;
 
             // Opened only after the dead zone is passed, so a plain click neither begins an

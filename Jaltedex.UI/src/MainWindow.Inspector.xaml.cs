@@ -178,7 +178,7 @@ public sealed partial class MainWindow
         return box;
     }
 
-    private TextBox BuildNumericField(string header, double value, Guid layerId, Action<Jaltedex.Model.Layer, double> setter, double width = 115)
+    private TextBox BuildNumericField(string header, double value, Guid layerId, Action<Jaltedex.Model.Layer, double> setter, double width = DefaultNumericFieldWidth)
     {
         // The value is formatted with the invariant culture and at most three decimals, for
         // example 1.23456 becomes "1.235" and 0.5 becomes "0.5". Parsing also uses the invariant

@@ -31,7 +31,7 @@ public sealed partial class MainWindow : Window
         if (audio == null || audio.SourceDuration <= 0) return null;
         // Only the band between y = 20 and the scene row top can grab a handle. Clicks outside it
         // fall through to seeking.
-        if (y < 20 || y > TimelineSceneRowTop) return null;
+        if (y < TimelineWaveformTop || y > TimelineSceneRowTop) return null;
         double width = TimelineDrawArea.ActualWidth;
         if (width <= 0) return null;
         // Maps trim seconds to pixels across the full source length. For example, with width 600,

@@ -38,7 +38,7 @@ public sealed partial class MainWindow : Window
             _layerRows.Add(LayerRowViewModel.From(layer, _editor.SelectedLayerIds.Contains(layer.Id)));
         }
 
-        LayerCountText.Text = Strings.Format("layers.count", layers.Count, 50);
+        LayerCountText.Text = Strings.Format("layers.count", layers.Count, Project.MaxLayers);
         LayersEmptyState.Visibility = layers.Count == 0 ? Visibility.Visible : Visibility.Collapsed;
         LayersList.Visibility = layers.Count == 0 ? Visibility.Collapsed : Visibility.Visible;
 
@@ -173,7 +173,7 @@ public sealed partial class MainWindow : Window
             IsHitTestVisible = false,
         };
         Microsoft.UI.Xaml.Controls.Canvas.SetLeft(trackBg, 0);
-        Microsoft.UI.Xaml.Controls.Canvas.SetTop(trackBg, 20);
+        Microsoft.UI.Xaml.Controls.Canvas.SetTop(trackBg, TimelineWaveformTop);
         TimelineDrawArea.Children.Add(trackBg);
 
         var peaks = _analysis?.WaveformEnvelope;
@@ -253,7 +253,7 @@ public sealed partial class MainWindow : Window
             Tag = "TrimShadeBefore",
         };
         Microsoft.UI.Xaml.Controls.Canvas.SetLeft(shadeBefore, 0);
-        Microsoft.UI.Xaml.Controls.Canvas.SetTop(shadeBefore, 20);
+        Microsoft.UI.Xaml.Controls.Canvas.SetTop(shadeBefore, TimelineWaveformTop);
         TimelineDrawArea.Children.Add(shadeBefore);
 
         var shadeAfter = new Border
@@ -265,7 +265,7 @@ public sealed partial class MainWindow : Window
             Tag = "TrimShadeAfter",
         };
         Microsoft.UI.Xaml.Controls.Canvas.SetLeft(shadeAfter, endX);
-        Microsoft.UI.Xaml.Controls.Canvas.SetTop(shadeAfter, 20);
+        Microsoft.UI.Xaml.Controls.Canvas.SetTop(shadeAfter, TimelineWaveformTop);
         TimelineDrawArea.Children.Add(shadeAfter);
 
         foreach (var (x, tag) in new[] { (startX, "TrimHandleStart"), (endX, "TrimHandleEnd") })
@@ -281,7 +281,7 @@ public sealed partial class MainWindow : Window
             // Handles are 4 px wide and shifted left by 2 px so they sit centred on the trim
             // point.
             Microsoft.UI.Xaml.Controls.Canvas.SetLeft(handle, x - 2);
-            Microsoft.UI.Xaml.Controls.Canvas.SetTop(handle, 20);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(handle, TimelineWaveformTop);
             TimelineDrawArea.Children.Add(handle);
         }
     }
@@ -300,7 +300,7 @@ public sealed partial class MainWindow : Window
             var bar = new Border
             {
                 Width = w,
-                Height = 18,
+                Height = TimelineSceneRowHeight,
                 CornerRadius = new CornerRadius(3),
                 Background = new SolidColorBrush(Colors.Purple) { Opacity = isSelected ? 0.7 : 0.35 },
                 BorderBrush = isSelected ? new SolidColorBrush(Colors.White) : null,
@@ -327,10 +327,10 @@ public sealed partial class MainWindow : Window
         var ordered = _editor!.Project.Layers.AsEnumerable().Reverse().ToList();
         for (var i = 0; i < ordered.Count; i++)
         {
-            var rowTop = TimelineLayerRowsTop + i * 21;
+            var rowTop = TimelineLayerRowsTop + i * (TimelineLayerRowHeight + TimelineLayerRowSpacing);
             // Rows that would overflow the draw area's current height are not drawn, and neither
             // are any rows after them.
-            if (rowTop + 20 > TimelineDrawArea.ActualHeight)
+            if (rowTop + TimelineLayerRowHeight > TimelineDrawArea.ActualHeight)
                 break;
             var layer = ordered[i];
             var layerId = layer.Id;
