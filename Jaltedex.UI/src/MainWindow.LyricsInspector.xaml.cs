@@ -210,7 +210,7 @@ public sealed partial class MainWindow : Window
                 var index = i;
                 var line = content.Lines[index];
                 var lineRow = new Microsoft.UI.Xaml.Controls.StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 4 };
-                lineRow.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = FormatPrecise(line.Start), Width = TimelineSceneRowTop, FontSize = 10, VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center });
+                lineRow.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = FormatPrecise(line.Start), Width = 66, FontSize = 10, VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center });
                 lineRow.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = line.Text, FontSize = 10, Width = 150, TextTrimming = Microsoft.UI.Xaml.TextTrimming.CharacterEllipsis, VerticalAlignment = Microsoft.UI.Xaml.VerticalAlignment.Center });
                 var setButton = new Microsoft.UI.Xaml.Controls.Button { Content = "↓", AllowFocusOnInteraction = false };
                 setButton.Click += (s, e) => {
