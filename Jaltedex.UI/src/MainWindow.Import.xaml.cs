@@ -132,10 +132,9 @@ public sealed partial class MainWindow : Window
                 _ => LrcSrtImporter.ParsePlainText(
                     await File.ReadAllTextAsync(file.Path).ConfigureAwait(true)),
             };
-            var result = parsedLines;
             // An empty parse result leaves the layer as it was, so a blank file cannot wipe
             // existing lines.
-            if (result.Count == 0)
+            if (parsedLines.Count == 0)
             {
                 StatusText.Text = Strings.Get("error.lyrics.noLines");
                 return;
@@ -147,9 +146,9 @@ public sealed partial class MainWindow : Window
                 // A layer that is no longer lyrics content is left untouched; the status below
                 // still reports the import.
                 if (layer.Content is not LyricsContent lyrics) return;
-                lyrics.Lines = result;
+                lyrics.Lines = parsedLines;
             });
-            StatusText.Text = Strings.Format("lyrics.imported", result.Count);
+            StatusText.Text = Strings.Format("lyrics.imported", parsedLines.Count);
         }
         catch (Exception)
         {

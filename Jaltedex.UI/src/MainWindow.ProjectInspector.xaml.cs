@@ -133,10 +133,7 @@ public sealed partial class MainWindow : Window
                 Background = isCurrent ? Theme.Brush(Theme.Accent) : null,
                 Foreground = Theme.Brush(isCurrent ? Microsoft.UI.Colors.White : Theme.Text),
             };
-            // Copies the loop variable into a local so each Click handler captures its own aspect
-            // value.
-            AspectRatio chosen = aspect;
-            chip.Click += (_, _) => _editor?.Mutate(pp => pp.AspectRatio = chosen);
+            chip.Click += (_, _) => _editor?.Mutate(pp => pp.AspectRatio = aspect);
             aspectRow.Children.Add(chip);
         }
         InspectorContent.Children.Add(aspectRow);
@@ -206,8 +203,7 @@ public sealed partial class MainWindow : Window
         })
         {
             var item = new MenuFlyoutItem { Text = PaletteModeLabel(paletteMode) };
-            PaletteMode chosen = paletteMode;
-            item.Click += (_, _) => _editor?.Mutate(pp => pp.Background.Palette.Mode = chosen);
+            item.Click += (_, _) => _editor?.Mutate(pp => pp.Background.Palette.Mode = paletteMode);
             flyout.Items.Add(item);
         }
         paletteButton.Flyout = flyout;

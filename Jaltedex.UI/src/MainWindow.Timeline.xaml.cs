@@ -350,18 +350,15 @@ public sealed partial class MainWindow : Window
                 Background = new SolidColorBrush(isSelected ? Theme.Accent : Theme.TextTertiary) { Opacity = isSelected ? 0.55 : 0.28 },
                 Child = new TextBlock { Text = layer.Name, FontSize = 9, Margin = new Thickness(4, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false },
             };
-            // The bar gets an explicit local so that every handler below shares one captured
-            // reference.
-            var barLocal = bar; // captured as non-null in closures below
             // Tapping the layer bar also selects it.
             // Dragging it left/right moves its time range (both handles move
             // together, keeping its duration); dragging a bar's edge resizes
             // that one edge, clamped so a layer can never be compressed
             // below 0.2 seconds or pulled outside the timeline.
-            barLocal.PointerPressed += (_, e) =>
+            bar.PointerPressed += (_, e) =>
             {
                 e.Handled = true;
-                barLocal.CapturePointer(e.Pointer);
+                bar.CapturePointer(e.Pointer);
                 _editor.Select(layerId);
                 var pointerX = e.GetCurrentPoint(TimelineDrawArea).Position.X;
                 var localX = pointerX - x;
@@ -377,7 +374,7 @@ public sealed partial class MainWindow : Window
                 _timelineLayerDragStartRange = (lower, upper);
                 _timelineLayerDragCommitted = false;
             };
-            barLocal.PointerMoved += (_, e) =>
+            bar.PointerMoved += (_, e) =>
             {
                 // This stops a move event from a bar that is not the one pressed from changing
                 // this layer.
@@ -436,22 +433,22 @@ public sealed partial class MainWindow : Window
                 });
 
                 // Live repaint of just this bar, then the preview and overlay.
-                barLocal.Width = Math.Max(8, width * ((newUpper - newLower) / duration));
-                Microsoft.UI.Xaml.Controls.Canvas.SetLeft(barLocal, width * (newLower / duration));
+                bar.Width = Math.Max(8, width * ((newUpper - newLower) / duration));
+                Microsoft.UI.Xaml.Controls.Canvas.SetLeft(bar, width * (newLower / duration));
                 RenderAndPresent();
                 UpdateSelectionOverlay();
             };
-            barLocal.PointerReleased += (_, e) =>
+            bar.PointerReleased += (_, e) =>
             {
-                barLocal.ReleasePointerCapture(e.Pointer);
+                bar.ReleasePointerCapture(e.Pointer);
                 EndTimelineLayerDrag();
             };
             // Lost capture, for example from a focus change, ends the drag just like a release
             // does. EndTimelineLayerDrag returns early if the release already ended it.
-            barLocal.PointerCaptureLost += (_, _) => EndTimelineLayerDrag();
-            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(barLocal, x);
-            Microsoft.UI.Xaml.Controls.Canvas.SetTop(barLocal, rowTop + 2);
-            TimelineDrawArea.Children.Add(barLocal);
+            bar.PointerCaptureLost += (_, _) => EndTimelineLayerDrag();
+            Microsoft.UI.Xaml.Controls.Canvas.SetLeft(bar, x);
+            Microsoft.UI.Xaml.Controls.Canvas.SetTop(bar, rowTop + 2);
+            TimelineDrawArea.Children.Add(bar);
 
             // Keyframe diamonds along the bar.
             foreach (var keyframeTime in layer.Keyframes.AllTimes())
