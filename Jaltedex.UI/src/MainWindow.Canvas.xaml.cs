@@ -80,11 +80,11 @@ public sealed partial class MainWindow : Window
         foreach (var staleKey in _analysisByPath.Keys.Where(p => p != incomingAudioPath).ToList())
             _analysisByPath.Remove(staleKey);
 
-        var wavPath = project.Audio?.Media.WindowsFilePath;
+        var audioPath = project.Audio?.Media.WindowsFilePath;
         // Analysis runs only for a file that exists and has no cached result. A fixture project's
         // preset analysis therefore survives, even though it has no file behind it.
-        if (wavPath is not null && System.IO.File.Exists(wavPath) && !_analysisByPath.ContainsKey(wavPath))
-            await AnalyzeAudioFileAsync(wavPath);
+        if (audioPath is not null && System.IO.File.Exists(audioPath) && !_analysisByPath.ContainsKey(audioPath))
+            await AnalyzeAudioFileAsync(audioPath);
 
         await ReconcileImageLayersAsync(project);
         ResolveAnalysisForCurrentProject();

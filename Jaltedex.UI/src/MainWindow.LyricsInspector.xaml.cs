@@ -194,12 +194,12 @@ public sealed partial class MainWindow : Window
             (l, v) => { if (l.Content is LyricsContent c) c.Style.FontName = v; }));
         section.Children.Add(BuildNumericField("Size", content.Style.FontSize, layerId,
             (l, v) => { if (l.Content is LyricsContent c) c.Style.FontSize = Math.Max(0.01, v); }, DefaultNumericFieldWidth));
-        var colorRow2 = new Microsoft.UI.Xaml.Controls.StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
+        var styleColorRow = new Microsoft.UI.Xaml.Controls.StackPanel { Orientation = Microsoft.UI.Xaml.Controls.Orientation.Horizontal, Spacing = 8 };
         // These are the same per-channel 0–1 clamps, here applied to the base style colour.
-        colorRow2.Children.Add(BuildNumericField("R", content.Style.Color.R, layerId, (l, v) => { if (l.Content is LyricsContent c) c.Style.Color = new RGBA((float)Math.Clamp(v, 0, 1), c.Style.Color.G, c.Style.Color.B, c.Style.Color.A); }, ThreeUpNumericFieldWidth));
-        colorRow2.Children.Add(BuildNumericField("G", content.Style.Color.G, layerId, (l, v) => { if (l.Content is LyricsContent c) c.Style.Color = new RGBA(c.Style.Color.R, (float)Math.Clamp(v, 0, 1), c.Style.Color.B, c.Style.Color.A); }, ThreeUpNumericFieldWidth));
-        colorRow2.Children.Add(BuildNumericField("B", content.Style.Color.B, layerId, (l, v) => { if (l.Content is LyricsContent c) c.Style.Color = new RGBA(c.Style.Color.R, c.Style.Color.G, (float)Math.Clamp(v, 0, 1), c.Style.Color.A); }, ThreeUpNumericFieldWidth));
-        section.Children.Add(colorRow2);
+        styleColorRow.Children.Add(BuildNumericField("R", content.Style.Color.R, layerId, (l, v) => { if (l.Content is LyricsContent c) c.Style.Color = new RGBA((float)Math.Clamp(v, 0, 1), c.Style.Color.G, c.Style.Color.B, c.Style.Color.A); }, ThreeUpNumericFieldWidth));
+        styleColorRow.Children.Add(BuildNumericField("G", content.Style.Color.G, layerId, (l, v) => { if (l.Content is LyricsContent c) c.Style.Color = new RGBA(c.Style.Color.R, (float)Math.Clamp(v, 0, 1), c.Style.Color.B, c.Style.Color.A); }, ThreeUpNumericFieldWidth));
+        styleColorRow.Children.Add(BuildNumericField("B", content.Style.Color.B, layerId, (l, v) => { if (l.Content is LyricsContent c) c.Style.Color = new RGBA(c.Style.Color.R, c.Style.Color.G, (float)Math.Clamp(v, 0, 1), c.Style.Color.A); }, ThreeUpNumericFieldWidth));
+        section.Children.Add(styleColorRow);
 
         if (content.Lines.Count > 0)
         {

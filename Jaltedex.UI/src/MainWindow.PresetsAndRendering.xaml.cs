@@ -141,34 +141,34 @@ public sealed partial class MainWindow : Window
         Action<Layer, RGBA> setColor,
         bool includeAlpha = false)
     {
-        var row1 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        row1.Children.Add(BuildNumericField(label + " R", seed.R, layerId, (l, v) =>
+        var redGreenRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        redGreenRow.Children.Add(BuildNumericField(label + " R", seed.R, layerId, (l, v) =>
         {
             RGBA existing = getColor(l);
             setColor(l, new RGBA((float)Math.Clamp(v, 0, 1), existing.G, existing.B, existing.A));
         }, DefaultNumericFieldWidth));
-        row1.Children.Add(BuildNumericField(label + " G", seed.G, layerId, (l, v) =>
+        redGreenRow.Children.Add(BuildNumericField(label + " G", seed.G, layerId, (l, v) =>
         {
             RGBA existing = getColor(l);
             setColor(l, new RGBA(existing.R, (float)Math.Clamp(v, 0, 1), existing.B, existing.A));
         }, DefaultNumericFieldWidth));
-        panel.Children.Add(row1);
+        panel.Children.Add(redGreenRow);
 
-        var row2 = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
-        row2.Children.Add(BuildNumericField(label + " B", seed.B, layerId, (l, v) =>
+        var blueAlphaRow = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
+        blueAlphaRow.Children.Add(BuildNumericField(label + " B", seed.B, layerId, (l, v) =>
         {
             RGBA existing = getColor(l);
             setColor(l, new RGBA(existing.R, existing.G, (float)Math.Clamp(v, 0, 1), existing.A));
         }, DefaultNumericFieldWidth));
         if (includeAlpha)
         {
-            row2.Children.Add(BuildNumericField(label + " A", seed.A, layerId, (l, v) =>
+            blueAlphaRow.Children.Add(BuildNumericField(label + " A", seed.A, layerId, (l, v) =>
             {
                 RGBA existing = getColor(l);
                 setColor(l, new RGBA(existing.R, existing.G, existing.B, (float)Math.Clamp(v, 0, 1)));
             }, DefaultNumericFieldWidth));
         }
-        panel.Children.Add(row2);
+        panel.Children.Add(blueAlphaRow);
     }
 
     /// <summary>

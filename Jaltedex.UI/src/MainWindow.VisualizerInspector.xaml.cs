@@ -97,10 +97,10 @@ public sealed partial class MainWindow : Window
         panel.Children.Add(bandButton);
         // Sensitivity is clamped to 0..4. For example, typing 6 stores 4f.
         panel.Children.Add(BuildNumericField(Strings.Get("inspector.sensitivity"), content.Reactivity.Sensitivity, layerId,
-            (l, v) => { if (l.Content is VisualizerContent x) x.Reactivity.Sensitivity = (float)Math.Clamp(v, 0, 4); }, DefaultNumericFieldWidth));
+            (l, v) => { if (l.Content is VisualizerContent vc) vc.Reactivity.Sensitivity = (float)Math.Clamp(v, 0, 4); }, DefaultNumericFieldWidth));
         // Smoothing is capped at 0.95, not 1. For example, 1.2 stores 0.95f.
         panel.Children.Add(BuildNumericField(Strings.Get("inspector.smoothing"), content.Reactivity.Smoothing, layerId,
-            (l, v) => { if (l.Content is VisualizerContent x) x.Reactivity.Smoothing = (float)Math.Clamp(v, 0, 0.95); }, DefaultNumericFieldWidth));
+            (l, v) => { if (l.Content is VisualizerContent vc) vc.Reactivity.Smoothing = (float)Math.Clamp(v, 0, 0.95); }, DefaultNumericFieldWidth));
 
         // Palette.
         panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = Strings.Get("inspector.palette"), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) });
@@ -148,9 +148,9 @@ public sealed partial class MainWindow : Window
             panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = Strings.Get("inspector.waveform"), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) });
             // Thickness is stored as a fraction in 0.005..0.3. For example, 0.5 becomes 0.3f.
             panel.Children.Add(BuildNumericField("Thickness", content.Waveform.Thickness, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Waveform.Thickness = (float)Math.Clamp(v, 0.005, 0.3); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Waveform.Thickness = (float)Math.Clamp(v, 0.005, 0.3); }, DefaultNumericFieldWidth));
             panel.Children.Add(BuildNumericField("Smoothness", content.Waveform.Smoothness, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Waveform.Smoothness = (float)Math.Clamp(v, 0, 1); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Waveform.Smoothness = (float)Math.Clamp(v, 0, 1); }, DefaultNumericFieldWidth));
 
             var styleButton = new Microsoft.UI.Xaml.Controls.Button { Content = WaveformStyleLabel(content.Waveform.Style) };
             styleButton.AllowFocusOnInteraction = false;
@@ -170,18 +170,18 @@ public sealed partial class MainWindow : Window
             // Inner radius is kept in 0.05..0.95, so the circle can never collapse to zero or fill
             // the whole area.
             panel.Children.Add(BuildNumericField("Inner Radius", content.Circle.InnerRadius, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Circle.InnerRadius = (float)Math.Clamp(v, 0.05, 0.95); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Circle.InnerRadius = (float)Math.Clamp(v, 0.05, 0.95); }, DefaultNumericFieldWidth));
             panel.Children.Add(BuildNumericField("Ray Length", content.Circle.RayLength, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Circle.RayLength = (float)Math.Clamp(v, 0.02, 1.0); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Circle.RayLength = (float)Math.Clamp(v, 0.02, 1.0); }, DefaultNumericFieldWidth));
             // The count is clamped before the int cast, so the cast truncates. For example, 12.9
             // stores 12, and 400 stores 360.
             panel.Children.Add(BuildNumericField("Ray Count", content.Circle.RayCount, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Circle.RayCount = (int)Math.Clamp(v, 8, 360); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Circle.RayCount = (int)Math.Clamp(v, 8, 360); }, DefaultNumericFieldWidth));
             panel.Children.Add(BuildNumericField("Ray Thickness", content.Circle.RayThickness, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Circle.RayThickness = (float)Math.Clamp(v, 0.05, 2.0); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Circle.RayThickness = (float)Math.Clamp(v, 0.05, 2.0); }, DefaultNumericFieldWidth));
             // Rotation speed is limited to ±90, and a negative value is allowed.
             panel.Children.Add(BuildNumericField("Rotation Speed", content.Circle.RotationSpeed, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Circle.RotationSpeed = (float)Math.Clamp(v, -90, 90); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Circle.RotationSpeed = (float)Math.Clamp(v, -90, 90); }, DefaultNumericFieldWidth));
 
             // The checkbox glyph is part of the button text and is fixed at build time. A toggle
             // needs a rebuild to redraw it.
@@ -196,22 +196,22 @@ public sealed partial class MainWindow : Window
         {
             panel.Children.Add(new Microsoft.UI.Xaml.Controls.TextBlock { Text = Strings.Get("export.progress"), FontWeight = Microsoft.UI.Text.FontWeights.SemiBold, FontSize = 12, Margin = new Thickness(0, 4, 0, 0) });
 
-            // The local name style holds the button itself, while the loop variable s is the enum
-            // value.
-            var style = new Microsoft.UI.Xaml.Controls.Button { Content = ProgressBarStyleLabel(content.Progress.Style) };
-            style.AllowFocusOnInteraction = false;
+            // The local name styleButton holds the button itself, while the loop variable style is the
+            // enum value.
+            var styleButton = new Microsoft.UI.Xaml.Controls.Button { Content = ProgressBarStyleLabel(content.Progress.Style) };
+            styleButton.AllowFocusOnInteraction = false;
             var flyout = new Microsoft.UI.Xaml.Controls.MenuFlyout();
-            foreach (var s in new[] { ProgressBarStyle.Bar, ProgressBarStyle.Rounded, ProgressBarStyle.Dots })
+            foreach (var style in new[] { ProgressBarStyle.Bar, ProgressBarStyle.Rounded, ProgressBarStyle.Dots })
             {
-                var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = ProgressBarStyleLabel(s) };
-                item.Click += (_, _) => _editor?.UpdateLayer(layerId, l => { if (l.Content is VisualizerContent v) v.Progress.Style = s; });
+                var item = new Microsoft.UI.Xaml.Controls.MenuFlyoutItem { Text = ProgressBarStyleLabel(style) };
+                item.Click += (_, _) => _editor?.UpdateLayer(layerId, l => { if (l.Content is VisualizerContent v) v.Progress.Style = style; });
                 flyout.Items.Add(item);
             }
-            style.Flyout = flyout;
-            panel.Children.Add(style);
+            styleButton.Flyout = flyout;
+            panel.Children.Add(styleButton);
 
             panel.Children.Add(BuildNumericField("Thickness", content.Progress.Thickness, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Progress.Thickness = (float)Math.Clamp(v, 0.02, 1.0); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Progress.Thickness = (float)Math.Clamp(v, 0.02, 1.0); }, DefaultNumericFieldWidth));
             // The track colour uses the same colour-row helper as the palette stops.
             AddPaletteColorRows(panel, Strings.Get("inspector.trackColor"), content.Progress.TrackColor, layerId,
                 l => l.Content is VisualizerContent v ? v.Progress.TrackColor : default,
@@ -223,15 +223,15 @@ public sealed partial class MainWindow : Window
             // Density is clamped to 60..3000 and then truncated to int. For example, 59 stores 60,
             // and 1500.7 stores 1500.
             panel.Children.Add(BuildNumericField(Strings.Get("inspector.density"), content.Spherical.Density, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Spherical.Density = (int)Math.Clamp(v, 60, 3000); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Spherical.Density = (int)Math.Clamp(v, 60, 3000); }, DefaultNumericFieldWidth));
             // Rotation speed here has no clamp, so any number typed is stored as float.
             panel.Children.Add(BuildNumericField(Strings.Get("inspector.rotationSpeed"), content.Spherical.RotationSpeed, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Spherical.RotationSpeed = (float)v; }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Spherical.RotationSpeed = (float)v; }, DefaultNumericFieldWidth));
             panel.Children.Add(BuildNumericField(Strings.Get("inspector.displacement"), content.Spherical.Displacement, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Spherical.Displacement = (float)Math.Clamp(v, 0, 1); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Spherical.Displacement = (float)Math.Clamp(v, 0, 1); }, DefaultNumericFieldWidth));
             // Particle size is kept in 0.001..0.05. For example, 0.1 stores 0.05f.
             panel.Children.Add(BuildNumericField(Strings.Get("inspector.particleSize"), content.Spherical.ParticleSize, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Spherical.ParticleSize = (float)Math.Clamp(v, 0.001, 0.05); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Spherical.ParticleSize = (float)Math.Clamp(v, 0.001, 0.05); }, DefaultNumericFieldWidth));
         }
         else // Spectrum
         {
@@ -239,12 +239,12 @@ public sealed partial class MainWindow : Window
             // Bar count is clamped to 16..256 and then truncated. For example, 300 stores 256, and
             // 20.6 stores 20.
             panel.Children.Add(BuildNumericField(Strings.Get("inspector.barCount"), content.Spectrum.BarCount, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Spectrum.BarCount = (int)Math.Clamp(v, 16, 256); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Spectrum.BarCount = (int)Math.Clamp(v, 16, 256); }, DefaultNumericFieldWidth));
             // Gap is capped at 0.9 rather than 1.
             panel.Children.Add(BuildNumericField(Strings.Get("inspector.gap"), content.Spectrum.Gap, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Spectrum.Gap = (float)Math.Clamp(v, 0, 0.9); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Spectrum.Gap = (float)Math.Clamp(v, 0, 0.9); }, DefaultNumericFieldWidth));
             panel.Children.Add(BuildNumericField(Strings.Get("inspector.cornerRadius"), content.Spectrum.CornerRadius, layerId,
-                (l, v) => { if (l.Content is VisualizerContent x) x.Spectrum.CornerRadius = (float)Math.Clamp(v, 0, 1); }, DefaultNumericFieldWidth));
+                (l, v) => { if (l.Content is VisualizerContent vc) vc.Spectrum.CornerRadius = (float)Math.Clamp(v, 0, 1); }, DefaultNumericFieldWidth));
 
             var directionButton = new Microsoft.UI.Xaml.Controls.Button { Content = SpectrumDirectionLabel(content.Spectrum.Direction) };
             directionButton.AllowFocusOnInteraction = false;
