@@ -5,7 +5,7 @@ namespace Jaltedex.UI;
 public sealed partial class MainWindow
 {
     /// <summary>Supported music import extensions.</summary>
-    private static readonly string[] ImportFileTypeFilter = [".mp3", ".wav", ".wave", ".m4a", ".aac", ".flac"];
+    private static readonly string[] AudioImportFileTypeFilter = [".mp3", ".wav", ".wave", ".m4a", ".aac", ".flac"];
 
     /// <summary>Interval between autosaves.</summary>
     private static readonly TimeSpan AutosaveInterval = TimeSpan.FromSeconds(4);

@@ -110,13 +110,13 @@ public sealed partial class MainWindow : Window
     /// </summary>
     private const double ThreeUpNumericFieldWidth = 78;
 
-    internal static IReadOnlyList<string> SupportedAudioExtensions => ImportFileTypeFilter;
+    internal static IReadOnlyList<string> SupportedAudioExtensions => AudioImportFileTypeFilter;
 
     /// <summary>
     /// Matching ignores case, since the extension is lower-cased before the lookup.
     /// </summary>
     internal static bool IsSupportedAudioPath(string path) =>
-        ImportFileTypeFilter.Contains(Path.GetExtension(path).ToLowerInvariant());
+        AudioImportFileTypeFilter.Contains(Path.GetExtension(path).ToLowerInvariant());
 
     public MainWindow()
     {
