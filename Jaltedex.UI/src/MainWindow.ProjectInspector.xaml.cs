@@ -25,7 +25,7 @@ public sealed partial class MainWindow : Window
     /// neither is hit. Start is tested first, so when both handles sit within 6 px of each other
     /// the start handle wins.
     /// </summary>
-    private System.Nullable<bool> HitTestTrimHandle(double x, double y)
+    private bool? HitTestTrimHandle(double x, double y)
     {
         AudioTrackRef? audio = _editor!.Project.Audio;
         if (audio == null || audio.SourceDuration <= 0) return null;
