@@ -91,10 +91,11 @@ public class AudioFileDecoder : System.IDisposable
         while (writePosition < totalSampleCount)
         {
             int read = ReadSamples(chunk, 0, chunk.Length);
-if (read == 0)
+            if (read == 0)
             {
                 break;
-            }          int toCopy = System.Math.Min(read, totalSampleCount - writePosition);
+            }
+            int toCopy = System.Math.Min(read, totalSampleCount - writePosition);
             System.Array.Copy(chunk, 0, allSamples, writePosition, toCopy);
             writePosition += toCopy;
         }

@@ -36,7 +36,7 @@ public sealed class LyricSyncSession
         {
             double? end = _lines[Cursor - 1].End;
             // Keeps the previous line's End only if it already ends at or before this tap.
-            if (!(end.HasValue && end.GetValueOrDefault() <= time))
+            if (!(end <= time))
             {
                 // End never falls before that line's own Start.
                 _lines[Cursor - 1].End = System.Math.Max(_lines[Cursor - 1].Start, time);
@@ -106,7 +106,7 @@ public sealed class LyricSyncSession
     private static List<LyricLine> CloneLines(List<LyricLine> lines)
     {
         // Deep copy through a JSON round-trip.
-                string json = JsonSerializer.Serialize(lines);
+        string json = JsonSerializer.Serialize(lines);
         return JsonSerializer.Deserialize<List<LyricLine>>(json)
             ?? throw new System.InvalidOperationException("LyricLine list clone deserialized to null.");
     }
